@@ -1,0 +1,9 @@
+namespace BravaRex.HardwareServices
+{
+	public enum HpetOffset : uint
+	{
+		HpetGeneral,
+		HpetConfig,
+		HpetCounter,
+	}
+}

@@ -1,0 +1,11 @@
+namespace BravaRex.HardwareServices
+{
+	public enum MchBarOffset : uint
+	{
+		TurboGraphicsFrequency,
+		MemoryFrequency,
+		RealTimeMaxTurboRatio,
+		ShortTurboPowerLimit,
+		ExtendedTurboPowerLimit,
+	}
+}

@@ -1,0 +1,8 @@
+namespace BravaRex.HardwareServices
+{
+	public enum SmiMethodCallType
+	{
+		ReadValues,
+		WriteValues,
+	}
+}

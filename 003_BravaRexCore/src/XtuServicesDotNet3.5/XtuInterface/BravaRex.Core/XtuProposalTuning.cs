@@ -1,0 +1,12 @@
+namespace BravaRex.Core
+{
+    using System.Diagnostics.CodeAnalysis;
+
+    [SuppressMessage("Microsoft.Performance", "CA1815:OverrideEqualsAndOperatorEqualsOnValueTypes", Justification = "Structs are currently not compared")]
+    public struct XtuTuningProposal
+    {
+        public uint Id { get; set; }
+
+        public decimal Value { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace PlatformDetection
+{
+    public enum PlatformName
+    {
+        Haswell,
+        IvyBridge,
+        SandyBridgeE,
+        SandyBridge,
+        Nehalem,
+        Other,
+        Unknown
+    }
+}

@@ -1,0 +1,9 @@
+namespace PlatformDetection
+{
+    public enum PlatformType
+    {
+        Desktop,
+        Mobile,
+        Unknown
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace BravaRex.HardwareAccess
+{
+    public interface IAcpiHwInit
+    {
+        IEnumerable<AcpiHardwareControlData> AvailableControls { get; }
+        uint SmiAddress { get; }
+    }
+}

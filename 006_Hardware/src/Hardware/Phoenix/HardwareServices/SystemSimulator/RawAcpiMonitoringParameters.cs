@@ -1,0 +1,7 @@
+namespace BravaRex.HardwareServices.SystemSimulator
+{
+    public class RawAcpiMonitoringParameters
+    {
+        public uint SamplingPeriod { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+namespace BravaRex.HardwareServices.SystemSimulator
+{
+    /*
+     * If set to true, the simulator should simulate actions on
+     * the relevant simulated hardware.  Otherwise it should send 
+     * the calls through safe native methods which will no-op.
+     */
+    public class SimulationOptions
+    {
+        public bool SimulateAcpiTables { get; set; }
+        public bool SimulateRealtimeAcpi { get; set; }
+        public bool SimulateSmi { get; set; }
+        public bool SimulateMsr { get; set; }
+        public bool SimulateWatchdog { get; set; }
+        public bool SimulateAcpiMonitoring { get; set; }
+        public bool SimulateMchBarOffsetData { get; set; }
+        public bool SimulatePciData { get; set; }
+        public bool SimulatePlatformDetect { get; set; }
+        public bool SimulateIcc { get; set; }
+        public bool SimulateRestart { get; set; }
+        public bool SimulateOcMailbox { get; set; }
+        public bool SimulateAta { get; set; }
+    }
+}
