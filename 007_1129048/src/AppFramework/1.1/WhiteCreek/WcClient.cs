@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using Intel.ApplicationPairing;
 
@@ -24,6 +25,8 @@ namespace Intel.AppFramework.WhiteCreek
         private uint currentOpId;
 
         private bool closed;
+        private Task sending = Task.FromResult(0);
+        private Task receiving = Task.FromResult(0);
 
         private const int HeaderSize = 8;
 
@@ -264,13 +267,16 @@ namespace Intel.AppFramework.WhiteCreek
         public void Disconnect()
         {
             Trace.TraceInformation("WcClient->Disconnect");
+            if (this.closed)
+            {
+                return;
+            }
 
             try
             {
+                this.closed = true;
                 this.connection.SetAuthorizationListener(null);
                 this.connection.Close();
-
-                this.closed = true;
 
                 ThreadPool.QueueUserWorkItem(obj => this.disconnected(this));
             }
@@ -287,7 +293,10 @@ namespace Intel.AppFramework.WhiteCreek
                         commandCode, (payload == null) ? "0" : payload.Length.ToString());
 
             NetworkData  messageData = new NetworkData { OperationCode = commandCode, Payload = payload };
-            ThreadPool.QueueUserWorkItem(obj => this.BeginWriteNetworkData((NetworkData)obj), messageData);
+            lock (this.synchLock)
+            {
+                this.sending = this.sending.ContinueWith(t => this.BeginWriteNetworkData(messageData));
+            }
         }
 
         #endregion
@@ -559,7 +568,7 @@ namespace Intel.AppFramework.WhiteCreek
                         }
 
                         var operationId = this.currentOpId;
-                        ThreadPool.QueueUserWorkItem(state => this.ProcessPacket(operationId, payloadData));
+                        this.receiving = this.receiving.ContinueWith(t => this.ProcessPacket(operationId, payloadData));
 
                         this.readingPayload = false;
                         this.readDataOffset = 0;
