@@ -140,7 +140,7 @@ namespace Intel.ApplicationPairing
     {
         private readonly IntPtr connection;
 
-        public AuthorizationCommands(IntPtr connection, Action<IntPtr> allow, Action<IntPtr> cancel)
+        internal AuthorizationCommands(IntPtr connection, Action<IntPtr> allow, Action<IntPtr> cancel)
         {
             this.connection = connection;
             this.Allow = allow;

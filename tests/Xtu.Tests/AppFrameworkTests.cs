@@ -29,7 +29,7 @@ namespace Xtu.Tests
             listener.Stop();
             var stream = device.GetStream();
             stream.ReadTimeout = 5000;
-            Assert.Equal(6, stream.Read(new byte[6], 0, 6));
+            ReadHex(stream, 6);
             stream.WriteByte((byte)'Y');
             return stream;
         }
@@ -37,8 +37,9 @@ namespace Xtu.Tests
         private static string ReadHex(NetworkStream stream, int count)
         {
             var data = new byte[count];
-            for (var read = 0; read < count; read += stream.Read(data, read, count - read))
+            for (int read = 0, got; read < count; read += got)
             {
+                Assert.NotEqual(0, got = stream.Read(data, read, count - read));
             }
 
             return BitConverter.ToString(data);
