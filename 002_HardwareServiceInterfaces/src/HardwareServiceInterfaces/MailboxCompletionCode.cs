@@ -10,5 +10,6 @@ namespace BravaRex.HardwareServices
 		OCNotSupported = 5,
 		UnsupportedCmd = 6,
 		MailboxFailure = 7,
+		NotReady = 0xFF,
 	}
 }

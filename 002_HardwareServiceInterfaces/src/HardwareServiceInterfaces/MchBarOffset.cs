@@ -7,5 +7,6 @@ namespace BravaRex.HardwareServices
 		RealTimeMaxTurboRatio,
 		ShortTurboPowerLimit,
 		ExtendedTurboPowerLimit,
+		BClkRatio,
 	}
 }

@@ -129,7 +129,7 @@ namespace BravaRex.HardwareServices
                         Log.LogInformation("Completion code = " + (uint)mrReturn.CompletionCode);
                         Log.LogInformation("Data received = " + mrReturn.Data);
 
-                        if (mrReturn.CompletionCode != (uint)MailboxCompletionCode.Success)
+                        if (mrReturn.CompletionCode != (uint)MailboxCompletionCode.Pass)
                         {
                             throw new DriverAccessException("OC_MAILBOX write did not complete successfully");
                         }

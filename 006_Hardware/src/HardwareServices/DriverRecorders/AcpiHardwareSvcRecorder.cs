@@ -45,7 +45,7 @@ namespace BravaRex.HardwareServices
         {
             errorCode = 0;
             outBuffer = null;
-            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.AvailableControls, TimeStamp = DateTime.Now };
+            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.GetAvailableControls, TimeStamp = DateTime.Now };
             try
             {
                 this.hardwareService.GetAvailableControls(out errorCode, out outBuffer);
@@ -80,7 +80,7 @@ namespace BravaRex.HardwareServices
         {
             errorCode = 0;
             outBuffer = null;
-            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.DiscreteValues, TimeStamp = DateTime.Now, ImplementationType = implementationType };
+            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.GetSupportedDiscreteValues, TimeStamp = DateTime.Now, ImplementationType = implementationType };
             try
             {
                 this.hardwareService.GetSupportedDiscreteValues(implementationType, out errorCode, out outBuffer);
@@ -115,7 +115,7 @@ namespace BravaRex.HardwareServices
         {
             errorCode = 0;
             outBuffer = null;
-            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.XmpData, TimeStamp = DateTime.Now, ProfileType = profileId };
+            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.GetXmpData, TimeStamp = DateTime.Now, ProfileType = profileId };
             try
             {
                 this.hardwareService.GetXmpData(profileId, out errorCode, out outBuffer);
@@ -148,7 +148,7 @@ namespace BravaRex.HardwareServices
         public uint GetSmiCommandValue()
         {
             uint value = 0;
-            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.SmiCommandValue, TimeStamp = DateTime.Now };
+            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.GetSmiCommandValue, TimeStamp = DateTime.Now };
             try
             {
                 value = this.hardwareService.GetSmiCommandValue();
@@ -220,6 +220,7 @@ namespace BravaRex.HardwareServices
             {
                 returnValue = this.hardwareService.Write(implementationType, value, out errorCode);
                 record.ReturnValue = BitConverter.GetBytes(returnValue);
+                record.ErrorCode = errorCode;
             }
             catch (Exception ex)
             {
@@ -240,7 +241,7 @@ namespace BravaRex.HardwareServices
         public uint GetInterfaceVersion()
         {
             uint value = 0;
-            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.Version, TimeStamp = DateTime.Now };
+            AcpiMethodCallRecord record = new AcpiMethodCallRecord() { MethodCall = AcpiMethodCallType.GetInterfaceVersion, TimeStamp = DateTime.Now };
             try
             {
                 value = this.hardwareService.GetInterfaceVersion();

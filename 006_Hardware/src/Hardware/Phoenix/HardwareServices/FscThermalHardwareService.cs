@@ -43,7 +43,7 @@ namespace BravaRex.HardwareServices
 
         #region public methods
 
-        [global::Microsoft.Practices.Unity.InjectionMethod]
+        [global::Unity.InjectionMethod]
         public void Initialize()
         {
             try

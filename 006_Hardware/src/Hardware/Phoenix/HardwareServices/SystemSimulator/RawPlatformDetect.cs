@@ -1,4 +1,4 @@
-using BravaRex.PlatformDetection;
+using PlatformDetection;
 
 namespace BravaRex.HardwareServices.SystemSimulator
 {
