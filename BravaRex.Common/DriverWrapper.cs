@@ -52,7 +52,7 @@ namespace BravaRex.Common
 
         public bool IsValid
         {
-            get { return !this.device.IsInvalid && !this.device.IsClosed; }
+            get { return !this.device.IsInvalid; }
         }
 
         public long DeviceIoControl(uint ioControlCode, byte[] inBuffer, uint inBufferSize, ref byte[] outBuffer, uint outBufferSize, ref uint bytesReturned, IntPtr overlapped)
