@@ -20,12 +20,12 @@ namespace BravaRex.Common
 
         public static string XtuTempDirectory
         {
-            get { return Path.Combine(Path.GetTempPath(), "XTU"); }
+            get { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "XTU")).FullName; }
         }
 
         public static string XtuBinariesDirectory
         {
-            get { return Path.GetDirectoryName(typeof(FileSystemCommon).Assembly.Location); }
+            get { return Path.GetDirectoryName(new Uri(typeof(FileSystemCommon).Assembly.CodeBase).LocalPath); }
         }
     }
 }

@@ -227,6 +227,7 @@ namespace BravaRex.Core.Client
                 this.DirectConnect = true;
                 var directConnect = new DirectServerConnection();
                 directConnect.UpdateSimulationFile(simulationFile);
+                directConnect.Initialize();
                 BravaRex.Common.IoC.RegisterInstance<IDirectServerConnection>(directConnect);
             }
 
@@ -257,6 +258,11 @@ namespace BravaRex.Core.Client
             if (this.autoTuner != null)
             {
                 this.autoTuner.Cancel();
+            }
+
+            if (this.DirectConnect)
+            {
+                BravaRex.Common.IoC.Resolve<IDirectServerConnection>().Stop();
             }
         }
     }

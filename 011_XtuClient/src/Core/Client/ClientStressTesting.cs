@@ -224,6 +224,9 @@ namespace BravaRex.Core.Client
                     case StressTestType.GraphicsTest:
                         this.currentTest = new GraphicsTest();
                         break;
+
+                    default:
+                        return false;
                 }
 
                 if (this.currentTest != null)

@@ -8,6 +8,12 @@ namespace BravaRex.Core.Client.StressTesting
 		Cancelled,
 		Failed,
 		ThrottleDetected,
-		FrequencyReqdNotMet
+		FrequencyReqdNotMet,
+
+		// The UI service layer's names; StressTestBase reports the states above.
+		Thermal,
+		Error,
+		Cancelling,
+		Active
 	};
 }

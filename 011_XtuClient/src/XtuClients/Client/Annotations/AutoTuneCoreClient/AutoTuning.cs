@@ -411,6 +411,7 @@ namespace BravaRex.Core.Client.AutoTuning
             if( progress != null )
             {
                 // Load all progress
+                CurrentProgressList.Clear();
                 progress.OrderBy( p => p.EventTime ).ToList().ForEach( p => CurrentProgressList.Add( p ) );
 
                 var controlsLessProgress = from p in progress where p.ControlId != 0 select p;
@@ -699,7 +700,8 @@ namespace BravaRex.Core.Client.AutoTuning
             }
 
             if( stressTest.CurrentStatus.TestState == StressTestState.Failed ||
-                stressTest.CurrentStatus.TestState == StressTestState.FrequencyReqdNotMet )
+                stressTest.CurrentStatus.TestState == StressTestState.FrequencyReqdNotMet ||
+                stressTest.CurrentStatus.TestState == StressTestState.ThrottleDetected )
             {
                 throw new AutoTuneStressFailedException() { State = stressTest.CurrentStatus.TestState };
             }
@@ -784,7 +786,7 @@ namespace BravaRex.Core.Client.AutoTuning
 
             var sessionInfo = autoTuneDb.GetSession( sessionId );
 
-            if( sessionId == null )
+            if( sessionInfo == null )
             {
                 Log.LogError( "Unable to retrieve AT Session" );
                 UpdateProgress( new AutoTuneProgress
@@ -1037,7 +1039,7 @@ namespace BravaRex.Core.Client.AutoTuning
             var bclkControl = ( from p in tuning.GetAvailableControls() where p.Id == 1 select p ).FirstOrDefault();
             var maxCoreTurbo = GetMaxTurboCore( tuning );
 
-            TuneGeneric( stressDuration, bclkControl, maxCoreTurbo.DefaultValue );
+            TuneGeneric( stressDuration, bclkControl, maxCoreTurbo == null ? 0 : maxCoreTurbo.DefaultValue );
         }
 
         void TuneTurbo( TimeSpan stressDuration )

@@ -1,0 +1,59 @@
+namespace Xtu.Tests
+{
+    using System;
+    using System.Threading;
+    using BravaRex.Core.Client.StressTesting;
+    using Xunit;
+
+    public class ClientTests
+    {
+        [Fact]
+        public void MemoryTestRunsItsDurationAndPasses()
+        {
+            var test = new MemoryTest();
+            test.Start(TimeSpan.FromSeconds(3), () => 60M, 0, null);
+            Thread.Sleep(1500);
+            Assert.Equal(StressTestState.Running, test.TestState);
+            Assert.True(test.TimeElapsed > TimeSpan.Zero && test.TimeRemaining < TimeSpan.FromSeconds(3));
+
+            Assert.Equal(StressTestState.Completed, WaitForEnd(test));
+            Assert.Equal(TimeSpan.Zero, test.TimeRemaining);
+        }
+
+        [Fact]
+        public void FrequencyBelowTheExpectedFailsTheCheck()
+        {
+            var test = new MemoryTest();
+            test.Start(TimeSpan.FromSeconds(2), null, 3500M, () => 3400M);
+            Assert.Equal(StressTestState.FrequencyReqdNotMet, WaitForEnd(test));
+        }
+
+        [Fact]
+        public void ThrottleTemperatureStopsTheTest()
+        {
+            var test = new MemoryTest();
+            test.Start(TimeSpan.FromSeconds(30), () => 100M, 0, null);
+            Assert.Equal(StressTestState.ThrottleDetected, WaitForEnd(test));
+        }
+
+        [Fact]
+        public void CancelStopsARunningTest()
+        {
+            var test = new MemoryTest();
+            test.Start(TimeSpan.FromSeconds(30), null, 0, null);
+            test.Cancel();
+            Assert.Equal(StressTestState.Cancelled, test.TestState);
+            Assert.True(test.TimeElapsed < TimeSpan.FromSeconds(30));
+        }
+
+        private static StressTestState WaitForEnd(StressTestBase test)
+        {
+            for (int i = 0; i < 100 && test.TestState == StressTestState.Running; i++)
+            {
+                Thread.Sleep(200);
+            }
+
+            return test.TestState;
+        }
+    }
+}
