@@ -1,7 +1,10 @@
 namespace Xtu.Tests
 {
     using System;
+    using System.IO;
+    using System.Linq;
     using System.Threading;
+    using BravaRex.Core.Client;
     using BravaRex.Core.Client.StressTesting;
     using Xunit;
 
@@ -44,6 +47,30 @@ namespace Xtu.Tests
             test.Cancel();
             Assert.Equal(StressTestState.Cancelled, test.TestState);
             Assert.True(test.TimeElapsed < TimeSpan.FromSeconds(30));
+        }
+
+        [Fact]
+        public void ProfilesAreKeptAcrossStores()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf");
+            var store = new ClientTuningProfiles();
+            store.Initialize(file);
+            var profile = new ClientTuningProfile { Name = "Fast", IsUserVisible = true };
+            profile.ControlSettings.Add(new ClientTuningProfile.ControlSetting { Id = 29, Name = "Turbo", Value = "40" });
+            Guid id = store.CreateProfile(profile).Id;
+            store.RenameProfile(id, "Faster");
+            ClientTuningProfile loaded = store.LoadProfile(id);
+            loaded.ControlSettings[0].Value = "41";
+            store.UpdateProfile(loaded);
+
+            var reopened = new ClientTuningProfiles();
+            reopened.Initialize(file);
+            ClientTuningProfile kept = reopened.GetProfiles().Single();
+            Assert.Equal("Faster", kept.Name);
+            Assert.Equal("41", kept.ControlSettings.Single().Value);
+            Assert.Equal(29u, kept.ControlSettings.Single().Id);
+            reopened.DeleteProfile(kept);
+            Assert.Empty(reopened.GetProfiles());
         }
 
         private static StressTestState WaitForEnd(StressTestBase test)
