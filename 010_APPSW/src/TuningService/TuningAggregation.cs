@@ -2,7 +2,7 @@ namespace BravaRex.XtuApplication
 {
     using BravaRex.Common;
     using BravaRex.HardwareAccessInterfaces;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System;
     using System.Collections.Generic;
     using System.Linq;

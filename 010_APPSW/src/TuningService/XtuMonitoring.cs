@@ -3,7 +3,7 @@ namespace BravaRex.XtuApplication
     using BravaRex.Common;
     using BravaRex.Common.Privileges;
     using BravaRex.HardwareAccessInterfaces;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;

@@ -6,7 +6,7 @@ namespace BravaRex.XtuApplication
     using System.Linq;
     using Common;
     using HardwareAccess;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// <para>

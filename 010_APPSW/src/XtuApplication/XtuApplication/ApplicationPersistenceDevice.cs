@@ -127,10 +127,10 @@ namespace BravaRex.XtuApplication
                     setting.Value = value;
                 }
 
-                return WriteResult.Succeeded;
+                return WriteResult.Success;
             }
 
-            return WriteResult.Failed;
+            return WriteResult.DontCare;
         }
 
         static void SavePlatformSettings(string settingsDatabase, List<TuningSetting> platformSettings, string hardwareKey, List<TuningSetting> bootValues)

@@ -14,6 +14,11 @@ namespace BravaRex.XtuApplication
 			IoC.RegisterInstance<IHardwareAccessDevice>("AppPersistence", appPersistenceDevice);
 			IoC.RegisterInstance<IAppPersistenceDevice>(appPersistenceDevice);
 
+            // The stop, suspend and resume notifications that the service host raises
+            var stateNotification = new ServiceStateNotification();
+            IoC.RegisterInstance<IServiceStateNotification>(stateNotification);
+            IoC.RegisterInstance(stateNotification);
+
             // Register our IApplicationPersistence here.  There were to provide interfaces to configure platform settings (Boot Values
             // recording etc.)  This means these really only apply to the client platform as they aren't in the PPR (cause they don't
             // need to be!)  So we have to re-register here so we pick up these dependencies.
@@ -26,6 +31,9 @@ namespace BravaRex.XtuApplication
             IoC.RegisterSingleton<ITuning, XtuTuning>();
             IoC.RegisterSingleton<IMonitoring, XtuMonitoring>();
             IoC.RegisterSingleton<IServiceInformation, ServiceInformation>();
+
+            // Resolving the persistence restores the persisted settings and unlocks the persistence device
+            IoC.Resolve<IApplicationPersistence>();
         }   
 	}
 }

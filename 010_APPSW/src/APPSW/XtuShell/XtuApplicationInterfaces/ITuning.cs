@@ -7,7 +7,7 @@ namespace BravaRex.XtuApplication
     /// <summary>
     /// Tuning application interface facade
     /// </summary>
-    public interface ITuning
+    public partial interface ITuning
     {
         /// <summary>
         /// Gets a collection of tuning controls available to the application

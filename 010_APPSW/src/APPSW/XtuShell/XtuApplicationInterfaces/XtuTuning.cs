@@ -7,7 +7,7 @@ namespace BravaRex.XtuApplication
     using BravaRex.Common;
     using BravaRex.HardwareAccess;
     using BravaRex.HardwareAccessInterfaces;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Implements operations that will be applied relative to the tuning aggregation interface

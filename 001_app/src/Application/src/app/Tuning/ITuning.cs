@@ -7,51 +7,8 @@ namespace BravaRex.XtuApplication
     /// <summary>
     /// Provides tuning controls to the applicaiton
     /// </summary>
-    public interface ITuning
+    public partial interface ITuning
     {
-        /// <summary>
-        /// Gets all Tuning Controls
-        /// </summary>
-        IEnumerable<ProposableTuningControl> AvailableControls { get; }
-
-        /// <summary>
-        /// Activates all proposed changes for tuning
-        /// </summary>
-        /// <returns>True if all proposals were valid and activated; otherwise False</returns>
-        bool ActivateChanges(bool forceReboot);
-
-        /// <summary>
-        /// Discards all proposed changes that were not activated
-        /// </summary>
-        /// <param name="changeList">List of controls that staged for modification</param>
-        void DiscardChanges(out IList<TuningProposalResult> changeList);
-
-        /// <summary>
-        /// Proposes new changes for tuning control values
-        /// </summary>
-        /// <param name="proposal">The new values for the controls(s)trying to be changed</param>
-        /// <param name="proposalDelta">List of all controls that would be modified by changes made prior to the activation request.  
-        /// May vary from the proposal due to dependant changes</param>
-        /// <returns>True if the proposed changes are valid and pending a sucessful activation request; otherwise False</returns>
-        /// <remarks>Certain legacy control changes may require a reboot</remarks>
-        bool ProposeChange(IList<TuningProposal> proposal, out IList<TuningProposalResult> proposalDelta, out bool requiresReboot);
-
-        /// <summary>
-        /// Reboots the platform
-        /// </summary>
-        void Reboot();
-
-        /// <summary>
-        /// Gets Full XMP profile set
-        /// </summary>
-        /// <returns>Collection of List of Tuning proposal which describe profile characteristics</returns>
-        List<List<TuningProposal>> GetXmpProfiles();
-
-        /// <summary>
-        /// Retrieves a list of valid and recognized ATA drives to be used for the daemon configuration
-        /// </summary>
-        /// <returns>List of ATA drives</returns>
-        List<IAtaDrive> GetDrives();
     }
 
     /// <summary>
