@@ -150,7 +150,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
         }
 
         /// <summary>
-        /// EAX..EBX..ECX..EDX of the CPUID leaf: the [CPUINFO] rows of that type by Index 0..3, 0 where a row is missing.
+        /// EAX, EBX, ECX and EDX of the CPUID leaf: its [CPUINFO] rows by Index 0..3, 0 where a row is missing.
         /// </summary>
         public List<uint> ReadCpuInfo(uint cpuInfoType)
         {
