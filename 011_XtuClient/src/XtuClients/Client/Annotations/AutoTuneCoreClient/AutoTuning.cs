@@ -281,6 +281,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 };
                 
                 autoTuneDb.CreateSession( session );
+                CurrentSession = session;
                 
                 State = AutoTuneState.Setup;
 

@@ -285,19 +285,26 @@ namespace BravaRex.Core.Client
         /// <returns>The objects retrieved, or null if there are none.</returns>
         private static ManagementObjectCollection GetSystemInfoClass(string wmiClass, out int count)
         {
-            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format("SELECT * FROM {0}", wmiClass)))
+            count = 0;
+            try
             {
-                count = 0;
-                ManagementObjectCollection results = searcher.Get();
-                count = results.Count;
-                if (count > 0)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format("SELECT * FROM {0}", wmiClass)))
                 {
-                    return results;
+                    ManagementObjectCollection results = searcher.Get();
+                    count = results.Count;
+                    if (count > 0)
+                    {
+                        return results;
+                    }
                 }
-
-                Log.LogError("No WMI objects retrieved for class " + wmiClass);
-                return null;
             }
+            catch (Exception ex)
+            {
+                Log.LogError(ex, "WMI query failed for class " + wmiClass);
+            }
+
+            Log.LogError("No WMI objects retrieved for class " + wmiClass);
+            return null;
         }
 
         /// <summary>
