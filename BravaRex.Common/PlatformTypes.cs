@@ -33,7 +33,26 @@ namespace BravaRex.Common
         PLATFORM_POWER_IA_LIMIT,
         PLATFORM_POWER_GFX_LIMIT,
         MCH_BAR_TURBO_POWER_LIMIT_MSR,
-        MCH_BAR_PKG_POWER_SKU_UNIT_MSR
+        MCH_BAR_PKG_POWER_SKU_UNIT_MSR,
+        CORE_THREAD_COUNT_THREADS,
+        CORE_THREAD_COUNT_CORES,
+        BIOS_SIGN_ID_MICROCODE,
+        PLATFORM_INFO_MAX_NON_TURBO_RATIO,
+        PLATFORM_INFO_PROGRAMMABLE_RATIO_LIMIT,
+        PLATFORM_INFO_CONFIG_TDP_LEVELS,
+        FLEX_RATIO_OC_BINS,
+        PERF_STATUS_RATIO,
+        THERM_STATUS_READOUT,
+        MISC_ENABLE_EIST,
+        MISC_ENABLE_TURBO_DISABLE,
+        TEMPERATURE_TARGET_TJ_MAX,
+        TURBO_RATIO_LIMIT_1C,
+        TURBO_RATIO_LIMIT_2C,
+        TURBO_RATIO_LIMIT_3C,
+        TURBO_RATIO_LIMIT_4C,
+        TURBO_RATIO_LIMIT_5C,
+        TURBO_RATIO_LIMIT_6C,
+        PACKAGE_THERM_STATUS_READOUT
     }
 
     /// <summary>
@@ -46,6 +65,11 @@ namespace BravaRex.Common
         public byte Offset { get; set; }
 
         public byte NumBits { get; set; }
+
+        /// <summary>
+        /// The first processor model that has the field (UNKNOWN: every processor).
+        /// </summary>
+        public ProcessorModel FirstModel { get; set; }
     }
 
     /// <summary>
