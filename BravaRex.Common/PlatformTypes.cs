@@ -84,18 +84,40 @@ namespace BravaRex.Common
     }
 
     /// <summary>
-    /// Named overclocking mailbox fields.
+    /// Named overclocking mailbox fields: each domain's ratio and voltage settings.
     /// </summary>
     public enum MailboxFieldId
     {
-        RatioLimit
+        IaCoreMaxRatio,
+        IaCoreVoltageTarget,
+        IaCoreVoltageMode,
+        IaCoreVoltageOffset,
+        GtMaxRatio,
+        GtVoltageTarget,
+        GtVoltageMode,
+        GtVoltageOffset,
+        RingMaxRatio,
+        RingVoltageTarget,
+        RingVoltageMode,
+        RingVoltageOffset
     }
 
     /// <summary>
-    /// Where a mailbox field lives.
+    /// Where a mailbox field lives: the domain (the command's first parameter), the read and write commands, the
+    /// bits within the data, and the capability bit that says whether the domain has the field.
     /// </summary>
     public class MailboxFieldInfo
     {
         public MailboxDomain Domain { get; set; }
+
+        public byte ReadCommand { get; set; }
+
+        public byte WriteCommand { get; set; }
+
+        public byte Offset { get; set; }
+
+        public byte NumBits { get; set; }
+
+        public byte CapabilityBit { get; set; }
     }
 }
