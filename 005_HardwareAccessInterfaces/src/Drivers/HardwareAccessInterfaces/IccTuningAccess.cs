@@ -8,7 +8,7 @@ namespace BravaRex.HardwareAccess
 {
     /// <summary>
     /// The tunable clocks of the clock generator (ICC): the reference clock as the BCLK control, in MHz over the
-    /// service's Hz. Clocks are read once; a write updates the clock's current value.
+    /// service's Hz. The clocks and their frequencies are read once, the current frequency on each use.
     /// </summary>
     public class IccTuningAccess : IIccTuningAccess
     {
@@ -24,7 +24,19 @@ namespace BravaRex.HardwareAccess
 
         public IEnumerable<IccClock> SupportedClocks
         {
-            get { return this.clocks ?? (this.clocks = this.ReadClocks()); }
+            get
+            {
+                if (this.clocks == null)
+                {
+                    this.clocks = this.ReadClocks();
+                }
+                else
+                {
+                    this.clocks.ForEach(this.ReadCurrent);
+                }
+
+                return this.clocks;
+            }
         }
 
         /// <summary>
@@ -43,8 +55,7 @@ namespace BravaRex.HardwareAccess
             try
             {
                 this.iccService.SetRuntimeClockSetting(clock.IccClockId, (ulong)mapping.WriteFrequency);
-                clock.CurrentClockValue = this.iccService.ReadRuntimeClockSetting(clock.IccClockId);
-                clock.CurrentValue = ToMHz(clock.CurrentClockValue);
+                this.ReadCurrent(clock);
                 return mapping.MatchFrequencies.Contains((decimal)clock.CurrentClockValue);
             }
             catch (InvalidOperationException e)
@@ -57,6 +68,12 @@ namespace BravaRex.HardwareAccess
         private static decimal ToMHz(ulong frequency)
         {
             return Math.Round(frequency / HzPerMHz, 2);
+        }
+
+        private void ReadCurrent(IccClock clock)
+        {
+            clock.CurrentClockValue = this.iccService.ReadRuntimeClockSetting(clock.IccClockId);
+            clock.CurrentValue = ToMHz(clock.CurrentClockValue);
         }
 
         private List<IccClock> ReadClocks()
