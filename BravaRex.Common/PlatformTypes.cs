@@ -42,6 +42,7 @@ namespace BravaRex.Common
         PLATFORM_INFO_CONFIG_TDP_LEVELS,
         FLEX_RATIO_OC_BINS,
         PERF_STATUS_RATIO,
+        PERF_STATUS_VOLTAGE,
         THERM_STATUS_READOUT,
         MISC_ENABLE_EIST,
         MISC_ENABLE_TURBO_DISABLE,
@@ -88,16 +89,15 @@ namespace BravaRex.Common
     /// </summary>
     public enum MailboxFieldId
     {
-        IaCoreMaxRatio,
-        IaCoreVoltageTarget,
         IaCoreVoltageMode,
         IaCoreVoltageOffset,
+        GtOcRatioLimit,
         GtMaxRatio,
         GtVoltageTarget,
         GtVoltageMode,
         GtVoltageOffset,
+        RingOcRatioLimit,
         RingMaxRatio,
-        RingVoltageTarget,
         RingVoltageMode,
         RingVoltageOffset
     }

@@ -56,7 +56,9 @@ namespace BravaRex.HardwareAccess
         /// </summary>
         internal static decimal DisplayOf(AcpiHardwareControlData control, uint hardwareValue)
         {
-            return control.SupportedValues.OrderBy(v => Math.Abs((long)v.HardwareValue - hardwareValue)).First().DisplayValue;
+            var setting = control.SupportedValues.FirstOrDefault(v => v.HardwareValue == hardwareValue)
+                ?? control.SupportedValues.OrderBy(v => Math.Abs((long)v.HardwareValue - hardwareValue)).First();
+            return setting.DisplayValue;
         }
 
         /// <summary>
@@ -118,7 +120,8 @@ namespace BravaRex.HardwareAccess
         }
 
         /// <summary>
-        /// ValueCount evenly spaced values from the minimum to the maximum, BIOS and display alike.
+        /// ValueCount BIOS values evenly spaced from the minimum to the maximum, each displayed as
+        /// MinDisplay + (bios - MinData) * (MaxDisplay - MinDisplay) / (MaxData - MinData).
         /// </summary>
         private static List<AcpiHardwareControlSetting> RangeValues(AcpiControlInfo info)
         {
@@ -129,12 +132,8 @@ namespace BravaRex.HardwareAccess
             for (int i = 0; i < count; i++)
             {
                 long hardware = info.MinimumBiosValue + (count == 1 ? 0 : hardwareSpan * i / (count - 1));
-                decimal display = (int)info.MinimumDisplayValue + (count == 1 ? 0 : displaySpan * i / (count - 1));
-                values.Add(new AcpiHardwareControlSetting
-                {
-                    HardwareValue = (uint)hardware,
-                    DisplayValue = Math.Round(ToDisplay(display, info.Precision), info.Precision)
-                });
+                decimal display = (int)info.MinimumDisplayValue + (hardwareSpan == 0 ? 0 : (hardware - info.MinimumBiosValue) * displaySpan / hardwareSpan);
+                values.Add(new AcpiHardwareControlSetting { HardwareValue = (uint)hardware, DisplayValue = ToDisplay(display, info.Precision) });
             }
 
             return values;

@@ -7,11 +7,13 @@ using BravaRex.HardwareServices;
 namespace BravaRex.HardwareAccessInterfaces
 {
     /// <summary>
-    /// The platform's ACPI sensors (temperature, voltage, fan), each named by the monitor id of its sensor type and
-    /// usage; values are the sensor's readings as the BIOS reports them.
+    /// The platform's ACPI sensors, each named by the monitor id of its sensor type and usage: temperatures (C) and
+    /// fan speeds (RPM) as the BIOS reports them, voltages in V from the BIOS's mV.
     /// </summary>
     public class AcpiMonitorDevice : IHardwareMonitorAccess
     {
+        private const decimal MillivoltsPerVolt = 1000;
+
         private readonly IAcpiMonitoringService monitoringService;
         private readonly Dictionary<uint, Sensor> sensors = new Dictionary<uint, Sensor>();
         private volatile bool started;
@@ -58,7 +60,8 @@ namespace BravaRex.HardwareAccessInterfaces
                 throw new InvalidOperationException("ACPI monitoring has no monitor " + MonitorIdHelper.MonitorIdToString(monitorId));
             }
 
-            return this.ReadSensors(sensor.Type).First(v => v.UsageId == sensor.UsageId && v.UniqueId == sensor.UniqueId).CurrentValue;
+            decimal value = this.ReadSensors(sensor.Type).First(v => v.UsageId == sensor.UsageId && v.UniqueId == sensor.UniqueId).CurrentValue;
+            return sensor.Type == FscConstants.VoltageSensorType ? value / MillivoltsPerVolt : value;
         }
 
         public void StartMonitors()

@@ -19,6 +19,7 @@ namespace BravaRex.HardwareAccessInterfaces
             { MsrFieldId.PLATFORM_INFO_CONFIG_TDP_LEVELS, Field(0xCE, 33, 2, ProcessorModel.IVYBRIDGE) },
             { MsrFieldId.FLEX_RATIO_OC_BINS, Field(0x194, 17, 3) },
             { MsrFieldId.PERF_STATUS_RATIO, Field(0x198, 8, 8) },
+            { MsrFieldId.PERF_STATUS_VOLTAGE, Field(0x198, 32, 16, ProcessorModel.SANDYBRIDGE) },
             { MsrFieldId.THERM_STATUS_READOUT, Field(0x19C, 16, 7) },
             { MsrFieldId.MISC_ENABLE_EIST, Field(0x1A0, 16, 1) },
             { MsrFieldId.MISC_ENABLE_TURBO_DISABLE, Field(0x1A0, 38, 1) },

@@ -6,9 +6,9 @@ using BravaRex.HardwareAccess;
 namespace BravaRex.HardwareAccessInterfaces
 {
     /// <summary>
-    /// The processor's run-time MSR controls: the turbo ratio limits (one per active core count, up to the core
-    /// count; settable where PLATFORM_INFO says they are programmable) and the power limit lock states (read-only).
-    /// Defaults are the values read when the device was created.
+    /// The processor's run-time MSR controls: the turbo ratio limits of a turbo capable processor (one per active
+    /// core count that TURBO_RATIO_LIMIT fills; settable where PLATFORM_INFO says they are programmable) and the power
+    /// limit locks (read-only: a lock clears only at reset). Defaults are the values read when the device was created.
     /// </summary>
     public class MsrDevice : IHardwareAccessDevice
     {
@@ -43,7 +43,7 @@ namespace BravaRex.HardwareAccessInterfaces
             this.msrAccess = msrAccess;
             if (platformInformation.IsTurboCapable)
             {
-                for (int i = 0; i < RatioControls.Length && i < platformInformation.NumPhysicalCpuCores; i++)
+                for (int i = 0; i < RatioControls.Length && msrAccess.ReadMsr(RatioFields[i]) != 0; i++)
                 {
                     this.fields[RatioControls[i]] = RatioFields[i];
                 }
@@ -96,7 +96,7 @@ namespace BravaRex.HardwareAccessInterfaces
                     {
                         ControlId = pair.Key,
                         Settable = !lockControl && this.ratioValues.Count > 0,
-                        RebootRequired = false,
+                        RebootRequired = lockControl,
                         Default = this.defaults[pair.Key],
                         Active = active,
                         AtBoot = active,

@@ -6,7 +6,7 @@ namespace BravaRex.HardwareAccess
 {
     /// <summary>
     /// Overclocking mailbox fields by name. Per domain (the command's first parameter), command 0x01 reads the
-    /// capabilities (bits 0-7 maximum ratio, bit 8 ratio, bit 9 voltage override, bit 10 voltage offset) and commands
+    /// capabilities (bits 0-7 overclocking ratio limit, bit 8 ratio, bit 9 voltage override, bit 10 voltage offset) and commands
     /// 0x10/0x11 read/write the settings (bits 0-7 maximum ratio, 8-19 voltage target, 20 voltage mode
     /// (1 = override), 21-31 voltage offset; voltages in 1/1024 V).
     /// </summary>
@@ -21,16 +21,15 @@ namespace BravaRex.HardwareAccess
 
         private static readonly Dictionary<MailboxFieldId, MailboxFieldInfo> Fields = new Dictionary<MailboxFieldId, MailboxFieldInfo>
         {
-            { MailboxFieldId.IaCoreMaxRatio, Field(MailboxDomain.IaCore, 0, 8, RatioBit) },
-            { MailboxFieldId.IaCoreVoltageTarget, Field(MailboxDomain.IaCore, 8, 12, VoltageOverrideBit) },
             { MailboxFieldId.IaCoreVoltageMode, Field(MailboxDomain.IaCore, 20, 1, VoltageOverrideBit) },
             { MailboxFieldId.IaCoreVoltageOffset, Field(MailboxDomain.IaCore, 21, 11, VoltageOffsetBit) },
+            { MailboxFieldId.GtOcRatioLimit, Field(MailboxDomain.Gt, 0, 8, RatioBit, ReadCapabilities) },
             { MailboxFieldId.GtMaxRatio, Field(MailboxDomain.Gt, 0, 8, RatioBit) },
             { MailboxFieldId.GtVoltageTarget, Field(MailboxDomain.Gt, 8, 12, VoltageOverrideBit) },
             { MailboxFieldId.GtVoltageMode, Field(MailboxDomain.Gt, 20, 1, VoltageOverrideBit) },
             { MailboxFieldId.GtVoltageOffset, Field(MailboxDomain.Gt, 21, 11, VoltageOffsetBit) },
+            { MailboxFieldId.RingOcRatioLimit, Field(MailboxDomain.Ring, 0, 8, RatioBit, ReadCapabilities) },
             { MailboxFieldId.RingMaxRatio, Field(MailboxDomain.Ring, 0, 8, RatioBit) },
-            { MailboxFieldId.RingVoltageTarget, Field(MailboxDomain.Ring, 8, 12, VoltageOverrideBit) },
             { MailboxFieldId.RingVoltageMode, Field(MailboxDomain.Ring, 20, 1, VoltageOverrideBit) },
             { MailboxFieldId.RingVoltageOffset, Field(MailboxDomain.Ring, 21, 11, VoltageOffsetBit) },
         };
@@ -91,13 +90,16 @@ namespace BravaRex.HardwareAccess
             return Fields[id];
         }
 
-        private static MailboxFieldInfo Field(MailboxDomain domain, byte offset, byte numBits, byte capabilityBit)
+        /// <summary>
+        /// A settings field, or with the capabilities command a read-only capability field (no write command).
+        /// </summary>
+        private static MailboxFieldInfo Field(MailboxDomain domain, byte offset, byte numBits, byte capabilityBit, byte readCommand = ReadSettings)
         {
             return new MailboxFieldInfo
             {
                 Domain = domain,
-                ReadCommand = ReadSettings,
-                WriteCommand = WriteSettings,
+                ReadCommand = readCommand,
+                WriteCommand = readCommand == ReadSettings ? WriteSettings : (byte)0,
                 Offset = offset,
                 NumBits = numBits,
                 CapabilityBit = capabilityBit

@@ -7,16 +7,15 @@ using BravaRex.HardwareAccess;
 namespace BravaRex.HardwareAccessInterfaces
 {
     /// <summary>
-    /// The overclocking mailbox's run-time controls: per domain the ratio, the voltage mode (1 = override), the
-    /// override voltage and the voltage offset (both in mV), each where the domain's capabilities have it. Defaults
-    /// are the values read when the device was created.
+    /// The overclocking mailbox's run-time controls, each where its domain's capabilities have it: the ring and
+    /// graphics ratios (up to the domain's overclocking ratio limit), the voltage modes (1 = static), the graphics
+    /// override voltage (V) and the voltage offsets (mV). Defaults are the values read when the device was created.
     /// </summary>
     public class OcMailboxDevice : IHardwareAccessDevice
     {
         private static readonly Dictionary<uint, MailboxFieldId> Controls = new Dictionary<uint, MailboxFieldId>
         {
             { ControlId.IACORE_VOLTAGE_MODE, MailboxFieldId.IaCoreVoltageMode },
-            { ControlId.TURBO_VOLTAGE_OVERRIDE, MailboxFieldId.IaCoreVoltageTarget },
             { ControlId.IACORE_VOLTAGE_OFFSET, MailboxFieldId.IaCoreVoltageOffset },
             { ControlId.GRAPHICS_RATIO, MailboxFieldId.GtMaxRatio },
             { ControlId.GRAPHICS_VOLTAGE_MODE, MailboxFieldId.GtVoltageMode },
@@ -27,15 +26,26 @@ namespace BravaRex.HardwareAccessInterfaces
             { ControlId.RING_VOLTAGE_OFFSET, MailboxFieldId.RingVoltageOffset },
         };
 
+        private static readonly Dictionary<MailboxFieldId, MailboxFieldId> RatioLimits = new Dictionary<MailboxFieldId, MailboxFieldId>
+        {
+            { MailboxFieldId.GtMaxRatio, MailboxFieldId.GtOcRatioLimit },
+            { MailboxFieldId.RingMaxRatio, MailboxFieldId.RingOcRatioLimit },
+        };
+
         private readonly IOcMailboxAccess mailboxAccess;
         private readonly Dictionary<uint, decimal> defaults = new Dictionary<uint, decimal>();
+        private readonly Dictionary<uint, List<decimal>> supportedValues = new Dictionary<uint, List<decimal>>();
 
         public OcMailboxDevice(IOcMailboxAccess mailboxAccess)
         {
             this.mailboxAccess = mailboxAccess;
             foreach (var pair in Controls.Where(v => mailboxAccess.IsMailboxValidForThisPlatform(v.Value)))
             {
-                this.defaults[pair.Key] = this.ToDisplay(pair.Value, mailboxAccess.ReadMailboxValue(pair.Value));
+                MailboxFieldInfo info = mailboxAccess.GetFieldInfo(pair.Value);
+                MailboxFieldId limit;
+                uint count = RatioLimits.TryGetValue(pair.Value, out limit) ? mailboxAccess.ReadMailboxValue(limit) + 1 : 1u << info.NumBits;
+                this.supportedValues[pair.Key] = Enumerable.Range(0, (int)count).Select(v => ToDisplay(info, (uint)v)).Distinct().OrderBy(v => v).ToList();
+                this.defaults[pair.Key] = ToDisplay(info, mailboxAccess.ReadMailboxValue(pair.Value));
             }
         }
 
@@ -60,8 +70,8 @@ namespace BravaRex.HardwareAccessInterfaces
             {
                 return this.defaults.Select(pair =>
                 {
-                    MailboxFieldId field = Controls[pair.Key];
-                    decimal active = this.ToDisplay(field, this.mailboxAccess.ReadMailboxValue(field));
+                    MailboxFieldId mailboxField = Controls[pair.Key];
+                    decimal active = ToDisplay(this.mailboxAccess.GetFieldInfo(mailboxField), this.mailboxAccess.ReadMailboxValue(mailboxField));
                     return new TuningControlData
                     {
                         ControlId = pair.Key,
@@ -70,7 +80,7 @@ namespace BravaRex.HardwareAccessInterfaces
                         Default = pair.Value,
                         Active = active,
                         AtBoot = active,
-                        SupportedValues = this.SupportedValues(field)
+                        SupportedValues = this.supportedValues[pair.Key]
                     };
                 }).ToList();
             }
@@ -83,8 +93,13 @@ namespace BravaRex.HardwareAccessInterfaces
                 return WriteResult.DontCare;
             }
 
+            if (!this.supportedValues[controlId].Contains(value))
+            {
+                return WriteResult.Failure;
+            }
+
             MailboxFieldId field = Controls[controlId];
-            uint code = this.mailboxAccess.WriteMailboxValue(field, this.ToHardware(field, value));
+            uint code = this.mailboxAccess.WriteMailboxValue(field, ToHardware(this.mailboxAccess.GetFieldInfo(field), value));
             if (code != 0)
             {
                 Log.LogError("OC mailbox write of control {0} = {1} completed with {2}", controlId, value, code);
@@ -95,35 +110,26 @@ namespace BravaRex.HardwareAccessInterfaces
         }
 
         /// <summary>
-        /// Every value the field's bits hold, as displayed.
+        /// Voltages are in 1/1024 V: the 11-bit offsets (signed) shown in whole mV, the 12-bit targets in V to the mV;
+        /// either way a shown value writes back as the raw value it came from.
         /// </summary>
-        private List<decimal> SupportedValues(MailboxFieldId field)
+        private static decimal ToDisplay(MailboxFieldInfo info, uint raw)
         {
-            int bits = this.mailboxAccess.GetFieldInfo(field).NumBits;
-            return Enumerable.Range(0, 1 << bits).Select(v => this.ToDisplay(field, (uint)v)).Distinct().OrderBy(v => v).ToList();
-        }
-
-        /// <summary>
-        /// Voltages are in 1/1024 V (offsets signed): shown in whole mV, which round-trip to the same raw value.
-        /// </summary>
-        private decimal ToDisplay(MailboxFieldId field, uint raw)
-        {
-            MailboxFieldInfo info = this.mailboxAccess.GetFieldInfo(field);
             if (info.NumBits == 11)
             {
                 int signed = raw >= 1024 ? (int)raw - 2048 : (int)raw;
                 return Math.Round(signed * 1000m / 1024m);
             }
 
-            return info.NumBits == 12 ? Math.Round(raw * 1000m / 1024m) : raw;
+            return info.NumBits == 12 ? Math.Round(raw * 1000m / 1024m) / 1000m : raw;
         }
 
-        private uint ToHardware(MailboxFieldId field, decimal value)
+        private static uint ToHardware(MailboxFieldInfo info, decimal value)
         {
-            MailboxFieldInfo info = this.mailboxAccess.GetFieldInfo(field);
             if (info.NumBits == 11 || info.NumBits == 12)
             {
-                return (uint)(int)Math.Round(value * 1024m / 1000m) & ((1u << info.NumBits) - 1);
+                decimal millivolts = info.NumBits == 12 ? value * 1000m : value;
+                return (uint)(int)Math.Round(millivolts * 1024m / 1000m) & ((1u << info.NumBits) - 1);
             }
 
             return (uint)value;
