@@ -52,8 +52,7 @@ namespace BravaRex.Common
         TURBO_RATIO_LIMIT_3C,
         TURBO_RATIO_LIMIT_4C,
         TURBO_RATIO_LIMIT_5C,
-        TURBO_RATIO_LIMIT_6C,
-        PACKAGE_THERM_STATUS_READOUT
+        TURBO_RATIO_LIMIT_6C
     }
 
     /// <summary>

@@ -30,7 +30,6 @@ namespace BravaRex.HardwareAccessInterfaces
             { MsrFieldId.TURBO_RATIO_LIMIT_4C, Field(0x1AD, 24, 8) },
             { MsrFieldId.TURBO_RATIO_LIMIT_5C, Field(0x1AD, 32, 8) },
             { MsrFieldId.TURBO_RATIO_LIMIT_6C, Field(0x1AD, 40, 8) },
-            { MsrFieldId.PACKAGE_THERM_STATUS_READOUT, Field(0x1B1, 16, 7) },
             { MsrFieldId.MCH_BAR_PKG_POWER_SKU_UNIT_MSR, Field(0x606, 0, 4, ProcessorModel.SANDYBRIDGE) },
             { MsrFieldId.MCH_BAR_TURBO_POWER_LIMIT_MSR, Field(0x610, 15, 1, ProcessorModel.SANDYBRIDGE) },
             { MsrFieldId.PKG_TDP_LOCK, Field(0x610, 63, 1, ProcessorModel.SANDYBRIDGE) },
