@@ -16,7 +16,7 @@ namespace BravaRex.Core.Client
         /// <summary>
         /// The in-process server.
         /// </summary>
-        private readonly ICoreServer server = BravaRex.Common.IoC.Resolve<ICoreServer>();
+        private readonly ICoreServer server = new CoreServer();
 
         /// <summary>
         /// The simulation file the server loads; null for the machine's own hardware.
