@@ -25,7 +25,6 @@ namespace BravaRex.Core.Client.StressTesting
         private readonly object sync = new object();
 
         private Process process;
-        private Timer checkTimer;
         private DateTime startTime;
         private TimeSpan duration;
         private TimeSpan elapsedAtEnd;
@@ -125,7 +124,8 @@ namespace BravaRex.Core.Client.StressTesting
                     return;
                 }
 
-                this.checkTimer = new Timer(this.Check, null, 1000, 1000);
+                // A thread of its own: the checks must not wait behind a busy thread pool.
+                new Thread(this.CheckEverySecond) { IsBackground = true }.Start();
             }
         }
 
@@ -185,9 +185,21 @@ namespace BravaRex.Core.Client.StressTesting
         }
 
         /// <summary>
-        /// Checks, once a second, the results, the temperature, the frequency and the time.
+        /// Runs the checks once a second while the test runs.
         /// </summary>
-        private void Check(object state)
+        private void CheckEverySecond()
+        {
+            while (this.TestState == StressTestState.Running)
+            {
+                Thread.Sleep(1000);
+                this.Check();
+            }
+        }
+
+        /// <summary>
+        /// Checks the results, the temperature, the frequency and the time.
+        /// </summary>
+        private void Check()
         {
             lock (this.sync)
             {
@@ -231,12 +243,6 @@ namespace BravaRex.Core.Client.StressTesting
             TimeSpan elapsed = DateTime.Now - this.startTime;
             this.elapsedAtEnd = elapsed < this.duration ? elapsed : this.duration;
             this.TestState = state;
-            if (this.checkTimer != null)
-            {
-                this.checkTimer.Dispose();
-                this.checkTimer = null;
-            }
-
             try
             {
                 if (this.process != null && !this.process.HasExited)
