@@ -227,7 +227,7 @@ namespace Xtu3ServiceLayer
                     ClientTuningProfile.ControlSetting rawProfile = new ClientTuningProfile.ControlSetting();
                     rawProfile.Id = Convert.ToUInt32(control.ControlId);
                     rawProfile.Name = clientTuningControl.Name;
-                    rawProfile.Value = control.ProposedValue.Value.ToString(CultureInfo.InvariantCulture);
+                    rawProfile.Value = control.ProposedValue.Value.ToString();
                     rawProfile.Units = clientTuningControl.Units;
                     rawProfile.Min = clientTuningControl.GetMinPossibleValue();
                     rawProfile.Max = clientTuningControl.GetMaxPossibleValue();

@@ -45,18 +45,18 @@ namespace Xtu3ServiceLayer
             StressTestType testType = StressTestType.None;
 
             // Map id to Services' type
-            if (testId == StressTestType.GFXQuick.ToString())
+            if (testId == StressTestType.GraphicsTest.ToString())
             {
-                testType = StressTestType.GFXQuick;
+                testType = StressTestType.GraphicsTest;
             }
             // Map id to Services' type
-            if (testId == StressTestType.CPUQuick.ToString())
+            if (testId == StressTestType.CpuTest.ToString())
             {
-                testType = StressTestType.CPUQuick;
+                testType = StressTestType.CpuTest;
             }
-            if (testId == StressTestType.CombinedQuick.ToString())
+            if (testId == StressTestType.MemoryTest.ToString())
             {
-                testType = StressTestType.CombinedQuick;
+                testType = StressTestType.MemoryTest;
             }
 
             if (testType == StressTestType.None)
@@ -82,14 +82,14 @@ namespace Xtu3ServiceLayer
 
             switch (stressTesting.CurrentStatus.TestState)
             {
-                case StressTestState.Thermal:
+                case StressTestState.ThrottleDetected:
                     status.Status = PerfTuneCommon.DataClasses.StressTestStatus.Completed;
                     status.Passed = false;
                     status.ThermalFailure = true;
                     break;
 
                 case StressTestState.Failed:
-                case StressTestState.Error:
+                case StressTestState.FrequencyReqdNotMet:
                     status.Status = PerfTuneCommon.DataClasses.StressTestStatus.Completed;
                     status.Passed = false;
                     break;
@@ -97,12 +97,12 @@ namespace Xtu3ServiceLayer
                 case StressTestState.Cancelled:
                     status.Status = PerfTuneCommon.DataClasses.StressTestStatus.Undefined;
                     break;
-                case StressTestState.Cancelling:
+                case StressTestState.Completed:
                     status.Status = PerfTuneCommon.DataClasses.StressTestStatus.Completed;
                     status.Passed = true;
                     status.PercentComplete = 100;
                     break;
-                case StressTestState.Active:
+                case StressTestState.Running:
                     status.PercentComplete = ((100 * serviceStatus.TimeElapsed.TotalSeconds) / (serviceStatus.TimeElapsed.TotalSeconds + serviceStatus.TimeRemaining.TotalSeconds));
                     status.Status = PerfTuneCommon.DataClasses.StressTestStatus.Running;
                     break;

@@ -264,6 +264,7 @@ namespace Xtu3ServiceLayer
 
             this.threadRunning = false;
             this.pollingThread.Join();
+            this.pollingThread = null;
 
             if (this.OnMonitorDataChanged != null)
             {
@@ -490,6 +491,7 @@ namespace Xtu3ServiceLayer
                     if (this.OnLostConnection != null)
                     {
                         this.threadRunning = false;
+                        this.pollingThread = null;
                         this.OnLostConnection();
                         break;
                     }

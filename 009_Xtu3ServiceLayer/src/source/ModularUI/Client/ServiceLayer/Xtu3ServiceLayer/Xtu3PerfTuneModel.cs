@@ -194,8 +194,8 @@ namespace Xtu3ServiceLayer
             foreach (TuningItem curItem in profile.ProposedValues)
             {
                 UInt32 id = Convert.ToUInt32(curItem.ControlId);
-                ClientTuningProposal proposal = new ClientTuningProposal { Id = id, Value = curItem.ProposedValue.Value };
                 TuningControl control = tuningControls.FirstOrDefault(p => p.Id == curItem.ControlId);
+                ClientTuningProposal proposal = new ClientTuningProposal { Id = id, Value = control != null && control.Ratio != 0 ? curItem.ProposedValue.Value / control.Ratio : curItem.ProposedValue.Value };
                 if (control != null && control.IsSettable)
                 {
                     proposedValuesList.Add(proposal);
@@ -225,6 +225,7 @@ namespace Xtu3ServiceLayer
 
                         //Create TuningValue object and format as needed
                         TuningValue autoDisableValue = CreateTuningValue(curItem.Value, control.Units, control.Enumeration, control.Ratio, control.TrailLength);
+                        control.ProposedValue = autoDisableValue;
                         newProfile.ProposedValues.Add(new TuningItem(curItem.Id.ToString(), autoDisableValue, curItem.Enabled));
                     }
                 }
@@ -272,6 +273,7 @@ namespace Xtu3ServiceLayer
             if (OnStateChanged != null)
                 OnStateChanged();
 
+            activeProfile = this.GetActiveProfile();
             return requiresReboot;
         }
 
@@ -296,6 +298,7 @@ namespace Xtu3ServiceLayer
                                                                 control.Enumeration,
                                                                 control.Ratio,
                                                                 control.TrailLength);
+                    control.ProposedValue = tuningValue;
 
                     newProfile.ProposedValues.Add(new TuningItem(curItem.Id.ToString(), tuningValue, curItem.Enabled));
                 }
