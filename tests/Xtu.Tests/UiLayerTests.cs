@@ -1,0 +1,191 @@
+namespace Xtu.Tests
+{
+    using System;
+    using System.Globalization;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using BravaRex.Common;
+    using BravaRex.Core.Client;
+    using PerfTuneCommon.DataClasses;
+    using Xtu3ServiceLayer;
+    using StressTestStatus = PerfTuneCommon.DataClasses.StressTestStatus;
+    using Xunit;
+
+    /// <summary>
+    /// The 009 models as the UI host uses them, over the client library in direct-connect mode and the sample simulation file.
+    /// </summary>
+    [Collection("IoC")]
+    public class UiLayerTests : IDisposable
+    {
+        private static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml");
+
+        private readonly ClientLibrary client = new ClientLibrary();
+
+        public UiLayerTests()
+        {
+            IoC.Reset();
+            IoC.RegisterInstance<IClientLibrary>(this.client);
+            this.client.Initialize(true, SamplePath);
+        }
+
+        public void Dispose()
+        {
+            this.client.Close();
+        }
+
+        [Fact]
+        public void SystemInformationListsTheSimulatedProcessor()
+        {
+            var model = new Xtu3SystemInfoModel();
+            Assert.True(model.Initialize());
+            Assert.Contains(model.GetSystemComponents(), c => c.Value == "Intel(R) Core(TM) i7-4770K CPU @ 3.50GHz");
+        }
+
+        [Fact]
+        public void ServiceInfoLooksUpAnItem()
+        {
+            var model = new Xtu3ServiceInfoModel();
+            model.Initialize();
+            Assert.Equal("4", model.LookupItem("NumPhysicalCpuCores"));
+        }
+
+        [Fact]
+        public void ControlsCarryTheirMetadataAndSimulatedValues()
+        {
+            TuningControl turbo = new Xtu3PerfTuneModel(true, this.client).GetAllControls().Single(c => c.Id == "29");
+            Assert.Equal(39m, turbo.ActiveValue.Value);
+            Assert.Equal(ControlType.Range, turbo.ControlType);
+            Assert.Contains(turbo.PossibleValues, v => v.Value == 80m);
+        }
+
+        [Fact]
+        public void ProposedAndAppliedValueBecomesActive()
+        {
+            var model = new Xtu3PerfTuneModel(true, this.client);
+            TuningControl turbo = model.GetAllControls().Single(c => c.Id == "29");
+            TuningProfile proposed;
+            Assert.True(model.ProposeChange(turbo, new TuningValue { Value = 42 }, out proposed));
+            Assert.Equal(42m, proposed.ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
+            Assert.Equal(42m, model.GetProposedProfile().ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
+
+            TuningProfile active;
+            Assert.True(model.Apply(false, out active));
+            Assert.Equal(42m, active.ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
+            Assert.Equal(42m, turbo.ActiveValue.Value);
+        }
+
+        [Fact]
+        public void RatioControlIsProposedUnscaled()
+        {
+            var model = new Xtu3PerfTuneModel(true, this.client);
+            TuningControl memoryClock = model.GetAllControls().Single(c => c.Id == "41");
+            Assert.Equal(new[] { 100m, 133m }, memoryClock.PossibleValues.Select(v => v.Value));
+            TuningProfile proposed;
+            Assert.True(model.ProposeChange(memoryClock, new TuningValue { Value = 100 }, out proposed));
+            Assert.Equal(100m, proposed.ProposedValues.Single(p => p.ControlId == "41").ProposedValue.Value);
+        }
+
+        [Fact]
+        public void XmpProfilesAndDrivesComeFromTheSimulation()
+        {
+            var model = new Xtu3PerfTuneModel(true, this.client);
+            Assert.Equal(new[] { 16m, 14m }, model.GetXmpProfiles().Select(p => p.Items.Single(i => i.Id == "40").Value));
+            Drive drive = model.GetDrives().Single();
+            Assert.Equal("SN0001SIM240", drive.SerialNum);
+        }
+
+        [Fact]
+        public void MonitorsUpdateAgainAfterARestart()
+        {
+            var model = new Xtu3MonitoringModel(true);
+            BasicMonitor temperature = model.GetAvailableMonitors().First(m => m.Id == "2701131777");
+            model.Start();
+            Thread.Sleep(1500);
+            model.Stop();
+            Assert.InRange(temperature.Value.Value, 40m, 55m);
+
+            temperature.UpdateValue(null);
+            model.Start();
+            Thread.Sleep(1500);
+            model.Stop();
+            Assert.NotNull(temperature.Value);
+        }
+
+        [Fact]
+        public void ProfilesAreCreatedRenamedUpdatedAndDeleted()
+        {
+            var tuning = new Xtu3PerfTuneModel(true, this.client);
+            var model = new Xtu3ProfilesModel(this.client);
+            model.Initialize(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf"));
+            string id;
+            Assert.True(model.CreateProfile(new SavedProfile { Name = "Fast", TuningProfile = tuning.GetProposedProfile() }, out id));
+            model.RenameProfile(id, "Faster");
+            SavedProfile saved = model.GetProfiles().Single(p => p.Id == id);
+            Assert.Equal("Faster", saved.Name);
+
+            TuningProfile proposed;
+            tuning.ProposeChange(tuning.GetAllControls().Single(c => c.Id == "29"), new TuningValue { Value = 41 }, out proposed);
+            saved.TuningProfile = tuning.GetProposedProfile();
+            Assert.True(model.UpdateProfile(saved));
+            Assert.Equal(41m, model.GetProfiles().Single(p => p.Id == id).TuningProfile.ProposedValues.Single(v => v.ControlId == "29").ProposedValue.Value);
+
+            Assert.True(model.DeleteProfile(id));
+            Assert.DoesNotContain(model.GetProfiles(), p => p.Id == id);
+        }
+
+        [Fact]
+        public void ProfileValuesReadBackInACommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var model = new Xtu3ProfilesModel(this.client);
+                model.Initialize(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf"));
+                var profile = new SavedProfile { Name = "Volts" };
+                profile.TuningProfile.ProposedValues.Add(new TuningItem("46", new TuningValue { Value = 0.125m }, true));
+                string id;
+                Assert.True(model.CreateProfile(profile, out id));
+                Assert.Equal(0.125m, model.GetProfiles().Single(p => p.Id == id).TuningProfile.ProposedValues.Single().ProposedValue.Value);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void PublishedStressTestRunsToAPass()
+        {
+            var model = new Xtu3StressTestModel();
+            model.Initialize();
+            Assert.Equal(new[] { "CpuTest", "MemoryTest", "GraphicsTest" }, model.GetAvailableTests().Select(t => t.Id));
+            string session;
+            Assert.False(model.StartTest("CPUQuick", TimeSpan.FromSeconds(2), out session));
+            Assert.True(model.StartTest("MemoryTest", TimeSpan.FromSeconds(2), out session));
+            Assert.Equal(StressTestStatus.Running, model.GetStatus(session).Status);
+
+            StressTestProgress progress = model.GetStatus(session);
+            for (int i = 0; i < 50 && progress.Status == StressTestStatus.Running; i++)
+            {
+                Thread.Sleep(200);
+                progress = model.GetStatus(session);
+            }
+
+            Assert.Equal(StressTestStatus.Completed, progress.Status);
+            Assert.True(progress.Passed);
+        }
+
+        [Fact]
+        public void StoppedStressTestIsNoLongerRunning()
+        {
+            var model = new Xtu3StressTestModel();
+            model.Initialize();
+            string session;
+            Assert.True(model.StartTest("CpuTest", TimeSpan.FromSeconds(30), out session));
+            Assert.True(model.StopTest(session));
+            Assert.Equal(StressTestStatus.Undefined, model.GetStatus(session).Status);
+        }
+    }
+}
