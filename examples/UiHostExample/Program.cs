@@ -60,9 +60,10 @@ namespace UiHostExample
                 return 1;
             }
 
+            // Registered once initialized: in direct-connect mode the in-process server starts the container afresh.
             client = new ClientLibrary();
-            IoC.RegisterInstance<IClientLibrary>(client);
             client.Initialize(true, Path.GetFullPath(args[0]));
+            IoC.RegisterInstance<IClientLibrary>(client);
             tuning = new Xtu3PerfTuneModel(true, client);
             monitoring = new Xtu3MonitoringModel(true);
             systemInfo = new Xtu3SystemInfoModel();

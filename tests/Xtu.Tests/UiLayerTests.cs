@@ -25,8 +25,8 @@ namespace Xtu.Tests
         public UiLayerTests()
         {
             IoC.Reset();
-            IoC.RegisterInstance<IClientLibrary>(this.client);
             this.client.Initialize(true, SamplePath);
+            IoC.RegisterInstance<IClientLibrary>(this.client);
         }
 
         public void Dispose()
