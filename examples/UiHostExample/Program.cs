@@ -60,10 +60,9 @@ namespace UiHostExample
                 return 1;
             }
 
-            // Registered once initialized: in direct-connect mode the in-process server starts the container afresh.
             client = new ClientLibrary();
-            client.Initialize(true, Path.GetFullPath(args[0]));
             IoC.RegisterInstance<IClientLibrary>(client);
+            client.Initialize(true, Path.GetFullPath(args[0]));
             tuning = new Xtu3PerfTuneModel(true, client);
             monitoring = new Xtu3MonitoringModel(true);
             systemInfo = new Xtu3SystemInfoModel();
@@ -74,6 +73,11 @@ namespace UiHostExample
             profiles.Initialize(null);
             stress = new Xtu3StressTestModel();
             stress.Initialize();
+            if (tuning.InvalidApplyIds.Count > 0)
+            {
+                Console.WriteLine("Not applied at the last reboot: controls " + string.Join(", ", tuning.InvalidApplyIds));
+            }
+
             Console.WriteLine("Ready; type help for the commands.");
 
             string line;

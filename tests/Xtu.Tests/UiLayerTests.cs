@@ -25,8 +25,8 @@ namespace Xtu.Tests
         public UiLayerTests()
         {
             IoC.Reset();
-            this.client.Initialize(true, SamplePath);
             IoC.RegisterInstance<IClientLibrary>(this.client);
+            this.client.Initialize(true, SamplePath);
         }
 
         public void Dispose()
@@ -53,26 +53,29 @@ namespace Xtu.Tests
         [Fact]
         public void ControlsCarryTheirMetadataAndSimulatedValues()
         {
-            TuningControl turbo = new Xtu3PerfTuneModel(true, this.client).GetAllControls().Single(c => c.Id == "29");
-            Assert.Equal(39m, turbo.ActiveValue.Value);
+            TuningControl turbo = new Xtu3PerfTuneModel(true, this.client).GetAllControls().Single(c => c.Id == "63");
+            Assert.Equal("Turbo Ratio Override", turbo.Name);
             Assert.Equal(ControlType.Range, turbo.ControlType);
-            Assert.Contains(turbo.PossibleValues, v => v.Value == 80m);
+            Assert.Equal(Enumerable.Range(8, 73).Select(v => (decimal)v), turbo.PossibleValues.Select(v => v.Value));
         }
 
         [Fact]
         public void ProposedAndAppliedValueBecomesActive()
         {
             var model = new Xtu3PerfTuneModel(true, this.client);
-            TuningControl turbo = model.GetAllControls().Single(c => c.Id == "29");
+            TuningControl ring = model.GetAllControls().Single(c => c.Id == "7");
+            decimal before = ring.ActiveValue.Value, value = before == 41 ? 42 : 41;
             TuningProfile proposed;
-            Assert.True(model.ProposeChange(turbo, new TuningValue { Value = 42 }, out proposed));
-            Assert.Equal(42m, proposed.ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
-            Assert.Equal(42m, model.GetProposedProfile().ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
+            Assert.True(model.ProposeChange(ring, new TuningValue { Value = value }, out proposed));
+            Assert.Equal(value, proposed.ProposedValues.Single(p => p.ControlId == "7").ProposedValue.Value);
+            Assert.Equal(value, model.GetProposedProfile().ProposedValues.Single(p => p.ControlId == "7").ProposedValue.Value);
 
             TuningProfile active;
             Assert.True(model.Apply(false, out active));
-            Assert.Equal(42m, active.ProposedValues.Single(p => p.ControlId == "29").ProposedValue.Value);
-            Assert.Equal(42m, turbo.ActiveValue.Value);
+            Assert.Equal(value, active.ProposedValues.Single(p => p.ControlId == "7").ProposedValue.Value);
+            Assert.Equal(value, ring.ActiveValue.Value);
+            model.ProposeChange(ring, new TuningValue { Value = before }, out proposed);
+            model.Apply(false, out active);
         }
 
         [Fact]
@@ -81,9 +84,21 @@ namespace Xtu.Tests
             var model = new Xtu3PerfTuneModel(true, this.client);
             TuningControl memoryClock = model.GetAllControls().Single(c => c.Id == "41");
             Assert.Equal(new[] { 100m, 133m }, memoryClock.PossibleValues.Select(v => v.Value));
+            decimal value = memoryClock.ActiveValue.Value == 100 ? 133 : 100;
             TuningProfile proposed;
-            Assert.True(model.ProposeChange(memoryClock, new TuningValue { Value = 100 }, out proposed));
-            Assert.Equal(100m, proposed.ProposedValues.Single(p => p.ControlId == "41").ProposedValue.Value);
+            Assert.True(model.ProposeChange(memoryClock, new TuningValue { Value = value }, out proposed));
+            Assert.Equal(value, proposed.ProposedValues.Single(p => p.ControlId == "41").ProposedValue.Value);
+        }
+
+        [Fact]
+        public void RebootReportsTheValueItDidNotApply()
+        {
+            var model = new Xtu3PerfTuneModel(true, this.client);
+            TuningControl multiplier = model.GetAllControls().Single(c => c.Id == "40");
+            TuningProfile proposed;
+            Assert.True(model.ProposeChange(multiplier, new TuningValue { Value = multiplier.ActiveValue.Value == 13 ? 14 : 13 }, out proposed));
+            model.Reboot();
+            Assert.Equal(new[] { 40u }, new Xtu3PerfTuneModel(true, this.client).InvalidApplyIds);
         }
 
         [Fact]
@@ -125,10 +140,10 @@ namespace Xtu.Tests
             Assert.Equal("Faster", saved.Name);
 
             TuningProfile proposed;
-            tuning.ProposeChange(tuning.GetAllControls().Single(c => c.Id == "29"), new TuningValue { Value = 41 }, out proposed);
+            tuning.ProposeChange(tuning.GetAllControls().Single(c => c.Id == "63"), new TuningValue { Value = 41 }, out proposed);
             saved.TuningProfile = tuning.GetProposedProfile();
             Assert.True(model.UpdateProfile(saved));
-            Assert.Equal(41m, model.GetProfiles().Single(p => p.Id == id).TuningProfile.ProposedValues.Single(v => v.ControlId == "29").ProposedValue.Value);
+            Assert.Equal(41m, model.GetProfiles().Single(p => p.Id == id).TuningProfile.ProposedValues.Single(v => v.ControlId == "63").ProposedValue.Value);
 
             Assert.True(model.DeleteProfile(id));
             Assert.DoesNotContain(model.GetProfiles(), p => p.Id == id);
