@@ -110,7 +110,7 @@ namespace UiHostExample
                     Console.WriteLine(Help);
                     break;
                 case "sysinfo":
-                    systemInfo.GetSystemComponents().ForEach(c => Console.WriteLine("{0,-10} {1,-32} {2}", c.Category, c.Name, c.Value));
+                    systemInfo.GetSystemComponents().ForEach(c => Console.WriteLine("{0,-18} {1,-32} {2}", c.Category, c.Name, c.Value));
                     break;
                 case "info":
                     string value = serviceInfo.LookupItem(Arg(w, 1, "info <key>"));
