@@ -81,7 +81,7 @@ namespace Xtu.Tests
             IPlatformInformation platform = IoC.Resolve<IPlatformInformation>();
             Assert.Equal(ProcessorFamily.Haswell, platform.ProcessorFamily);
             Assert.Equal(new uint[] { 4, 8 }, new[] { platform.NumPhysicalCpuCores, platform.NumLogicalCpuCores });
-            Assert.Equal(-1, platform.NumAllowedOCTurboBins);
+            Assert.Equal(4, platform.NumAllowedOCTurboBins);
             Assert.True(platform.TurboIsEnabled && platform.EistIsEnabled);
             Assert.Equal(new decimal[] { 16, 1.33m }, IoC.Resolve<IXmpDataAccess>().Profile1Values.Select(v => v.FormattedValue));
             Assert.Equal("SN0001SIM240", IoC.Resolve<IAtaAccess>().Drives.Single().SerialNum);

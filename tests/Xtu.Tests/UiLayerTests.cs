@@ -56,7 +56,7 @@ namespace Xtu.Tests
             TuningControl turbo = new Xtu3PerfTuneModel(true, this.client).GetAllControls().Single(c => c.Id == "63");
             Assert.Equal("Turbo Ratio Override", turbo.Name);
             Assert.Equal(ControlType.Range, turbo.ControlType);
-            Assert.Equal(Enumerable.Range(8, 73).Select(v => (decimal)v), turbo.PossibleValues.Select(v => v.Value));
+            Assert.Equal(Enumerable.Range(8, 36).Select(v => (decimal)v), turbo.PossibleValues.Select(v => v.Value));
         }
 
         [Fact]

@@ -22,6 +22,8 @@ namespace BravaRex.HardwareServices.SystemSimulator
         private const uint SmiBiosError = 2;
         private const int NumCores = 64;
         private const int NumMsrBlocks = 4;
+        private const ulong PerfStatus = 0x198;
+        private const ulong TurboRatioLimit = 0x1AD;
 
         private readonly object sync = new object();
         private readonly List<SmiDriverRecord> hardwareRecords = new List<SmiDriverRecord>();
@@ -134,8 +136,16 @@ namespace BravaRex.HardwareServices.SystemSimulator
         {
             lock (this.sync)
             {
-                ulong value;
+                ulong value, limits;
                 this.msrs.TryGetValue(address, out value);
+
+                // The simulated processor is busy and runs at its highest turbo ratio, the 1-active-core limit in
+                // TURBO_RATIO_LIMIT (bits 0-7), which IA32_PERF_STATUS reports as its current ratio (bits 8-15).
+                if (address == PerfStatus && this.msrs.TryGetValue(TurboRatioLimit, out limits) && (limits & 0xFF) != 0)
+                {
+                    value = (value & ~0xFF00UL) | ((limits & 0xFF) << 8);
+                }
+
                 return value;
             }
         }
@@ -363,6 +373,22 @@ namespace BravaRex.HardwareServices.SystemSimulator
                 if (row != null && this.options.SimulateRealtimeAcpi)
                 {
                     row.RealtimeActiveValue = value;
+
+                    // The BIOS applies the run-time turbo override as the turbo ratio limit of any number of active cores:
+                    // each field in use of TURBO_RATIO_LIMIT (one byte per active-core count) takes its ratio.
+                    if (implementationType == ControlId.RatioProcessorCoreMax)
+                    {
+                        ulong limits = this.ReadRawMsr(TurboRatioLimit);
+                        for (int shift = 0; shift < 64; shift += 8)
+                        {
+                            if (((limits >> shift) & 0xFF) != 0)
+                            {
+                                limits = (limits & ~(0xFFUL << shift)) | ((ulong)value << shift);
+                            }
+                        }
+
+                        this.msrs[TurboRatioLimit] = limits;
+                    }
                 }
 
                 return errorCode;

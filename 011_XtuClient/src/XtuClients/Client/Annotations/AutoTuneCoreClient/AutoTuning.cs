@@ -282,6 +282,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 
                 autoTuneDb.CreateSession( session );
                 CurrentSession = session;
+                CurrentProgressList.Clear();
                 
                 State = AutoTuneState.Setup;
 
