@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using BravaRex.Common;
+using BravaRex.Common.Database;
+using BravaRex.Core;
 using BravaRex.HardwareAccess;
 using BravaRex.HardwareAccessInterfaces;
 using BravaRex.XtuApplication;
@@ -8,8 +13,11 @@ using Xunit;
 
 namespace Xtu.Tests
 {
+    [Collection("IoC")]
     public class ApplicationTests
     {
+        private static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml");
+
         class Platform : IPlatformInformation
         {
             public ProcessorFamily ProcessorFamily { get; set; }
@@ -68,6 +76,128 @@ namespace Xtu.Tests
             var aggregation = Aggregate(ProcessorFamily.Unknown, new ApplicationPersistenceDevice());
 
             Assert.Equal(16, aggregation.TuningControls.Single().SupportedValues.Count());
+        }
+
+        /// <summary>
+        /// A row of the settings database's PlatformSettings and BootValues tables.
+        /// </summary>
+        class Setting
+        {
+            public uint ControlId { get; set; }
+            public decimal Value { get; set; }
+        }
+
+        static CoreServer Start()
+        {
+            IoC.Reset();
+            var server = new CoreServer();
+            server.Initialize(SamplePath);
+            return server;
+        }
+
+        static ProposableTuningControl Control(uint controlId)
+        {
+            return IoC.Resolve<ITuning>().AvailableControls.Single(c => c.ControlId == controlId);
+        }
+
+        static IList<TuningProposalResult> Propose(bool accepted, params decimal[] idsAndValues)
+        {
+            IList<TuningProposalResult> delta;
+            bool reboot;
+            var proposal = Enumerable.Range(0, idsAndValues.Length / 2).Select(i => new TuningProposal { ControlId = (uint)idsAndValues[2 * i], ProposedValue = idsAndValues[2 * i + 1] }).ToList();
+            Assert.Equal(accepted, IoC.Resolve<ITuning>().ProposeChange(proposal, out delta, out reboot));
+            return delta;
+        }
+
+        static decimal DeviceValue(string device, uint controlId)
+        {
+            return IoC.Resolve<IHardwareAccessDevice>(device).TuningControls.Single(c => c.ControlId == controlId).Active;
+        }
+
+        [Fact]
+        public void ProposalsResolveDependenciesAndDerivedControlsAndDiscardRestoresThem()
+        {
+            using (Start())
+            {
+                ProposableTuningControl memory = Control(ControlId.MEM_FACTOR);
+                Assert.Equal(new decimal[] { 12, 12, 6, 20 }, new[] { memory.Active, memory.Default, memory.SupportedValues.Min(), memory.SupportedValues.Max() });
+                Assert.True(memory.RebootRequired);
+                Assert.Equal(3500m, Control(DerivedControlConstants.MaxFrequency).Active);
+
+                // SpeedStep off disables turbo; a faster reference clock raises the derived maximum non-turbo frequency.
+                IList<TuningProposalResult> delta = Propose(true, ControlId.EIST_ENABLE, 0, ControlId.BclkFreq, 101);
+                Assert.Contains(delta, r => r.ControlId == ControlId.TURBO_ENABLE && r.ProposedValue == 0 && !r.Enabled);
+                Assert.Contains(delta, r => r.ControlId == DerivedControlConstants.MaxFrequency && r.ProposedValue == 3535);
+                Propose(false, ControlId.RatioProcessorCoreMax, 81);
+
+                ITuning tuning = IoC.Resolve<ITuning>();
+                tuning.DiscardChanges(out delta);
+                Assert.Contains(delta, r => r.ControlId == ControlId.TURBO_ENABLE && r.ProposedValue == 1 && r.Enabled);
+                Assert.All(tuning.AvailableControls, c => Assert.Equal(c.Active, c.Proposed));
+            }
+        }
+
+        [Fact]
+        public void ActivationWritesTheHardwareAndTheNextStartRestoresTheRunTimeSettings()
+        {
+            decimal original, turbo;
+            using (Start())
+            {
+                original = Control(ControlId.RatioProcessorCoreMax).Active;
+                turbo = original == 41 ? 42 : 41;
+                Propose(true, ControlId.RatioProcessorCoreMax, turbo);
+                Assert.True(IoC.Resolve<ITuning>().ActivateChanges(false));
+                Assert.Equal(turbo, DeviceValue("BiosRealTime", ControlId.RatioProcessorCoreMax));
+
+                // Reboot-only: the BIOS setting for the next boot.
+                Propose(true, ControlId.MEM_FACTOR, 16);
+                Assert.True(IoC.Resolve<ITuning>().ActivateChanges(false));
+                Assert.Equal(16, DeviceValue("Bios", ControlId.MEM_FACTOR));
+            }
+
+            // The stop recorded the written values and the values the controls booted with.
+            using (var database = new SqlCompactAdapter(Path.Combine(FileSystemCommon.XtuDataDirectory, "PerformanceSettings.sdf"), false))
+            {
+                Assert.Contains(database.Retrieve<Setting>("PlatformSettings"), s => s.ControlId == ControlId.MEM_FACTOR && s.Value == 16);
+                Assert.Contains(database.Retrieve<Setting>("BootValues"), s => s.ControlId == ControlId.MEM_FACTOR && s.Value == 12);
+                Assert.Contains(database.Retrieve<Setting>("PlatformSettings"), s => s.ControlId == ControlId.RatioProcessorCoreMax && s.Value == turbo);
+            }
+
+            using (Start())
+            {
+                Assert.Equal(turbo, Control(ControlId.RatioProcessorCoreMax).Active);
+                Assert.Equal(turbo, DeviceValue("BiosRealTime", ControlId.RatioProcessorCoreMax));
+                Assert.Equal(12, Control(ControlId.MEM_FACTOR).Active);
+                Propose(true, ControlId.RatioProcessorCoreMax, original);
+                IoC.Resolve<ITuning>().ActivateChanges(false);
+            }
+        }
+
+        [Fact]
+        public void MonitorsPollAndServiceInformationXmpAndDrivesAnswer()
+        {
+            using (CoreServer server = Start())
+            {
+                IMonitoring monitoring = IoC.Resolve<IMonitoring>();
+                monitoring.Start();
+                for (int i = 0; i < 30 && monitoring.CurrentValues.Count < monitoring.AvailableControls.Count(); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                monitoring.Stop();
+                Assert.Equal(monitoring.AvailableControls.Select(m => m.MonitorId).OrderBy(id => id), monitoring.CurrentValues.Keys.OrderBy(id => id));
+                Assert.Equal(5.04m, monitoring.CurrentValues[0xA2000002]);
+
+                // The contract's session id replaces the one ServiceInformation draws.
+                var published = IoC.Resolve<IServiceInformation>().GetServiceInformation().Where(i => i.Key != "ServiceSessionId").ToList();
+                Assert.Equal(16, published.Count);
+                Assert.All(published, i => Assert.Equal(i.Value, server.ServiceInformation.LookupItem(i.Key)));
+
+                ITuning tuning = IoC.Resolve<ITuning>();
+                Assert.Equal(new[] { 16m, 14m }, tuning.GetXmpProfiles().Select(p => p.Single(v => v.ControlId == ControlId.MEM_FACTOR).ProposedValue));
+                Assert.Equal("SN0001SIM240", tuning.GetDrives().Single().SerialNum);
+            }
         }
     }
 }

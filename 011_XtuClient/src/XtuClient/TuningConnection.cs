@@ -34,6 +34,11 @@ namespace BravaRex.Core.Client
         private ChannelFactory<IXtuTuning> tuningChannelFactory;
 
         /// <summary>
+        /// True when the server runs in this process.
+        /// </summary>
+        private bool directConnect;
+
+        /// <summary>
         /// Fires when applied changes have been consumed.
         /// </summary>
         public event Action OnApplyChanges;
@@ -49,6 +54,7 @@ namespace BravaRex.Core.Client
         public void Initialize(bool directConnect)
         {
             this.knobMetadata.Initialize();
+            this.directConnect = directConnect;
             this.tuningConnection = directConnect ? IoC.Resolve<IDirectServerConnection>().Tuning : this.Connect();
         }
 
@@ -143,11 +149,19 @@ namespace BravaRex.Core.Client
         }
 
         /// <summary>
-        /// Restarts the system.
+        /// Restarts the system. With the server in this process no service stops for the simulated reboot: the server
+        /// stops (persisting the settings) and starts again over its simulation file, as after a reboot.
         /// </summary>
         public void Restart()
         {
             this.tuningConnection.Restart();
+            if (this.directConnect)
+            {
+                var server = IoC.Resolve<IDirectServerConnection>();
+                server.Stop();
+                server.Initialize();
+                this.tuningConnection = server.Tuning;
+            }
         }
 
         /// <summary>
