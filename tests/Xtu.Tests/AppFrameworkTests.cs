@@ -83,6 +83,7 @@ namespace Xtu.Tests
                 Assert.Equal(-1, stream.ReadByte());
             }
 
+            SpinWait.SpinUntil(() => disconnects > 0, 5000);
             Thread.Sleep(200);
             Assert.Equal(1, disconnects);
         }
