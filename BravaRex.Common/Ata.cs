@@ -17,7 +17,7 @@ namespace BravaRex.Common
     }
 
     /// <summary>
-    /// A drive found by the ATA service.
+    /// A drive found by the ATA service. Its callers pass a list of control codes, which nothing reads.
     /// </summary>
     public class AtaDrive : IAtaDrive
     {
@@ -27,7 +27,6 @@ namespace BravaRex.Common
             this.SerialNum = serialNum;
             this.Supports48Bit = supports48Bit;
             this.FirmwareRev = firmwareRev;
-            this.ControlCodes = controlCodes;
             this.DriveIndex = driveIndex;
         }
 
@@ -38,8 +37,6 @@ namespace BravaRex.Common
         public bool Supports48Bit { get; private set; }
 
         public string FirmwareRev { get; private set; }
-
-        public List<uint> ControlCodes { get; private set; }
 
         public uint DriveIndex { get; private set; }
     }
