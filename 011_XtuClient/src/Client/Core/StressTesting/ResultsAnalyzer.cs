@@ -8,12 +8,6 @@ namespace BravaRex.Core.Client.StressTesting
 		Cancelled,
 		Failed,
 		ThrottleDetected,
-		FrequencyReqdNotMet,
-
-		// The UI service layer's names; StressTestBase reports the states above.
-		Thermal,
-		Error,
-		Cancelling,
-		Active
+		FrequencyReqdNotMet
 	};
 }

@@ -27,21 +27,6 @@ namespace BravaRex.Core.Client
         /// Graphics stress test
         /// </summary>
         GraphicsTest,
-
-        /// <summary>
-        /// Quick graphics test (the UI service layer's name; no test of this library runs it)
-        /// </summary>
-        GFXQuick,
-
-        /// <summary>
-        /// Quick CPU test (the UI service layer's name; no test of this library runs it)
-        /// </summary>
-        CPUQuick,
-
-        /// <summary>
-        /// Quick combined test (the UI service layer's name; no test of this library runs it)
-        /// </summary>
-        CombinedQuick,
     }
 
     /// <summary>
