@@ -236,12 +236,11 @@ namespace BravaRex.Core.Client.StressTesting
         }
 
         /// <summary>
-        /// Ends the test in the given state and stops the executable.
+        /// Ends the running test in the given state and stops the executable.
         /// </summary>
         private void Finish(StressTestState state)
         {
-            TimeSpan elapsed = DateTime.Now - this.startTime;
-            this.elapsedAtEnd = elapsed < this.duration ? elapsed : this.duration;
+            this.elapsedAtEnd = this.TimeElapsed;
             this.TestState = state;
             try
             {
