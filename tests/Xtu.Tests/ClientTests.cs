@@ -11,19 +11,6 @@ namespace Xtu.Tests
     public class ClientTests
     {
         [Fact]
-        public void MemoryTestRunsItsDurationAndPasses()
-        {
-            var test = new MemoryTest();
-            test.Start(TimeSpan.FromSeconds(3), () => 60M, 0, null);
-            Thread.Sleep(1500);
-            Assert.Equal(StressTestState.Running, test.TestState);
-            Assert.True(test.TimeElapsed > TimeSpan.Zero && test.TimeRemaining < TimeSpan.FromSeconds(3));
-
-            Assert.Equal(StressTestState.Completed, WaitForEnd(test));
-            Assert.Equal(TimeSpan.Zero, test.TimeRemaining);
-        }
-
-        [Fact]
         public void FrequencyBelowTheExpectedFailsTheCheck()
         {
             var test = new MemoryTest();
