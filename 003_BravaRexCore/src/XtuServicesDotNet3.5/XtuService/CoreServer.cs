@@ -60,12 +60,11 @@ namespace BravaRex.Core
 
             ITuning tuning = IoC.Resolve<ITuning>();
             IServiceInformation serviceInformation = IoC.Resolve<IServiceInformation>();
-            string sessionId = Guid.NewGuid().ToString();
             this.Tuning = new XtuTuningService(tuning);
             this.applicationMonitoring = IoC.Resolve<IMonitoring>();
             this.monitoring = new XtuMonitoringService(this.applicationMonitoring);
-            this.ServiceInformation = new XtuServiceInfoService(serviceInformation, sessionId);
-            this.Core = new XtuCoreService(sessionId);
+            this.ServiceInformation = new XtuServiceInfoService(serviceInformation);
+            this.Core = new XtuCoreService(serviceInformation.GetServiceInformation()["ServiceSessionId"]);
         }
 
         /// <summary>

@@ -11,12 +11,9 @@ namespace BravaRex.Core
     {
         private readonly IServiceInformation serviceInformation;
 
-        private readonly string sessionId;
-
-        public XtuServiceInfoService(IServiceInformation serviceInformation, string sessionId)
+        public XtuServiceInfoService(IServiceInformation serviceInformation)
         {
             this.serviceInformation = serviceInformation;
-            this.sessionId = sessionId;
         }
 
         /// <summary>
@@ -24,10 +21,8 @@ namespace BravaRex.Core
         /// </summary>
         public string LookupItem(string itemId)
         {
-            var info = this.serviceInformation.GetServiceInformation();
-            info["ServiceSessionId"] = this.sessionId;
             string value;
-            return info.TryGetValue(itemId, out value) ? value : null;
+            return this.serviceInformation.GetServiceInformation().TryGetValue(itemId, out value) ? value : null;
         }
 
         public bool Connect()
