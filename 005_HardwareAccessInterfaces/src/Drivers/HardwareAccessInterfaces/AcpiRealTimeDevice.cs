@@ -12,7 +12,6 @@ namespace BravaRex.HardwareAccessInterfaces
     public class AcpiRealTimeDevice : IHardwareAccessDevice
     {
         private readonly IAcpiHwInit acpiHwInit;
-        private readonly Dictionary<uint, List<decimal>> displayValues = new Dictionary<uint, List<decimal>>();
         private readonly IAcpiHardwareService acpiService;
 
         public AcpiRealTimeDevice(IAcpiHwInit acpiHwInit, IAcpiHardwareService acpiService)
@@ -62,7 +61,7 @@ namespace BravaRex.HardwareAccessInterfaces
                         Default = AcpiHwInit.DisplayOf(control, control.DefaultBiosValue),
                         Active = active,
                         AtBoot = active,
-                        SupportedValues = this.DisplayValues(control)
+                        SupportedValues = control.SupportedValues.Select(v => v.DisplayValue).ToList()
                     });
                 }
 
@@ -93,17 +92,6 @@ namespace BravaRex.HardwareAccessInterfaces
             }
 
             return WriteResult.Success;
-        }
-
-        private List<decimal> DisplayValues(AcpiHardwareControlData control)
-        {
-            List<decimal> values;
-            if (!this.displayValues.TryGetValue(control.ControlId, out values))
-            {
-                values = this.displayValues[control.ControlId] = control.SupportedValues.Select(v => v.DisplayValue).ToList();
-            }
-
-            return values;
         }
     }
 }

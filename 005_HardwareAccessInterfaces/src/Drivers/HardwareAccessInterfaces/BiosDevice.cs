@@ -13,7 +13,6 @@ namespace BravaRex.HardwareAccessInterfaces
     public class BiosDevice : IHardwareAccessDevice
     {
         private readonly IAcpiHwInit acpiHwInit;
-        private readonly Dictionary<uint, List<decimal>> displayValues = new Dictionary<uint, List<decimal>>();
         private readonly ISmiHardwareService smiService;
 
         public BiosDevice(IAcpiHwInit acpiHwInit, ISmiHardwareService smiService)
@@ -64,7 +63,7 @@ namespace BravaRex.HardwareAccessInterfaces
                         Default = AcpiHwInit.DisplayOf(control, control.DefaultBiosValue),
                         Active = active,
                         AtBoot = active,
-                        SupportedValues = this.DisplayValues(control)
+                        SupportedValues = control.SupportedValues.Select(v => v.DisplayValue).ToList()
                     });
                 }
 
@@ -108,17 +107,6 @@ namespace BravaRex.HardwareAccessInterfaces
         {
             byte[] buffer = this.smiService.ReadValues();
             return buffer == null ? new List<SmiSettingEntry>() : SmiHardwareSerialization.FromReadValues(buffer).ToList();
-        }
-
-        private List<decimal> DisplayValues(AcpiHardwareControlData control)
-        {
-            List<decimal> values;
-            if (!this.displayValues.TryGetValue(control.ControlId, out values))
-            {
-                values = this.displayValues[control.ControlId] = control.SupportedValues.Select(v => v.DisplayValue).ToList();
-            }
-
-            return values;
         }
     }
 }
