@@ -79,7 +79,7 @@ namespace BravaRex.Core
         }
 
         /// <summary>
-        /// Raises the shutdown notification, stops monitoring and closes the hosts.
+        /// Raises the shutdown notification, stops monitoring and its session timer and closes the hosts.
         /// </summary>
         public void Stop()
         {
@@ -88,6 +88,7 @@ namespace BravaRex.Core
                 this.notification.RaiseServiceShutDown();
                 this.notification = null;
                 this.applicationMonitoring.Stop();
+                this.monitoring.Dispose();
             }
 
             foreach (ServiceHost host in this.hosts)
@@ -117,10 +118,6 @@ namespace BravaRex.Core
         public void Dispose()
         {
             this.Stop();
-            if (this.monitoring != null)
-            {
-                this.monitoring.Dispose();
-            }
         }
 
         private void Open(Type contract, object service, string name)
