@@ -60,12 +60,11 @@ namespace BravaRex.Core
 
             ITuning tuning = IoC.Resolve<ITuning>();
             IServiceInformation serviceInformation = IoC.Resolve<IServiceInformation>();
-            string sessionId = Guid.NewGuid().ToString();
             this.Tuning = new XtuTuningService(tuning);
             this.applicationMonitoring = IoC.Resolve<IMonitoring>();
             this.monitoring = new XtuMonitoringService(this.applicationMonitoring);
-            this.ServiceInformation = new XtuServiceInfoService(serviceInformation, sessionId);
-            this.Core = new XtuCoreService(sessionId);
+            this.ServiceInformation = new XtuServiceInfoService(serviceInformation);
+            this.Core = new XtuCoreService(serviceInformation.GetServiceInformation()["ServiceSessionId"]);
         }
 
         /// <summary>
@@ -80,7 +79,7 @@ namespace BravaRex.Core
         }
 
         /// <summary>
-        /// Raises the shutdown notification, stops monitoring and closes the hosts.
+        /// Raises the shutdown notification, stops monitoring and its session timer and closes the hosts.
         /// </summary>
         public void Stop()
         {
@@ -89,6 +88,7 @@ namespace BravaRex.Core
                 this.notification.RaiseServiceShutDown();
                 this.notification = null;
                 this.applicationMonitoring.Stop();
+                this.monitoring.Dispose();
             }
 
             foreach (ServiceHost host in this.hosts)
@@ -118,10 +118,6 @@ namespace BravaRex.Core
         public void Dispose()
         {
             this.Stop();
-            if (this.monitoring != null)
-            {
-                this.monitoring.Dispose();
-            }
         }
 
         private void Open(Type contract, object service, string name)
