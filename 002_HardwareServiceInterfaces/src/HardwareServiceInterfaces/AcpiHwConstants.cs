@@ -7,5 +7,7 @@ namespace BravaRex.HardwareServices
 		public const uint XmpNotSupportedError = 2;
 
 		public const uint InvalidProfileTypeError = 1;
+
+		public const uint NoSmiCommand = 0xFFFF;
 	}
 }

@@ -12,8 +12,6 @@ namespace BravaRex.HardwareAccess
     [InitializationFixture]
     public static class HardwareAccessUnityInitializer
     {
-        private const uint NoSmiCommand = 0xFFFF;
-
         /// <summary>
         /// Registers the access interfaces, then every tuning device and monitor device by name
         /// (the BIOS device first, so that its reboot-time settings lead the aggregation).
@@ -38,7 +36,7 @@ namespace BravaRex.HardwareAccess
             IoC.RegisterInstance<IAcpiHwInit>(acpiHwInit);
             var smiService = IoC.Resolve<ISmiHardwareService>();
             uint smiAddress = acpiHwInit.SmiAddress;
-            if (smiAddress != NoSmiCommand)
+            if (smiAddress != AcpiHwConstants.NoSmiCommand)
             {
                 smiService.SetSmiAddress(smiAddress);
             }

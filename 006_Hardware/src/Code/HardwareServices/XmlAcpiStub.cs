@@ -10,7 +10,6 @@ namespace BravaRex.HardwareServices
     public class XmlAcpiStub : IAcpiHardwareService, IAcpiMonitoringService
     {
         private const uint NotRealTimeError = 1;
-        private const uint NoSmiCommand = 0xFFFF;
 
         public XmlAcpiStub()
             : this(null)
@@ -43,7 +42,7 @@ namespace BravaRex.HardwareServices
 
         public uint GetSmiCommandValue()
         {
-            return NoSmiCommand;
+            return AcpiHwConstants.NoSmiCommand;
         }
 
         public byte[] Read(uint implementationType, out uint errorCode)

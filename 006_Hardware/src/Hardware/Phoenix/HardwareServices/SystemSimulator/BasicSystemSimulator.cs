@@ -17,7 +17,6 @@ namespace BravaRex.HardwareServices.SystemSimulator
     {
         private const string SimulatedDriverVersion = "1.0.0.0";
         private const uint AcpiInterfaceVersion = 0x00010000;
-        private const uint NoSmiCommandValue = 0xFFFF;
         private const uint NotRealTimeError = 1;
         private const uint SmiBiosError = 2;
         private const int NumCores = 64;
@@ -344,7 +343,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
         {
             lock (this.sync)
             {
-                return this.smiAddresses.Count > 0 ? (uint)this.smiAddresses[0].Address : NoSmiCommandValue;
+                return this.smiAddresses.Count > 0 ? (uint)this.smiAddresses[0].Address : AcpiHwConstants.NoSmiCommand;
             }
         }
 
