@@ -24,6 +24,7 @@ namespace UiHostExample
   info <key>                             one service-info item, e.g. info BrandString
   controls                               the tuning controls
   propose <id> <value> [<id> <value>...] propose control values; prints what the service makes of them
+  discard                                discard the proposed values
   apply [force]                          apply the proposed values
   reboot                                 reboot to apply the values that need one
   xmp                                    the memory XMP profiles
@@ -31,6 +32,7 @@ namespace UiHostExample
   monitors [seconds]                     the monitors, then their live values each second (default 3)
   profiles                               the saved profiles, numbered
   profile show|delete <n>                a profile's values / delete it
+  profile load <n>                       propose a profile's values
   profile create <name>                  save the proposed values as a profile
   profile rename <n> <name>              rename a profile
   profile update <n>                     give a profile the proposed values
@@ -133,16 +135,12 @@ namespace UiHostExample
                         proposal.ProposedValues.Add(new TuningItem(control.Id, new TuningValue { Value = Number(Arg(w, i + 1, "propose <id> <value> ...")) }, true));
                     }
 
-                    TuningProfile result;
-                    bool invalid;
-                    if (!tuning.ProposeChange(proposal, out result, out invalid))
-                    {
-                        Console.WriteLine("the service refused the proposal");
-                        break;
-                    }
-
-                    result.ProposedValues.ForEach(p => Console.WriteLine("{0,5} {1,-36} proposed {2}{3}", p.ControlId, Control(p.ControlId).Name, p.ProposedValue.Display, p.Enabled ? string.Empty : " (disabled)"));
-                    Console.WriteLine(result.RebootRequired ? "a reboot is needed to apply this" : "can be applied without a reboot");
+                    Propose(proposal);
+                    break;
+                case "discard":
+                    TuningProfile discarded;
+                    tuning.DiscardChanges(out discarded);
+                    discarded.ProposedValues.ForEach(p => Console.WriteLine("{0,5} {1,-36} proposed {2}", p.ControlId, Control(p.ControlId).Name, p.ProposedValue.Display));
                     break;
                 case "apply":
                     Dictionary<string, string> before = tuning.GetAllControls().ToDictionary(c => c.Id, c => c.ActiveValue.Display);
@@ -203,6 +201,16 @@ namespace UiHostExample
                     break;
                 case "profile show":
                     Profile(w).TuningProfile.ProposedValues.ForEach(p => Console.WriteLine("{0,5} {1}", p.ControlId, p.ProposedValue.Display));
+                    break;
+                case "profile load":
+                    SavedProfile load = Profile(w);
+                    if (!tuning.IsValidProfile(load.TuningProfile))
+                    {
+                        Console.WriteLine("profile '{0}' holds values that are not valid here; nothing loaded", load.Name);
+                        break;
+                    }
+
+                    Propose(load.TuningProfile);
                     break;
                 case "profile create":
                     string id;
@@ -284,6 +292,23 @@ namespace UiHostExample
             }
 
             return number;
+        }
+
+        /// <summary>
+        /// Proposes the values and prints what the service makes of them.
+        /// </summary>
+        private static void Propose(TuningProfile proposal)
+        {
+            TuningProfile result;
+            bool invalid;
+            if (!tuning.ProposeChange(proposal, out result, out invalid))
+            {
+                Console.WriteLine("the service refused the proposal");
+                return;
+            }
+
+            result.ProposedValues.ForEach(p => Console.WriteLine("{0,5} {1,-36} proposed {2}{3}", p.ControlId, Control(p.ControlId).Name, p.ProposedValue.Display, p.Enabled ? string.Empty : " (disabled)"));
+            Console.WriteLine(result.RebootRequired ? "a reboot is needed to apply this" : "can be applied without a reboot");
         }
 
         private static TuningControl Control(string id)

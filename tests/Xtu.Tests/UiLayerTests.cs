@@ -79,15 +79,28 @@ namespace Xtu.Tests
         }
 
         [Fact]
-        public void RatioControlIsProposedUnscaled()
+        public void SavedAndDefaultProfilesAreValidAndLoad()
         {
-            var model = new Xtu3PerfTuneModel(true, this.client);
-            TuningControl memoryClock = model.GetAllControls().Single(c => c.Id == "41");
-            Assert.Equal(new[] { 100m, 133m }, memoryClock.PossibleValues.Select(v => v.Value));
-            decimal value = memoryClock.ActiveValue.Value == 100 ? 133 : 100;
+            var tuning = new Xtu3PerfTuneModel(true, this.client);
+            var model = new Xtu3ProfilesModel(this.client);
+            model.Initialize(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf"));
+            TuningControl turbo = tuning.GetAllControls().Single(c => c.Id == "63");
             TuningProfile proposed;
-            Assert.True(model.ProposeChange(memoryClock, new TuningValue { Value = value }, out proposed));
-            Assert.Equal(value, proposed.ProposedValues.Single(p => p.ControlId == "41").ProposedValue.Value);
+            tuning.ProposeChange(turbo, new TuningValue { Value = 42 }, out proposed);
+            string id;
+            Assert.True(model.CreateProfile(new SavedProfile { Name = "A", TuningProfile = tuning.GetProposedProfile() }, out id));
+            tuning.ProposeChange(turbo, new TuningValue { Value = 40 }, out proposed);
+
+            bool invalid;
+            SavedProfile saved = model.GetProfiles().Single(p => p.Id == id);
+            Assert.True(tuning.IsValidProfile(saved.TuningProfile));
+            Assert.True(tuning.ProposeChange(saved.TuningProfile, out proposed, out invalid));
+            Assert.Equal(42m, proposed.ProposedValues.Single(p => p.ControlId == "63").ProposedValue.Value);
+
+            SavedProfile defaults = model.GetProfiles().Single(p => p.IsReadOnly);
+            Assert.True(tuning.IsValidProfile(defaults.TuningProfile));
+            Assert.True(tuning.ProposeChange(defaults.TuningProfile, out proposed, out invalid));
+            Assert.Equal(new[] { 39m, 1.33m }, new[] { "63", "41" }.Select(c => proposed.ProposedValues.Single(p => p.ControlId == c).ProposedValue.Value));
         }
 
         [Fact]

@@ -146,7 +146,7 @@ namespace Xtu3ServiceLayer
                 {
                     uint id = Convert.ToUInt32(curItem.ControlId);
                     TuningControl control = tuningControls.FirstOrDefault(p => p.Id == curItem.ControlId);
-                    if (control != null)
+                    if (control != null && control.IsSettable)
                     {
                         if (!this.IsValidValue(control, curItem.ProposedValue))
                             return false;
@@ -194,8 +194,8 @@ namespace Xtu3ServiceLayer
             foreach (TuningItem curItem in profile.ProposedValues)
             {
                 UInt32 id = Convert.ToUInt32(curItem.ControlId);
+                ClientTuningProposal proposal = new ClientTuningProposal { Id = id, Value = curItem.ProposedValue.Value };
                 TuningControl control = tuningControls.FirstOrDefault(p => p.Id == curItem.ControlId);
-                ClientTuningProposal proposal = new ClientTuningProposal { Id = id, Value = control != null && control.Ratio != 0 ? curItem.ProposedValue.Value / control.Ratio : curItem.ProposedValue.Value };
                 if (control != null && control.IsSettable)
                 {
                     proposedValuesList.Add(proposal);
