@@ -1,8 +1,8 @@
 namespace BravaRex.Core
 {
     using System;
+    using System.IO;
     using System.Linq;
-    using System.Reflection;
     using System.ServiceProcess;
     using System.Threading;
     using BravaRex.Common;
@@ -15,11 +15,11 @@ namespace BravaRex.Core
         public static void Main(string[] args)
         {
             string simulatorFile = args.FirstOrDefault();
-            // Under Mono the service host is mono-service, which loads this assembly itself; under Windows the service
-            // manager starts a process that is not interactive.
+            // Under Mono the service host is mono-service, which loads this assembly itself and is the process's
+            // program; under Windows the service manager starts a process that is not interactive.
             bool underServiceManager = Type.GetType("Mono.Runtime") == null
                 ? !Environment.UserInteractive
-                : Assembly.GetEntryAssembly() != typeof(Program).Assembly;
+                : Path.GetFileName(Environment.GetCommandLineArgs()[0]) == "mono-service.exe";
             if (underServiceManager)
             {
                 ServiceBase.Run(new XtuWindowsService(simulatorFile));

@@ -104,14 +104,27 @@ namespace Xtu.Tests
         }
 
         [Fact]
-        public void RebootReportsTheValueItDidNotApply()
+        public void RebootReportsTheValueItDidNotApplyAndMonitoringGoesOn()
         {
             var model = new Xtu3PerfTuneModel(true, this.client);
+            var monitoring = new Xtu3MonitoringModel(true);
             TuningControl multiplier = model.GetAllControls().Single(c => c.Id == "40");
             TuningProfile proposed;
             Assert.True(model.ProposeChange(multiplier, new TuningValue { Value = multiplier.ActiveValue.Value == 13 ? 14 : 13 }, out proposed));
             model.Reboot();
             Assert.Equal(new[] { 40u }, new Xtu3PerfTuneModel(true, this.client).InvalidApplyIds);
+
+            Func<string> values = () => string.Join(" ", monitoring.GetAvailableMonitors().Where(m => char.IsDigit(m.Id[0])).Select(m => m.Value));
+            monitoring.Start();
+            Thread.Sleep(1500);
+            string first = values();
+            for (int i = 0; i < 10 && values() == first; i++)
+            {
+                Thread.Sleep(500);
+            }
+
+            monitoring.Stop();
+            Assert.NotEqual(first, values());
         }
 
         [Fact]

@@ -24,13 +24,27 @@ namespace BravaRex.Core.Client
         private IXtuMonitoring monitoringConnection;
 
         /// <summary>
+        /// The server in this process in direct-connect mode; null over the named pipe.
+        /// </summary>
+        private IDirectServerConnection directServer;
+
+        /// <summary>
         /// Loads the monitor metadata, connects directly or over the named pipe and opens this process's monitoring session.
         /// </summary>
         public void Initialize(bool directConnect)
         {
             this.monitorMetadata.Initialize();
-            IXtuMonitoring theService = directConnect
-                ? IoC.Resolve<IDirectServerConnection>().Monitoring
+            this.directServer = directConnect ? IoC.Resolve<IDirectServerConnection>() : null;
+            this.Connect();
+        }
+
+        /// <summary>
+        /// Connects and opens this process's monitoring session.
+        /// </summary>
+        private void Connect()
+        {
+            IXtuMonitoring theService = this.directServer != null
+                ? this.directServer.Monitoring
                 : new ChannelFactory<IXtuMonitoring>(new NetNamedPipeBinding(), "net.pipe://localhost/ExtremeTuningUtility/Monitoring").CreateChannel();
             try
             {
@@ -54,6 +68,7 @@ namespace BravaRex.Core.Client
         /// </summary>
         public List<ClientMonitor> GetAvailableMonitors()
         {
+            this.FollowDirectServer();
             return this.monitoringConnection.GetMonitorIds().Select(m =>
             {
                 MonitorMetadata metadata;
@@ -67,6 +82,7 @@ namespace BravaRex.Core.Client
         /// </summary>
         public decimal? GetValue(uint id)
         {
+            this.FollowDirectServer();
             return this.monitoringConnection.GetValue(id);
         }
 
@@ -75,6 +91,7 @@ namespace BravaRex.Core.Client
         /// </summary>
         public void Ping()
         {
+            this.FollowDirectServer();
             this.monitoringConnection.Ping();
         }
 
@@ -98,6 +115,17 @@ namespace BravaRex.Core.Client
             }
 
             this.monitoringConnection = null;
+        }
+
+        /// <summary>
+        /// In direct-connect mode, connects to the server in this process again once the simulated reboot has restarted it.
+        /// </summary>
+        private void FollowDirectServer()
+        {
+            if (this.directServer != null && this.monitoringConnection != this.directServer.Monitoring)
+            {
+                this.Connect();
+            }
         }
     }
 }

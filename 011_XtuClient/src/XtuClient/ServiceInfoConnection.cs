@@ -23,10 +23,16 @@ namespace BravaRex.Core.Client
         private ChannelFactory<IXtuServiceInfo> systemInfoChannelFactory;
 
         /// <summary>
+        /// True in app simulation mode.
+        /// </summary>
+        private bool directConnect;
+
+        /// <summary>
         /// Initializes this instance.
         /// </summary>
         public void Initialize(bool directConnect)
         {
+            this.directConnect = directConnect;
             if (directConnect)
             {
                 this.systemInfoConnection = DirectConnect();
@@ -46,6 +52,7 @@ namespace BravaRex.Core.Client
         public bool TryLookupItem(string itemId, out string value)
         {
             value = string.Empty;
+            this.FollowDirectServer();
             if (this.systemInfoConnection == null)
             {
                 Log.LogError("System info connection was null");
@@ -70,6 +77,7 @@ namespace BravaRex.Core.Client
         public bool TryLookupIntItem(string itemId, out int value)
         {
             value = 0;
+            this.FollowDirectServer();
             if (this.systemInfoConnection == null)
             {
                 Log.LogError("System info connection was null");
@@ -86,6 +94,7 @@ namespace BravaRex.Core.Client
         /// <returns>Returns true if watchdog is running, otherwise returns false.</returns>
         public bool IsWatchdogRunning()
         {
+            this.FollowDirectServer();
             if (this.systemInfoConnection == null)
             {
                 return false;
@@ -102,6 +111,17 @@ namespace BravaRex.Core.Client
         private static IXtuServiceInfo DirectConnect()
         {
             return IoC.Resolve<IDirectServerConnection>().ServiceInfo;
+        }
+
+        /// <summary>
+        /// In app simulation mode, reaches the server in this process again once the simulated reboot has restarted it.
+        /// </summary>
+        private void FollowDirectServer()
+        {
+            if (this.directConnect)
+            {
+                this.systemInfoConnection = DirectConnect();
+            }
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ namespace BravaRex.Core.Client
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Globalization;
     using System.Linq;
     using System.ServiceModel;
@@ -150,7 +151,8 @@ namespace BravaRex.Core.Client
 
         /// <summary>
         /// Restarts the system. With the server in this process no service stops for the simulated reboot: the server
-        /// stops (persisting the settings) and starts again over its simulation file, as after a reboot.
+        /// stops (persisting the settings) and starts again over its simulation file, as after a reboot, and this
+        /// process's monitoring session goes on there.
         /// </summary>
         public void Restart()
         {
@@ -161,6 +163,7 @@ namespace BravaRex.Core.Client
                 server.Stop();
                 server.Initialize();
                 this.tuningConnection = server.Tuning;
+                server.Monitoring.Connect(Process.GetCurrentProcess().Id);
             }
         }
 
