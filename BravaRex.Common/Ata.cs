@@ -50,8 +50,7 @@ namespace BravaRex.Common
         DriveModel,
         SerialNum,
         Supports48Bit,
-        Firmware,
-        LogDirectory
+        Firmware
     }
 
     /// <summary>

@@ -79,8 +79,7 @@ namespace BravaRex.Common
     {
         IaCore,
         Gt,
-        Ring,
-        SystemAgent
+        Ring
     }
 
     /// <summary>

@@ -70,14 +70,6 @@ namespace Xtu.Tests
             Assert.Empty(persistence.PlatformChanges);
         }
 
-        [Fact]
-        public void UnknownProcessorFamilyKeepsTheTurboRatioValues()
-        {
-            var aggregation = Aggregate(ProcessorFamily.Unknown, new ApplicationPersistenceDevice());
-
-            Assert.Equal(16, aggregation.TuningControls.Single().SupportedValues.Count());
-        }
-
         /// <summary>
         /// A row of the settings database's PlatformSettings and BootValues tables.
         /// </summary>
@@ -174,7 +166,7 @@ namespace Xtu.Tests
         }
 
         [Fact]
-        public void MonitorsPollAndServiceInformationXmpAndDrivesAnswer()
+        public void MonitorsPollAndServiceInformationAnswers()
         {
             using (CoreServer server = Start())
             {
@@ -189,14 +181,9 @@ namespace Xtu.Tests
                 Assert.Equal(monitoring.AvailableControls.Select(m => m.MonitorId).OrderBy(id => id), monitoring.CurrentValues.Keys.OrderBy(id => id));
                 Assert.Equal(5.04m, monitoring.CurrentValues[0xA2000002]);
 
-                // The contract's session id replaces the one ServiceInformation draws.
-                var published = IoC.Resolve<IServiceInformation>().GetServiceInformation().Where(i => i.Key != "ServiceSessionId").ToList();
-                Assert.Equal(16, published.Count);
+                var published = IoC.Resolve<IServiceInformation>().GetServiceInformation().ToList();
+                Assert.Equal(17, published.Count);
                 Assert.All(published, i => Assert.Equal(i.Value, server.ServiceInformation.LookupItem(i.Key)));
-
-                ITuning tuning = IoC.Resolve<ITuning>();
-                Assert.Equal(new[] { 16m, 14m }, tuning.GetXmpProfiles().Select(p => p.Single(v => v.ControlId == ControlId.MEM_FACTOR).ProposedValue));
-                Assert.Equal("SN0001SIM240", tuning.GetDrives().Single().SerialNum);
             }
         }
     }

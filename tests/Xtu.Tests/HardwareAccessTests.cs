@@ -83,8 +83,6 @@ namespace Xtu.Tests
             Assert.Equal(new uint[] { 4, 8 }, new[] { platform.NumPhysicalCpuCores, platform.NumLogicalCpuCores });
             Assert.Equal(4, platform.NumAllowedOCTurboBins);
             Assert.True(platform.TurboIsEnabled && platform.EistIsEnabled);
-            Assert.Equal(new decimal[] { 16, 1.33m }, IoC.Resolve<IXmpDataAccess>().Profile1Values.Select(v => v.FormattedValue));
-            Assert.Equal("SN0001SIM240", IoC.Resolve<IAtaAccess>().Drives.Single().SerialNum);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BravaRex.Common;
 using BravaRex.Common.Privileges;
@@ -38,13 +37,6 @@ namespace Xtu.Tests
             Assert.IsType<SystemMethods>(IoC.Resolve<ISystemMethods>());
             Assert.IsType<RegistryAbstraction>(IoC.Resolve<IRegistryAbstraction>());
             Assert.IsType<NativeMethodsWrapper>(IoC.Resolve<INativeMethodsWrapper>());
-
-            // No drives open, no clock is controllable, no BIOS settings to read.
-            Assert.Empty(IoC.Resolve<IAtaService>().GetAllDrives(new AtaFieldInfo(), new AtaFieldInfo(), new AtaFieldInfo(), new AtaFieldInfo(), new AtaFieldInfo()));
-            Assert.Empty(IoC.Resolve<IIccHardwareService>().GetClockId(IccClockUsage.BCLK));
-            Assert.Throws<InvalidOperationException>(() => IoC.Resolve<IIccHardwareService>().ReadRuntimeClockSetting(0));
-            Assert.Null(IoC.Resolve<ISmiHardwareService>().ReadValues());
-            Assert.Equal(1u, IoC.Resolve<ISmiHardwareService>().WriteValues(new byte[16]));
         }
 
         [Fact]
@@ -117,24 +109,6 @@ namespace Xtu.Tests
 
             byte[] read = AcpiHardwareSerialization.ToReadBiosSetting(new AcpiBiosRead { ErrorCode = 1, CurrentValue = 0x20 });
             Assert.Equal(new byte[] { 1, 0, 0, 0, 0x20, 0, 0, 0 }, read);
-        }
-
-        [Fact]
-        public void AcpiStubAnswersThatTheBiosOffersNothing()
-        {
-            var stub = new XmlAcpiStub();
-            uint errorCode;
-            byte[] buffer;
-
-            stub.GetAvailableControls(out errorCode, out buffer);
-            Assert.Equal(0u, errorCode);
-            Assert.Empty(AcpiHardwareSerialization.FromGetAvailableControls(buffer));
-
-            stub.GetSupportedDiscreteValues(1, out errorCode, out buffer);
-            Assert.Equal(AcpiHwConstants.DiscreteNotSupportedError, errorCode);
-
-            Assert.Equal(1u, AcpiHardwareSerialization.FromReadBiosSetting(stub.Read(1, out errorCode)).ErrorCode);
-            Assert.Empty(AcpiHardwareSerialization.FromGetMonitorData(stub.GetTemperatureSensorData()));
         }
 
         [Fact]

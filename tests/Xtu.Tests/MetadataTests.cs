@@ -1,10 +1,10 @@
+using System.Linq;
+using BravaRex.Common;
+using Xunit;
+using XtuMetadata;
+
 namespace Xtu.Tests
 {
-    using System.Linq;
-    using BravaRex.Common;
-    using Xunit;
-    using XtuMetadata;
-
     public class MetadataTests
     {
         [Fact]

@@ -10,16 +10,18 @@ namespace Xtu.Tests
         [Fact]
         public void BenchmarkReportsScoresMeasuredByTheWorkers()
         {
-            Prime95.Prime95.Initialize();
             double score = 0;
             var lines = new List<string>();
-            var prime95 = Prime95.Prime95.Initialize((s_size, l_size, s_it, l_it, s_best, l_best, s_weight, sc) => score = sc);
+            var prime95 = Prime95.Prime95.Initialize();
+            Prime95.ThreadCompletedDelegate completed = (s_size, l_size, s_it, l_it, s_best, l_best, s_weight, sc) => score = sc;
             Prime95.ThreadOutputDelegate output = (thread, text) => { lock (lines) lines.Add(text); };
+            prime95.OutputEvent.Prime95CompletedEvent += completed;
             prime95.OutputEvent.Prime95OutputEvent += output;
             prime95.Benchmark();
             Assert.Equal(Prime95States.RUNNING, prime95.GetState());
             while (prime95.GetState() == Prime95States.RUNNING)
                 Thread.Sleep(50);
+            prime95.OutputEvent.Prime95CompletedEvent -= completed;
             prime95.OutputEvent.Prime95OutputEvent -= output;
             Assert.Equal(Prime95States.PASSED, prime95.GetState());
             Assert.True(score > 0);
@@ -30,11 +32,14 @@ namespace Xtu.Tests
         public void StopThreadsStopsTheWorkersWithoutScores()
         {
             bool scored = false;
-            var prime95 = Prime95.Prime95.Initialize((s_size, l_size, s_it, l_it, s_best, l_best, s_weight, sc) => scored = true);
+            var prime95 = Prime95.Prime95.Initialize();
+            Prime95.ThreadCompletedDelegate completed = (s_size, l_size, s_it, l_it, s_best, l_best, s_weight, sc) => scored = true;
+            prime95.OutputEvent.Prime95CompletedEvent += completed;
             prime95.Benchmark();
             prime95.StopThreads();
             Assert.Equal(Prime95States.STOPPED, prime95.GetState());
             Assert.False(scored);
+            prime95.OutputEvent.Prime95CompletedEvent -= completed;
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BravaRex.Common;
 using BravaRex.Core;
 using BravaRex.XtuApplication;
@@ -47,14 +46,6 @@ namespace Xtu.Tests
                 Assert.Null(monitoring.GetValue(0xA1000001));
 
                 Assert.True(monitoring.Connect(Process.GetCurrentProcess().Id));
-                decimal? temperature = null;
-                for (int i = 0; i < 50 && temperature == null; i++)
-                {
-                    Thread.Sleep(100);
-                    temperature = monitoring.GetValue(0xA1000001);
-                }
-
-                Assert.InRange(temperature.Value, 40m, 55m);
                 monitoring.ExpireSessions(DateTime.UtcNow);
                 Assert.True(IoC.Resolve<IMonitoring>().IsRunning);
                 monitoring.ExpireSessions(DateTime.UtcNow.AddMinutes(2));

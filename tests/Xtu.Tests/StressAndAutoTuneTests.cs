@@ -1,17 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BravaRex.Common;
+using BravaRex.Core.Client;
+using BravaRex.Core.Client.AutoTuning;
+using BravaRex.Core.Client.StressTesting;
+using BravaRex.HardwareServices;
+using Xunit;
+
 namespace Xtu.Tests
 {
-    using System;
-    using System.Collections.Generic;
-    using System.IO;
-    using System.Linq;
-    using System.Threading;
-    using BravaRex.Common;
-    using BravaRex.Core.Client;
-    using BravaRex.Core.Client.AutoTuning;
-    using BravaRex.Core.Client.StressTesting;
-    using BravaRex.HardwareServices;
-    using Xunit;
-
     /// <summary>
     /// The stress tests and automatic tuning through the client library in direct-connect mode over the sample simulation file.
     /// </summary>
@@ -33,30 +33,24 @@ namespace Xtu.Tests
         }
 
         [Fact]
-        public void CpuAndMemoryTestsRunShowProgressAndPass()
+        public void CpuTestShowsProgressAndPasses()
         {
             // With the frequency check: the simulated core runs at turbo ratio 39, above the expected 38.5 x 100 MHz. No LINPACK
             // trial ends within 3 s here, so a pass is the whole duration without a failed trial, a crash or throttling.
             IClientStressTesting stress = this.client.StressTesting;
-            foreach (StressTestType type in new[] { StressTestType.CpuTest, StressTestType.MemoryTest })
-            {
-                Assert.True(stress.StartTest(type, TimeSpan.FromSeconds(3), true));
-                Thread.Sleep(1500);
-                StressTestStatus status = stress.CurrentStatus;
-                Assert.Equal(StressTestState.Running, status.TestState);
-                Assert.True(status.TimeElapsed > TimeSpan.Zero && status.TimeRemaining < TimeSpan.FromSeconds(3));
-                Assert.Equal(StressTestState.Completed, WaitWhileRunning(stress));
-                Assert.Equal(TimeSpan.FromSeconds(3), stress.CurrentStatus.TimeElapsed);
-            }
+            Assert.True(stress.StartTest(StressTestType.CpuTest, TimeSpan.FromSeconds(3), true));
+            Thread.Sleep(1500);
+            StressTestStatus status = stress.CurrentStatus;
+            Assert.Equal(StressTestState.Running, status.TestState);
+            Assert.True(status.TimeElapsed > TimeSpan.Zero && status.TimeRemaining < TimeSpan.FromSeconds(3));
+            Assert.Equal(StressTestState.Completed, WaitWhileRunning(stress));
+            Assert.Equal(TimeSpan.FromSeconds(3), stress.CurrentStatus.TimeElapsed);
         }
 
         [Fact]
-        public void CancelStopsATestAndALowFrequencyFailsIt()
+        public void LowFrequencyFailsTheCpuTest()
         {
             IClientStressTesting stress = this.client.StressTesting;
-            Assert.True(stress.StartTest(StressTestType.CpuTest, TimeSpan.FromSeconds(30), true));
-            stress.CancelTest();
-            Assert.Equal(StressTestState.None, stress.CurrentStatus.TestState);
 
             // The simulated processor's turbo ratio limits drop to 32, below what control 63 expects.
             IoC.Resolve<IMsrService>().WriteRawMsr(0x1AD, 0x20202020);

@@ -1,17 +1,17 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BravaRex.Common;
+using BravaRex.Core.Client;
+using PerfTuneCommon.DataClasses;
+using Xtu3ServiceLayer;
+using StressTestStatus = PerfTuneCommon.DataClasses.StressTestStatus;
+using Xunit;
+
 namespace Xtu.Tests
 {
-    using System;
-    using System.Globalization;
-    using System.IO;
-    using System.Linq;
-    using System.Threading;
-    using BravaRex.Common;
-    using BravaRex.Core.Client;
-    using PerfTuneCommon.DataClasses;
-    using Xtu3ServiceLayer;
-    using StressTestStatus = PerfTuneCommon.DataClasses.StressTestStatus;
-    using Xunit;
-
     /// <summary>
     /// The 009 models as the UI host uses them, over the client library in direct-connect mode and the sample simulation file.
     /// </summary>
@@ -20,18 +20,23 @@ namespace Xtu.Tests
     {
         private static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml");
 
-        private readonly ClientLibrary client = new ClientLibrary();
-
-        public UiLayerTests()
-        {
-            IoC.Reset();
-            IoC.RegisterInstance<IClientLibrary>(this.client);
-            this.client.Initialize(true, SamplePath);
-        }
+        private ClientLibrary client = Run();
 
         public void Dispose()
         {
             this.client.Close();
+        }
+
+        /// <summary>
+        /// Registers and starts the client library as the UI host does.
+        /// </summary>
+        private static ClientLibrary Run()
+        {
+            IoC.Reset();
+            var client = new ClientLibrary();
+            IoC.RegisterInstance<IClientLibrary>(client);
+            client.Initialize(true, SamplePath);
+            return client;
         }
 
         [Fact]
@@ -141,6 +146,7 @@ namespace Xtu.Tests
         {
             var model = new Xtu3MonitoringModel(true);
             BasicMonitor temperature = model.GetAvailableMonitors().First(m => m.Id == "2701131777");
+            Assert.Equal("Package Temperature", temperature.DisplayName);
             model.Start();
             Thread.Sleep(1500);
             model.Stop();
@@ -154,11 +160,12 @@ namespace Xtu.Tests
         }
 
         [Fact]
-        public void ProfilesAreCreatedRenamedUpdatedAndDeleted()
+        public void ProfilesAreCreatedRenamedUpdatedKeptForANewRunAndDeleted()
         {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf");
             var tuning = new Xtu3PerfTuneModel(true, this.client);
             var model = new Xtu3ProfilesModel(this.client);
-            model.Initialize(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sdf"));
+            model.Initialize(file);
             string id;
             Assert.True(model.CreateProfile(new SavedProfile { Name = "Fast", TuningProfile = tuning.GetProposedProfile() }, out id));
             model.RenameProfile(id, "Faster");
@@ -169,8 +176,14 @@ namespace Xtu.Tests
             tuning.ProposeChange(tuning.GetAllControls().Single(c => c.Id == "63"), new TuningValue { Value = 41 }, out proposed);
             saved.TuningProfile = tuning.GetProposedProfile();
             Assert.True(model.UpdateProfile(saved));
-            Assert.Equal(41m, model.GetProfiles().Single(p => p.Id == id).TuningProfile.ProposedValues.Single(v => v.ControlId == "63").ProposedValue.Value);
 
+            this.client.Close();
+            this.client = Run();
+            model = new Xtu3ProfilesModel(this.client);
+            model.Initialize(file);
+            SavedProfile kept = model.GetProfiles().Single(p => p.Id == id);
+            Assert.Equal("Faster", kept.Name);
+            Assert.Equal(41m, kept.TuningProfile.ProposedValues.Single(v => v.ControlId == "63").ProposedValue.Value);
             Assert.True(model.DeleteProfile(id));
             Assert.DoesNotContain(model.GetProfiles(), p => p.Id == id);
         }

@@ -37,7 +37,8 @@ namespace Intel.AppFramework.Protocol
         public void ReadString(out string value)
         {
             value = null;
-            this.ReadUInt32(out var length);
+            UInt32 length;
+            this.ReadUInt32(out length);
             if (this.ReadError || this.payload.Length - this.offset < length)
             {
                 this.ReadError = true;

@@ -20,7 +20,10 @@ namespace Intel.AppFramework.Protocol
         /// <summary>
         /// The payload written so far
         /// </summary>
-        public byte[] Data => this.stream.ToArray();
+        public byte[] Data
+        {
+            get { return this.stream.ToArray(); }
+        }
 
         public void WriteInt32(Int32 value)
         {

@@ -6,12 +6,11 @@ namespace BravaRex.HardwareAccessInterfaces
 {
     /// <summary>
     /// ATA drives and their fields over the ATA service; the field table follows the ATA command set
-    /// (IDENTIFY DEVICE words, the general purpose log directory).
+    /// (IDENTIFY DEVICE words).
     /// </summary>
     public class AtaAccess : IAtaAccess
     {
         private const byte IdentifyDevice = 0xEC;
-        private const byte ReadLogExt = 0x2F;
 
         private static readonly Dictionary<AtaFieldId, AtaFieldInfo> Fields = new Dictionary<AtaFieldId, AtaFieldInfo>
         {
@@ -20,9 +19,6 @@ namespace BravaRex.HardwareAccessInterfaces
             { AtaFieldId.Firmware, Field(IdentifyDevice, 0, 46, 8) },
             { AtaFieldId.DriveModel, Field(IdentifyDevice, 0, 54, 40) },
             { AtaFieldId.Supports48Bit, Field(IdentifyDevice, 0, 167, 1) },
-
-            // Log address 0 (the directory): the page count of log 04h (device statistics).
-            { AtaFieldId.LogDirectory, Field(ReadLogExt, 0, 8, 2) },
         };
 
         private readonly IAtaService ataService;

@@ -16,17 +16,29 @@ namespace BravaRex.XtuApplication
 
         public void RaiseServiceShutDown()
         {
-            this.OnServiceShutDown?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = this.OnServiceShutDown;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
 
         public void RaiseSystemEnteringSuspend()
         {
-            this.OnSystemEnteringSuspend?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = this.OnSystemEnteringSuspend;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
 
         public void RaiseSystemResumingFromSuspend()
         {
-            this.OnSystemResumingFromSuspend?.Invoke(this, EventArgs.Empty);
+            EventHandler handler = this.OnSystemResumingFromSuspend;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
     }
 }

@@ -68,7 +68,7 @@ namespace BravaRex.XtuApplication
                 case ProcessorFamily.Haswell:
                     return HaswellMaxRatio;
                 default:
-                    return decimal.MaxValue;
+                    return -1;
             }
         }
     }

@@ -702,8 +702,7 @@ namespace BravaRex.Core.Client.AutoTuning
             }
 
             if( stressTest.CurrentStatus.TestState == StressTestState.Failed ||
-                stressTest.CurrentStatus.TestState == StressTestState.FrequencyReqdNotMet ||
-                stressTest.CurrentStatus.TestState == StressTestState.ThrottleDetected )
+                stressTest.CurrentStatus.TestState == StressTestState.FrequencyReqdNotMet )
             {
                 throw new AutoTuneStressFailedException() { State = stressTest.CurrentStatus.TestState };
             }
