@@ -23,12 +23,16 @@ namespace Xtu.Tests
             this.client.Close();
         }
 
-        private static ClientLibrary Run()
+        /// <summary>
+        /// Registers and starts the client library over the sample as the UI host does; every client-side test class
+        /// starts its run here.
+        /// </summary>
+        internal static ClientLibrary Run()
         {
             IoC.Reset();
             var client = new ClientLibrary();
-            client.Initialize(true, SamplePath);
             IoC.RegisterInstance<IClientLibrary>(client);
+            client.Initialize(true, SamplePath);
             return client;
         }
 

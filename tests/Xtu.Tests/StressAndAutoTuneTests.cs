@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using BravaRex.Common;
@@ -18,14 +17,7 @@ namespace Xtu.Tests
     [Collection("IoC")]
     public class StressAndAutoTuneTests : IDisposable
     {
-        private readonly ClientLibrary client = new ClientLibrary();
-
-        public StressAndAutoTuneTests()
-        {
-            IoC.Reset();
-            this.client.Initialize(true, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml"));
-            IoC.RegisterInstance<IClientLibrary>(this.client);
-        }
+        private readonly ClientLibrary client = ClientLibraryTests.Run();
 
         public void Dispose()
         {

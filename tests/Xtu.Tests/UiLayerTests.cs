@@ -18,25 +18,11 @@ namespace Xtu.Tests
     [Collection("IoC")]
     public class UiLayerTests : IDisposable
     {
-        private static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml");
-
-        private ClientLibrary client = Run();
+        private ClientLibrary client = ClientLibraryTests.Run();
 
         public void Dispose()
         {
             this.client.Close();
-        }
-
-        /// <summary>
-        /// Registers and starts the client library as the UI host does.
-        /// </summary>
-        private static ClientLibrary Run()
-        {
-            IoC.Reset();
-            var client = new ClientLibrary();
-            IoC.RegisterInstance<IClientLibrary>(client);
-            client.Initialize(true, SamplePath);
-            return client;
         }
 
         [Fact]
@@ -178,7 +164,7 @@ namespace Xtu.Tests
             Assert.True(model.UpdateProfile(saved));
 
             this.client.Close();
-            this.client = Run();
+            this.client = ClientLibraryTests.Run();
             model = new Xtu3ProfilesModel(this.client);
             model.Initialize(file);
             SavedProfile kept = model.GetProfiles().Single(p => p.Id == id);
