@@ -190,6 +190,11 @@ namespace BravaRex.HardwareServices
                 structSize = 14;
                 Log.LogInformation("Using revision 1 header to write settings");
                 writeBuffer = CreateV1WriteRequest(writeBuffer);
+                if (writeBuffer == null)
+                {
+                    Log.LogError("Revision 1 settings could not be read so did not perform SMI write");
+                    return 1;
+                }
             }
 
             // 4 bytes for the revision
@@ -369,12 +374,16 @@ namespace BravaRex.HardwareServices
         /// V1 here to match the 2.0 format as expected by upper layers.
         /// </summary>
         /// <param name="inputBuffer">Buffer from 2.0 format from upper layers</param>
-        /// <returns>1.5 buffer format as expected by SMI V1 underneath</returns>
+        /// <returns>1.5 buffer format as expected by SMI V1 underneath, null when the current settings cannot be read</returns>
         private byte[] CreateV1WriteRequest(byte[] inputBuffer)
         {
             // Obtain the current settings as read from 1.5 SMI, there is not a 
             // way to write just the values supported in 1.5.  
             byte[] v1Settings = this.ReadValues(true);
+            if (v1Settings == null)
+            {
+                return null;
+            }
 
             // Modify these with the new values remapped to the V1 indican
             IEnumerable<SmiSettingEntry> v2Settings = SmiHardwareSerialization.FromReadValues(inputBuffer);
@@ -387,7 +396,7 @@ namespace BravaRex.HardwareServices
                 // skipping the 12 header bytes
                 uint v1Offset = mappedIndex * 2 + 12;
 
-                if (v1Offset + 1 <= v1Settings.Length)
+                if (v1Offset + sizeof(UInt16) <= v1Settings.Length)
                 {
                     UInt16 v1Value = (UInt16)v2Setting.SettingValue;
 
@@ -623,6 +632,7 @@ namespace BravaRex.HardwareServices
                     if (majorRevision >= 3)
                     {
                         Log.LogError("Invalid SMI Major version obtained");
+                        this.validHeader = false;
                         return false;
                     }
                 }
@@ -667,7 +677,7 @@ namespace BravaRex.HardwareServices
                         return SmiBiosError.Success;
                     }
 
-                    return SmiBiosError.Success;
+                    return SmiBiosError.UnknownError;
                 }
             }
             catch (Exception ex)

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using BravaRex.Common;
 using BravaRex.Common.Privileges;
@@ -109,6 +111,16 @@ namespace Xtu.Tests
 
             byte[] read = AcpiHardwareSerialization.ToReadBiosSetting(new AcpiBiosRead { ErrorCode = 1, CurrentValue = 0x20 });
             Assert.Equal(new byte[] { 1, 0, 0, 0, 0x20, 0, 0, 0 }, read);
+        }
+
+        [Fact]
+        public void MailboxReadThatDoesNotCompleteIsAnError()
+        {
+            // Over the sample's MSRs the mailbox register reads back the command, so its command byte stands as a completion code other than Pass.
+            var msrs = new BasicSystemSimulator();
+            Assert.True(msrs.Load(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Xtu_Simulation.xml"))));
+
+            Assert.Throws<DriverAccessException>(() => new OcMailboxService(null, msrs).ReadMailbox(new MailboxData { Command = 0x10, Param1 = 1 }));
         }
 
         [Fact]

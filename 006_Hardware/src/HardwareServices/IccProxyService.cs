@@ -114,6 +114,11 @@ namespace BravaRex.HardwareServices
                     Log.LogError(ex);
                     throw;
                 }
+
+                if (status != IccLibStatus.SUCCESS)
+                {
+                    throw new System.InvalidOperationException(string.Format("Failed IccLibSetCurrentClockSettings: {0}", status));
+                }
             }
             else
             {

@@ -34,7 +34,7 @@ namespace BravaRex.HardwareServices
                         {
                             uint ioctl = DriverHelpers.CreateCode(2049u);
                             long output = 0;
-                            long result = 0;
+                            long result = -1;
                             try
                             {
                                 result = biosDriver.DeviceIoControl(ioctl, out output);

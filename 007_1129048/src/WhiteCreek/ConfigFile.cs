@@ -124,7 +124,14 @@ namespace Intel.AppFramework.WhiteCreek
                     {
                         // Its not in the configuration file yet - add it and use the default
                         configFile.AppSettings.Settings.Add(settingKey, defaultValue);
-                        SaveConfigurationFile();
+                        try
+                        {
+                            SaveConfigurationFile();
+                        }
+                        catch (Exception ex)
+                        {
+                            Trace.TraceError("Error persisting setting {0} to value {1} - Exception Caught {2}", settingKey, defaultValue, ex.ToString());
+                        }
                     }
 
                     returnValue = configFile.AppSettings.Settings[settingKey].Value;

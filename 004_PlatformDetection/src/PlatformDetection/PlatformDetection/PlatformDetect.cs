@@ -109,7 +109,7 @@ namespace PlatformDetection
 
         // WMI Namespace to Query -- http://msdn.microsoft.com/en-us/library/dd834123%28VS.85%29.aspx
 
-        private const string WmiNamespace = @"\\root\cimv2";
+        private const string WmiNamespace = @"root\cimv2";
 
         // WMI Query string to search for hardware data -- http://msdn.microsoft.com/en-us/library/aa394353%28VS.85%29.aspx
 

@@ -50,6 +50,10 @@ namespace BravaRex.HardwareServices
                 {
                     ulong rawSubmitCommand = BitConverter.ToUInt64(StructSerializer.RawSerialize(command), 0);
                     mrValue = SubmitMailboxCommand(rawSubmitCommand);
+                    if (mrValue.CompletionCode != (uint)MailboxCompletionCode.Pass)
+                    {
+                        throw new DriverAccessException("OC_MAILBOX read did not complete successfully");
+                    }
                 }
             }
             catch (Exception e)
@@ -152,7 +156,7 @@ namespace BravaRex.HardwareServices
                 {
                     readyBusyBit = ReadBusyBit.Busy;
 
-                    readyBusyBitPollThread = new Thread(PollReadyBusyBit);
+                    readyBusyBitPollThread = new Thread(PollReadyBusyBit) { IsBackground = true };
                     Init();
                 }
 
@@ -174,6 +178,11 @@ namespace BravaRex.HardwareServices
                     {
                         Log.LogError(e);
                         throw new DriverAccessException("ThreadInterruptedException in OcMailboxService waiting for ReadyBusy bit to be set to 0.");
+                    }
+
+                    if (readyBusyBit == ReadBusyBit.Busy)
+                    {
+                        throw new DriverAccessException("Timed out in OcMailboxService waiting for ReadyBusy bit to be set to 0.");
                     }
                 }
             }
@@ -279,8 +288,14 @@ namespace BravaRex.HardwareServices
             }
             catch (Exception e)
             {
-                Log.LogError(e);
-                throw new DriverAccessException("Exception thrown in working thread while trying to poll the OC_MAILBOX ReadyBust bit.");
+                Log.LogError(e, "Exception thrown in working thread while trying to poll the OC_MAILBOX ReadyBust bit.");
+
+                // Polling has ended: the mailbox counts as busy until the next wait starts polling again.
+                lock (this)
+                {
+                    readyBusyBit = ReadBusyBit.Busy;
+                    readyBusyBitPollThread = null;
+                }
             }
         }
 

@@ -121,9 +121,9 @@ namespace BravaRex.HardwareServices
             // always register the interop wrapper
             IoC.RegisterSingleton<INativeMethodsWrapper, NativeMethodsWrapper>();
 
-            // Connect to the driver object only if we aren't simulating both the msr & smi
+            // Connect to the driver object only if we aren't simulating all of the msr, smi, oc mailbox, mch & pci
 
-            if (!simMsr || !simSmi)
+            if (!simMsr || !simSmi || !simOcMailbox || !simMch || !simPci)
             {
                 biosDriver = ConnectIocBiosDriver();
             }

@@ -62,7 +62,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
             set
             {
                 this.addressStr = value;
-                this.ActualAddress = HexConverter.ToULong(value);
+                this.ActualAddress = HexConverter.ToULong(string.IsNullOrEmpty(value) ? value : "0x" + value);
             }
         }
 
@@ -85,7 +85,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
             set
             {
                 this.valueStr = value;
-                this.ActualValue = HexConverter.ToULong(value);
+                this.ActualValue = HexConverter.ToULong(string.IsNullOrEmpty(value) ? value : "0x" + value);
             }
         }
 

@@ -222,6 +222,12 @@ namespace BravaRex.HardwareServices
                 record.ReturnValue = BitConverter.GetBytes(returnValue);
                 record.ErrorCode = errorCode;
             }
+            catch (DriverAccessException dae)
+            {
+                record.StatusCode = dae.StatusCode;
+                record.ExceptionThrown = dae;
+                throw;
+            }
             catch (Exception ex)
             {
                 record.ExceptionThrown = ex;

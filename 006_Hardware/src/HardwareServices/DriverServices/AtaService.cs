@@ -166,6 +166,7 @@ namespace BravaRex.HardwareServices
                         else
                         {
                             Log.LogError("A drive with serial number {0} has already been added.", mfr);
+                            fileHandle.Close();
                         }
                     }
                     else

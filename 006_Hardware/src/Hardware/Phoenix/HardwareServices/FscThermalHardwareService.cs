@@ -58,6 +58,7 @@ namespace BravaRex.HardwareServices
             {
                 Log.LogError(e, "Caught exception during FCS Thermal Hardware service initialization - disabling support");
                 sensorData.Clear();
+                controllerData.Clear();
                 supported = false;
             }
         }

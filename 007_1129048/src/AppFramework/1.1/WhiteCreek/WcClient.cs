@@ -267,14 +267,18 @@ namespace Intel.AppFramework.WhiteCreek
         public void Disconnect()
         {
             Trace.TraceInformation("WcClient->Disconnect");
-            if (this.closed)
+            lock (this.synchLock)
             {
-                return;
+                if (this.closed)
+                {
+                    return;
+                }
+
+                this.closed = true;
             }
 
             try
             {
-                this.closed = true;
                 this.connection.SetAuthorizationListener(null);
                 this.connection.Close();
 
@@ -529,10 +533,9 @@ namespace Intel.AppFramework.WhiteCreek
                     // If we have not read all of the data we wanted to yet, continue to read until the buffer is full.
                     if (!fullReadComplete)
                     {
-                        this.dataStream.BeginRead(this.readBuffer, (this.readDataOffset + bytesRead), (this.readBuffer.Length - (this.readDataOffset + bytesRead)),
-                                                    this.ProcessAsynchRead, null);
-    
                         this.readDataOffset += bytesRead;
+                        this.dataStream.BeginRead(this.readBuffer, this.readDataOffset, (this.readBuffer.Length - this.readDataOffset),
+                                                    this.ProcessAsynchRead, null);
                         return;
                     }
 
@@ -550,8 +553,8 @@ namespace Intel.AppFramework.WhiteCreek
                             this.readDataOffset = 0;
 
                             this.readBuffer = new byte[payloadLength];
-                            this.dataStream.BeginRead(this.readBuffer, 0, this.readBuffer.Length, this.ProcessAsynchRead, null);
                             this.readingPayload = true;
+                            this.dataStream.BeginRead(this.readBuffer, 0, this.readBuffer.Length, this.ProcessAsynchRead, null);
 
                             return;
                         }

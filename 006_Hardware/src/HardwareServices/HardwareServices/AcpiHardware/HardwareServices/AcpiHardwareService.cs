@@ -69,6 +69,7 @@ namespace BravaRex.HardwareServices
                         {
                             // Make a best-effort to get some data from the raw interface.
                             this.GetRawAvailableControls(capacity, out errorCode, out outBuffer);
+                            return;
                         }
 
                         throw new DriverAccessException(String.Format("GetAvailableControls failed with driver status code {0}", status), status);
@@ -115,6 +116,7 @@ namespace BravaRex.HardwareServices
                         {
                             // Make a best-effort to get some data from the raw interface.
                             this.GetRawSupportedDiscreteValues(implementationType, capacity, out errorCode, out outBuffer);
+                            return;
                         }
 
                         throw new DriverAccessException(String.Format("GetSupportedDiscreteValues failed with driver status code {0}", status), status);
@@ -161,6 +163,7 @@ namespace BravaRex.HardwareServices
                         {
                             // Make a best-effort to get some data from the raw interface.
                             this.GetRawXmpData(profileId, capacity, out errorCode, out outBuffer);
+                            return;
                         }
 
                         throw new DriverAccessException(String.Format("GetXmpData failed with driver status code {0}", status), status);

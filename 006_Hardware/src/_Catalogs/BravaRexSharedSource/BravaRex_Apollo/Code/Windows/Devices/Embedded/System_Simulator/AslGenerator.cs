@@ -412,7 +412,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
             result += "Method(CDRD, 0x1, Serialized, 0, PkgObj, IntObj)" + newline;
             result += "{" + newlineTab;
 
-            foreach (var bios in this.biosData)
+            foreach (var bios in this.biosData ?? new List<BiosDeviceInput>())
             {
                 if (bios.Flags == 1u)
                 {
@@ -442,7 +442,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
 
             result += "Method(CDWR, 0x2, Serialized, 0, PkgObj, {IntObj, IntObj})" + newline;
             result += "{" + newlineTab;
-            foreach (var bios in this.biosData)
+            foreach (var bios in this.biosData ?? new List<BiosDeviceInput>())
             {
                 if (bios.Flags == 1u)
                 {
