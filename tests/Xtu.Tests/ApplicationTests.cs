@@ -51,6 +51,18 @@ namespace Xtu.Tests
             public WriteResult Write(uint controlId, decimal value) => WriteResult.Success;
         }
 
+        /// <summary>
+        /// A monitoring device that cannot start its monitors.
+        /// </summary>
+        class MonitorsThatCannotStart : IHardwareMonitorAccess
+        {
+            public IEnumerable<HardwareMonitorData> AvailableMonitors => new HardwareMonitorData[0];
+            public bool MonitorsReady => false;
+            public decimal GetMonitorCurrentValue(uint monitorId) => 0;
+            public void StartMonitors() => throw new InvalidOperationException("no monitors");
+            public void StopMonitors() { }
+        }
+
         static TuningAggregation Aggregate(ProcessorFamily family, ApplicationPersistenceDevice persistence)
         {
             var aggregation = new TuningAggregation(new ControlFilter(new Platform { ProcessorFamily = family }));
@@ -68,6 +80,14 @@ namespace Xtu.Tests
             Assert.True(aggregation.Write(ControlId.CORE_FACTOR, 40, false));
             Assert.Equal(40, aggregation.TuningControls.Single().Active);
             Assert.Empty(persistence.PlatformChanges);
+        }
+
+        [Fact]
+        public void UnknownProcessorFamilyKeepsTheTurboRatioValues()
+        {
+            var aggregation = Aggregate(ProcessorFamily.Unknown, new ApplicationPersistenceDevice());
+
+            Assert.Equal(16, aggregation.TuningControls.Single().SupportedValues.Count());
         }
 
         /// <summary>
@@ -162,6 +182,47 @@ namespace Xtu.Tests
                 Assert.Equal(12, Control(ControlId.MEM_FACTOR).Active);
                 Propose(true, ControlId.RatioProcessorCoreMax, original);
                 IoC.Resolve<ITuning>().ActivateChanges(false);
+            }
+        }
+
+        [Fact]
+        public void MonitoringIsNotRunningOnceDisposedOrWhenADeviceCannotStart()
+        {
+            using (Start())
+            {
+                var monitoring = (XtuMonitoring)IoC.Resolve<IMonitoring>();
+                monitoring.Start();
+                monitoring.Dispose();
+                Assert.False(monitoring.IsRunning);
+
+                var failing = new XtuMonitoring(IoC.Resolve<IServiceStateNotification>(), IoC.Resolve<ITuning>());
+                failing.Initialize(new IHardwareMonitorAccess[] { new MonitorsThatCannotStart() });
+                failing.Start();
+                Assert.False(failing.IsRunning);
+            }
+        }
+
+        [Fact]
+        public void ResumeProposesAgainOnlyWhatTheLastSuspendSaved()
+        {
+            using (CoreServer server = Start())
+            {
+                decimal boot = Control(ControlId.RatioProcessorCoreMax).AtBoot;
+                Propose(true, ControlId.RatioProcessorCoreMax, boot + 2);
+                Assert.True(IoC.Resolve<ITuning>().ActivateChanges(false));
+                Propose(true, ControlId.UNCORE_PERFORMANCE_RATIO, 40);
+                server.Suspend();
+                server.Resume();
+                Assert.Equal(40, Control(ControlId.UNCORE_PERFORMANCE_RATIO).Proposed);
+
+                // Back at the boot values, the next suspend has nothing to roll back and saves nothing.
+                IList<TuningProposalResult> delta;
+                IoC.Resolve<ITuning>().DiscardChanges(out delta);
+                Propose(true, ControlId.RatioProcessorCoreMax, boot);
+                Assert.True(IoC.Resolve<ITuning>().ActivateChanges(false));
+                server.Suspend();
+                server.Resume();
+                Assert.Equal(Control(ControlId.UNCORE_PERFORMANCE_RATIO).Active, Control(ControlId.UNCORE_PERFORMANCE_RATIO).Proposed);
             }
         }
 

@@ -207,12 +207,13 @@ namespace Xtu3ServiceLayer
             {
                 foreach (HardwareItem hardwareItem in profile.Hardware)
                 {
+                    string value = hardwareItem.Value;
                     if (hardwareItem.Name.EndsWith(" Date"))
                     {
                         DateTime dateTime = Convert.ToDateTime(hardwareItem.Value, CultureInfo.CurrentCulture);
-                        hardwareItem.Value = dateTime.ToString("d", new CultureInfo("en-US"));
+                        value = dateTime.ToString("d", new CultureInfo("en-US"));
                     }
-                    ClientTuningProfile.HardwareSetting partialResult = new ClientTuningProfile.HardwareSetting(hardwareItem.Name, hardwareItem.Value, hardwareItem.Category, hardwareItem.Id);
+                    ClientTuningProfile.HardwareSetting partialResult = new ClientTuningProfile.HardwareSetting(hardwareItem.Name, value, hardwareItem.Category, hardwareItem.Id);
                     partialResult.ProfileId = convertedProfile.Id;
                     convertedProfile.HardwareSettings.Add(partialResult);
                 }

@@ -110,11 +110,17 @@ namespace BravaRex.XtuApplication
         }
 
         /// <summary>
-        /// Gets current values.
+        /// Gets a copy of the current values.
         /// </summary>
         public Dictionary<uint, decimal> CurrentValues
         {
-            get { return this.curValues; }
+            get
+            {
+                lock (this.curValues)
+                {
+                    return new Dictionary<uint, decimal>(this.curValues);
+                }
+            }
         }
 
         /// <summary>
@@ -251,6 +257,12 @@ namespace BravaRex.XtuApplication
             catch (Exception e)
             {
                 Log.LogError(e, "Failed to start monitoring.");
+
+                // The monitoring thread did not start.
+                lock (this.synchLock)
+                {
+                    this.runThread = null;
+                }
             }
         }
 
@@ -307,6 +319,9 @@ namespace BravaRex.XtuApplication
                 if (disposing)
                 {
                     // Free managed resources
+                    this.serviceStateNotifier.OnSystemEnteringSuspend -= this.OnSystemEnteringSuspend;
+                    this.serviceStateNotifier.OnSystemResumingFromSuspend -= this.OnSystemResumingFromSuspend;
+                    this.Stop();
                     this.monitorRunEvent.Close();
                 }
 
@@ -384,7 +399,11 @@ namespace BravaRex.XtuApplication
                                 {
                                     if (curAccess.MonitorsReady)
                                     {
-                                        this.curValues[monitor.MonitorId] = this.GetValue(monitor.MonitorId, curAccess);
+                                        decimal value = this.GetValue(monitor.MonitorId, curAccess);
+                                        lock (this.curValues)
+                                        {
+                                            this.curValues[monitor.MonitorId] = value;
+                                        }
                                     }
                                 }
                             }

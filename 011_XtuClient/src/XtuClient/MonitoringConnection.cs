@@ -61,6 +61,12 @@ namespace BravaRex.Core.Client
             {
                 Log.LogError(e, "Exception occurred attempting to connect to XTU monitoring server");
             }
+
+            var channel = theService as ICommunicationObject;
+            if (channel != null)
+            {
+                channel.Abort();
+            }
         }
 
         /// <summary>

@@ -159,6 +159,7 @@ namespace BravaRex.Core.Client
                 Log.LogError(e, "Exception occurred attempting to connect to XTU server");
             }
 
+            ((ICommunicationObject)theService).Abort();
             return null;
         }
 

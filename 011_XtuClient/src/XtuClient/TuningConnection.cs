@@ -168,7 +168,7 @@ namespace BravaRex.Core.Client
         }
 
         /// <summary>
-        /// Disconnects and closes the named pipe channel.
+        /// Disconnects and closes the named pipe channel and its factory.
         /// </summary>
         public void Close()
         {
@@ -188,6 +188,11 @@ namespace BravaRex.Core.Client
             }
 
             this.tuningConnection = null;
+            if (this.tuningChannelFactory != null)
+            {
+                this.tuningChannelFactory.Abort();
+                this.tuningChannelFactory = null;
+            }
         }
 
         /// <summary>
@@ -269,6 +274,7 @@ namespace BravaRex.Core.Client
                 Log.LogError(e, "Exception occurred attempting to connect to XTU tuning server");
             }
 
+            ((ICommunicationObject)theService).Abort();
             return null;
         }
     }

@@ -375,6 +375,10 @@ namespace BravaRex.XtuApplication
                 this.persistenceDevice.ClearChanges();
             }
 
+            //// The saved proposal belongs to this resume only.
+
+            this.savedProposal = null;
+
             //// Restore writes to the database, and ensure that our state in the database gets propagated.
 
             this.persistenceDevice.UnlockWriteChanges();

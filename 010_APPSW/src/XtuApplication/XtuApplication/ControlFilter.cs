@@ -68,7 +68,7 @@ namespace BravaRex.XtuApplication
                 case ProcessorFamily.Haswell:
                     return HaswellMaxRatio;
                 default:
-                    return -1;
+                    return decimal.MaxValue;
             }
         }
     }

@@ -240,7 +240,7 @@ namespace BravaRex.Core.Client.AutoTuning
                     State = progress.State.ToString(),
                     Step = progress.Step.ToString(),
                     StepNumber = progress.StepNumber,
-                    EventTime = progress.EventTime.ToString(),
+                    EventTime = progress.EventTime.ToString("o", System.Globalization.CultureInfo.InvariantCulture),
                     TuningValue = progress.TuningValue.ToString(),
                     StressState = progress.StressState.ToString(),
                     Multiplier = progress.Multiplier.ToString(),
@@ -262,7 +262,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 {
                     SessionId = record.SessionId,
                     Message = record.Message,
-                    EventTime = Convert.ToDateTime(record.EventTime),
+                    EventTime = DateTime.Parse(record.EventTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind),
                     StepNumber = record.StepNumber,
                     State = (AutoTuneState)Enum.Parse(typeof(AutoTuneState), record.State),
                     Step = (AutoTuneStep)Enum.Parse(typeof(AutoTuneStep), record.Step),

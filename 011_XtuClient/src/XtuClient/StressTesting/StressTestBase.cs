@@ -254,6 +254,11 @@ namespace BravaRex.Core.Client.StressTesting
                 // It has just exited.
             }
 
+            if (this.process != null)
+            {
+                this.process.Dispose();
+            }
+
             Log.LogInformation("Stress test ended: {0} after {1}, {2} results passed, highest frequency {3} MHz", state, this.elapsedAtEnd, this.resultsPassed, this.highestFrequency);
         }
     }

@@ -105,6 +105,7 @@ namespace BravaRex.Core.Client.StressTesting
             catch (Exception e)
             {
                 Log.LogError(e, "Exception getting number of cores");
+                this.numLogicalCores = 4;
             }
         }
 

@@ -323,6 +323,7 @@ namespace BravaRex.Core.Client.AutoTuning
                             SessionId = CurrentSessionId,
                             Message = "Default profile cannot be proposed"
                         } );
+                        State = AutoTuneState.Error;
                         return false;
                     }
                 }

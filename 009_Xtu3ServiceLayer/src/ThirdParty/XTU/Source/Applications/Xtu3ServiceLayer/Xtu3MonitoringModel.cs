@@ -257,13 +257,14 @@ namespace Xtu3ServiceLayer
 
         public void Stop()
         {
-            if (!this.threadRunning || this.pollingThread == null)
+            Thread thread = this.pollingThread;
+            if (!this.threadRunning || thread == null)
             {
                 return;
             }
 
             this.threadRunning = false;
-            this.pollingThread.Join();
+            thread.Join();
             this.pollingThread = null;
 
             if (this.OnMonitorDataChanged != null)
@@ -542,6 +543,11 @@ namespace Xtu3ServiceLayer
                     Logging.LogException(exp);
                     memoryEnabled = false;
                 }
+            }
+
+            if (this.memoryCounter != null)
+            {
+                this.memoryCounter.Dispose();
             }
         }
     }

@@ -307,8 +307,8 @@ namespace Xtu3ServiceLayer
 
         private static TuningValue CreateTuningValue(decimal value, string units, string enumeration, decimal ratio, uint trailLength)
         {
-            // correctly scale the value - client will send reduced value
-            if (ratio != 0)
+            // correctly scale the value - client will send reduced value; the auto value stays as it is
+            if (ratio != 0 && value != Decimal.MaxValue)
                 value *= ratio;
 
             string display = value.ToString("G29");
@@ -528,7 +528,7 @@ namespace Xtu3ServiceLayer
                 newControl.IsRebootRequired = control.RequiresReboot;
 
                 newControl.PossibleValues = new List<TuningValue>();
-                control.SupportedValues.ForEach(p => newControl.PossibleValues.Add(CreateTuningValue(p, units, enumeration, control.Ratio, newControl.TrailLength)));
+                (control.SupportedValues ?? new List<decimal>()).ForEach(p => newControl.PossibleValues.Add(CreateTuningValue(p, units, enumeration, control.Ratio, newControl.TrailLength)));
 
                 // safety check that any on/off control has exactly two posssible values set for it.
                 if (newControl.ControlType == ControlType.Toggle &&
@@ -634,7 +634,7 @@ namespace Xtu3ServiceLayer
                             decimal value;
                             if (decimal.TryParse(curItem.Value, out value))
                             {
-                                if (control.ActiveValue.Value != value)
+                                if (control.ActiveValue.Value != CreateTuningValue(value, control.Units, control.Enumeration, control.Ratio, control.TrailLength).Value)
                                 {
                                     unappliedControlIds.Add(curItem.Id);
                                 }

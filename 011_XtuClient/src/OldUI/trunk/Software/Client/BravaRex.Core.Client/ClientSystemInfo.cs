@@ -31,7 +31,7 @@ namespace BravaRex.Core.Client
                 items.Add(new ClientSystemInfoItem("Memory", "MemoryDefault Speed" + bank, "Default Speed", GetSystemInfoProperty(memoryObjects, "Speed", bank) + " MHz", string.Empty, bank + 1, 3));
 
                 string capacity = GetSystemInfoProperty(memoryObjects, "Capacity", bank);
-                ulong capacityValue = Convert.ToUInt64(capacity);
+                ulong capacityValue = string.IsNullOrEmpty(capacity) ? 0 : Convert.ToUInt64(capacity);
                 totalMemory += capacityValue;
 
                 items.Add(new ClientSystemInfoItem("Memory", "MemoryCapacity" + bank, "Capacity", WmiMemoryFormatter(capacity), string.Empty, bank + 1, 4));
