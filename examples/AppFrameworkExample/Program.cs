@@ -37,7 +37,7 @@ namespace AppFrameworkExample
                 Console.WriteLine("PC: the device asks for the interface content");
                 var script = new ContentFile { FileName = "ui.js", Content = Encoding.UTF8.GetBytes("function showStatus(s) { document.getElementById('status').textContent = s; }") };
                 c.SendInterfaceContent("<html><script src=\"ui.js\"></script><p id=\"status\"></p><button onclick=\"invoke('applyProfile')\">Apply</button></html>", new[] { script });
-                c.InvokeScript("showStatus('Connected to XTU')");
+                c.InvokeScript("showStatus('Connected to XTU'); invoke('scriptDone')");
             };
             client.ReceivedInvokeRequest += (c, arguments) =>
             {

@@ -82,7 +82,7 @@ namespace BravaRex.Core
             {
                 this.server.Suspend();
             }
-            else if (powerStatus == PowerBroadcastStatus.ResumeSuspend)
+            else if (powerStatus == PowerBroadcastStatus.ResumeAutomatic)
             {
                 this.server.Resume();
             }

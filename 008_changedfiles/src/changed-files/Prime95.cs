@@ -15,7 +15,10 @@ namespace Prime95
         public static Prime95 Initialize(ThreadCompletedDelegate CompletedHandler)
         {
             if (Singleton != null)
+            {
+                Singleton.OutputEvent.Prime95CompletedEvent += CompletedHandler;
                 return Singleton;
+            }
 
             Singleton = new Prime95();
 

@@ -94,7 +94,10 @@ namespace BravaRex.Core
         {
             try
             {
-                return !Process.GetProcessById(processId).HasExited;
+                using (Process process = Process.GetProcessById(processId))
+                {
+                    return !process.HasExited;
+                }
             }
             catch (ArgumentException)
             {
