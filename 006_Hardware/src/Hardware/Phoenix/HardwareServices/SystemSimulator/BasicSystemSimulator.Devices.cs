@@ -357,7 +357,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
                 }
                 else
                 {
-                    rows.ForEach(r => r.Value = "0x" + input.ToString("X"));
+                    rows.ForEach(r => r.Value = input.ToString("X"));
                 }
 
                 return 0;
