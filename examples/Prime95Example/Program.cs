@@ -4,7 +4,7 @@ using Prime95States = Prime95.Prime95.Prime95States;
 
 namespace Prime95Example
 {
-    /// <summary>Runs the Prime95 benchmark through the 008 wrapper, then starts it again and stops it.</summary>
+    /// <summary>Runs the Prime95 benchmark through the Prime95 wrapper, then starts it again and stops it.</summary>
     public static class Program
     {
         public static void Main()

@@ -1,5 +1,5 @@
 // Stand-in for the Prime95 engine "Module1": the native Prime95 code that was linked into the
-// original mixed-mode wrapper assembly, with only the members 008_changedfiles/Prime95.cs uses.
+// original mixed-mode wrapper assembly, with only the members Prime95/Prime95.cs uses.
 // It reads this machine's processor and memory facts (/proc/cpuinfo, /proc/meminfo, the sysfs
 // cache size, Environment.ProcessorCount). Its benchmark runs on one worker thread per logical
 // CPU, times real complex FFTs (forward and inverse, checked for round-off) of a size that fits
