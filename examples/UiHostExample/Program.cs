@@ -13,7 +13,7 @@ namespace UiHostExample
     using Xtu3ServiceLayer;
 
     /// <summary>
-    /// Plays the UI host of the 009 models: registers and starts the client library in direct-connect mode over the
+    /// Plays the UI host of the Xtu3ServiceLayer models: registers and starts the client library in direct-connect mode over the
     /// simulation file given on the command line, then runs the commands typed on standard input, one model call each.
     /// </summary>
     public static class Program

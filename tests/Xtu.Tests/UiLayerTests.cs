@@ -13,7 +13,7 @@ using Xunit;
 namespace Xtu.Tests
 {
     /// <summary>
-    /// The 009 models as the UI host uses them, over the client library in direct-connect mode and the sample simulation file.
+    /// The Xtu3ServiceLayer models as the UI host uses them, over the client library in direct-connect mode and the sample simulation file.
     /// </summary>
     [Collection("IoC")]
     public class UiLayerTests : IDisposable
