@@ -1,5 +1,5 @@
 // Stand-in for the LINPACK benchmark executable (linpack_xeon64.exe) that the CPU and memory stress tests start
-// (011 TestLinPac). It reads the input file that TestLinPac writes (two title lines, the number of problems, then one
+// (TestLinPac). It reads the input file that TestLinPac writes (two title lines, the number of problems, then one
 // row each of problem sizes, leading dimensions, trials and alignments), solves random dense systems of those sizes
 // by LU factorization with partial pivoting on OMP_NUM_THREADS threads, and prints one result line per trial:
 // "trial 1: n=4096 lda=4096 seconds=20.512 gflops=2.236 residual=0.0213 check=pass".

@@ -1,4 +1,4 @@
-// Stand-in for the stress program PerfTuneStressTest.exe that the memory and graphics stress tests start (011 MemoryTest,
+// Stand-in for the stress program PerfTuneStressTest.exe that the memory and graphics stress tests start (MemoryTest,
 // GraphicsTest). "MEM hh:mm:ss kilobytes" writes patterns over a buffer of that size and reads them back; "GFX hh:mm:ss"
 // draws frames of a fractal in software and compares each with the first. Until the time is up it prints one result
 // line per pass ("pass 3: mode=MEM pattern=0x5555555555555555 kb=409600 errors=0 check=pass"); exit code 1 on any error.
