@@ -56,7 +56,7 @@ namespace BravaRex.HardwareAccess
             {
                 this.iccService.SetRuntimeClockSetting(clock.IccClockId, (ulong)mapping.WriteFrequency);
                 this.ReadCurrent(clock);
-                return mapping.MatchFrequencies.Contains((decimal)clock.CurrentClockValue);
+                return mapping.MatchFrequencies.Contains(clock.CurrentClockValue);
             }
             catch (InvalidOperationException e)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BravaRex.Common;
 using BravaRex.HardwareAccess;
+using BravaRex.HardwareServices;
 
 namespace BravaRex.HardwareAccessInterfaces
 {
@@ -100,7 +101,7 @@ namespace BravaRex.HardwareAccessInterfaces
 
             MailboxFieldId field = Controls[controlId];
             uint code = this.mailboxAccess.WriteMailboxValue(field, ToHardware(this.mailboxAccess.GetFieldInfo(field), value));
-            if (code != 0)
+            if (code != (uint)MailboxCompletionCode.Pass)
             {
                 Log.LogError("OC mailbox write of control {0} = {1} completed with {2}", controlId, value, code);
                 return WriteResult.Failure;
