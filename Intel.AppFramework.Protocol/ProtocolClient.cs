@@ -141,7 +141,7 @@ namespace Intel.AppFramework.Protocol
             using (var writer = ProtocolPayloadWriter.Build())
             {
                 writer.WriteString(interfaceContent);
-                writer.WriteInt32((Int32)requiredFiles.Count());
+                writer.WriteInt32(requiredFiles.Count());
                 foreach (var file in requiredFiles)
                 {
                     // Send each file in turn

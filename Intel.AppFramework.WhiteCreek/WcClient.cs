@@ -37,32 +37,32 @@ namespace Intel.AppFramework.WhiteCreek
         {
             add
             {
-                var spinner2 = disconnected;
+                var current = disconnected;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref disconnected, (Action<IFrameworkClient>)System.Delegate.Combine(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref disconnected, (Action<IFrameworkClient>)System.Delegate.Combine(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
             remove
             {
-                var spinner2 = disconnected;
+                var current = disconnected;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref disconnected, (Action<IFrameworkClient>)System.Delegate.Remove(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref disconnected, (Action<IFrameworkClient>)System.Delegate.Remove(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
         }
@@ -72,67 +72,67 @@ namespace Intel.AppFramework.WhiteCreek
         {
             add
             {
-                var spinner2 = messageReceived;
+                var current = messageReceived;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref messageReceived, (Action<uint, byte[]>)System.Delegate.Combine(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref messageReceived, (Action<uint, byte[]>)System.Delegate.Combine(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
             remove
             {
-                var spinner2 = messageReceived;
+                var current = messageReceived;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref messageReceived, (Action<uint, byte[]>)System.Delegate.Remove(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref messageReceived, (Action<uint, byte[]>)System.Delegate.Remove(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
         }
 
-        private Action<IConnectingClient> paired = new Action<IConnectingClient>(v => { });
+        private Action<IConnectingClient> pairing = new Action<IConnectingClient>(v => { });
         public event Action<IConnectingClient> Pairing
         {
             add
             {
-                var spinner2 = paired;
+                var current = pairing;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref paired, (Action<IConnectingClient>)System.Delegate.Combine(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref pairing, (Action<IConnectingClient>)System.Delegate.Combine(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
             remove
             {
-                var spinner2 = paired;
+                var current = pairing;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref paired, (Action<IConnectingClient>)System.Delegate.Remove(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref pairing, (Action<IConnectingClient>)System.Delegate.Remove(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
         }
@@ -142,32 +142,32 @@ namespace Intel.AppFramework.WhiteCreek
         {
             add
             {
-                var spinner2 = connected;
+                var current = connected;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref connected, (Action<IFrameworkClient>)System.Delegate.Combine(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref connected, (Action<IFrameworkClient>)System.Delegate.Combine(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
             remove
             {
-                var spinner2 = connected;
+                var current = connected;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref connected, (Action<IFrameworkClient>)System.Delegate.Remove(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref connected, (Action<IFrameworkClient>)System.Delegate.Remove(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
         }
@@ -177,32 +177,32 @@ namespace Intel.AppFramework.WhiteCreek
         {
             add
             {
-                var spinner2 = completed;
+                var current = completed;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref completed, (Action<IConnectingClient>)System.Delegate.Combine(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref completed, (Action<IConnectingClient>)System.Delegate.Combine(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
             remove
             {
-                var spinner2 = completed;
+                var current = completed;
                 while (true)
                 {
-                    var spinner = spinner2;
-                    var spinner1 = Interlocked.CompareExchange(ref completed, (Action<IConnectingClient>)System.Delegate.Remove(spinner, value), spinner);
-                    if (spinner1 == spinner)
+                    var comparand = current;
+                    var original = Interlocked.CompareExchange(ref completed, (Action<IConnectingClient>)System.Delegate.Remove(comparand, value), comparand);
+                    if (original == comparand)
                     {
                         return;
                     }
 
-                    spinner2 = spinner1;
+                    current = original;
                 }
             }
         }
@@ -479,7 +479,7 @@ namespace Intel.AppFramework.WhiteCreek
             Trace.TraceInformation("WcClient - AuthListener OnPasscodeDisplay");
 
             this.AuthenticationKey = passcode;
-            ThreadPool.QueueUserWorkItem(state => this.paired(this));
+            ThreadPool.QueueUserWorkItem(state => this.pairing(this));
         }
 
         private void OnAuthFailed(AuthorizationError error)
@@ -499,7 +499,7 @@ namespace Intel.AppFramework.WhiteCreek
             Trace.TraceInformation("WcClient - AuthListener OnVisualPairing Event");
             this.AuthenticationKey = pairingData;
 
-            ThreadPool.QueueUserWorkItem(state => this.paired(this));
+            ThreadPool.QueueUserWorkItem(state => this.pairing(this));
         }
 
 #endregion
