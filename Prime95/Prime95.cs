@@ -26,8 +26,6 @@ namespace Prime95
             Singleton.OutputEvent.Prime95CompletedEvent += CompletedHandler;
             if (Singleton.m_thread != -1)
                 Singleton.m_thread = (int)(Module1.NUM_CPUS * Module1.CPU_HYPERTHREADS);
-            else
-                Singleton.m_thread = Singleton.m_thread;
             return Singleton;
         }
         /// <summary>
@@ -45,8 +43,6 @@ namespace Prime95
             Module1.nameAndReadIniFiles(-1);
             if (Singleton.m_thread != -1)
                 Singleton.m_thread = (int)(Module1.NUM_CPUS * Module1.CPU_HYPERTHREADS);
-            else
-                Singleton.m_thread = Singleton.m_thread;
             return Singleton;
         }
         public static Prime95 GetInstance()
@@ -62,19 +58,19 @@ namespace Prime95
             m_minfft = 8;
             m_maxfft = 4096;
             m_timefft = 15;
-            int m_physramtotal = (int) Module1.physical_memory();
+            int physRamTotal = (int) Module1.physical_memory();
 
-            if (m_physramtotal >= 2000)// cpu has at least 2.0GB of phys mem
+            if (physRamTotal >= 2000)// cpu has at least 2.0GB of phys mem
             {
                 m_blendmemory = (int)Module1.GetSuggestedMemory(1600);
                 m_in_place_fft = 0;
-            }else if (m_physramtotal >= 500) // cpu has at least .5GB of phys mem
+            }else if (physRamTotal >= 500) // cpu has at least .5GB of phys mem
             {
-                m_blendmemory = (int)Module1.GetSuggestedMemory((uint)m_physramtotal - 256);
+                m_blendmemory = (int)Module1.GetSuggestedMemory((uint)physRamTotal - 256);
                 m_in_place_fft = 0;
-            }else if (m_physramtotal >= 200) // cpu has at least 0.2GB of phys mem
+            }else if (physRamTotal >= 200) // cpu has at least 0.2GB of phys mem
             {
-                m_blendmemory = (int)Module1.GetSuggestedMemory((uint)m_physramtotal / 2);
+                m_blendmemory = (int)Module1.GetSuggestedMemory((uint)physRamTotal / 2);
 
                 m_in_place_fft = 1;
                 
@@ -111,8 +107,6 @@ namespace Prime95
         /// </summary>
         public void StopThreads()
         {
-            uint num_workers = Module1.WORKER_THREADS_ACTIVE;
-
             Module1.stop_workers_for_escape();
             m_state = Prime95States.STOPPED;
         }
@@ -169,14 +163,13 @@ namespace Prime95
         /// <returns></returns>
         public Prime95States GetState()
         {
-            bool xz = true;
             if (Module1.WORKER_THREADS_ACTIVE > 0)
                 return Prime95States.RUNNING;
-            else if(Module1.ThreadsFailed == xz)
+            else if(Module1.ThreadsFailed)
                 return Prime95States.FAILED;
-            else if(Module1.ThreadsPassed == xz)
+            else if(Module1.ThreadsPassed)
                 return Prime95States.PASSED;
-            else if(Module1.ThreadsStopped == xz)
+            else if(Module1.ThreadsStopped)
                 return Prime95States.STOPPED;
 
             

@@ -5,22 +5,22 @@ namespace Prime95
     public class Prime95Event
     {
         //Returns FFT Size and the Number of FFT iterations it did s_* = SmallFFt*, l_* = large FFT *
-        private ThreadOutputDelegate tst;
+        private ThreadOutputDelegate output;
         public event ThreadOutputDelegate Prime95OutputEvent
         {
             add
             {
-                tst += value;
+                output += value;
             }
             remove
             {
-                tst -= value;
+                output -= value;
             }
         }
         public void raise_Prime95OutputEvent(int ThreadNum, string OutPut)
         {
-            if (tst != null)
-                tst(ThreadNum, OutPut);
+            if (output != null)
+                output(ThreadNum, OutPut);
         }
         private ThreadCompletedDelegate completed;
         public event ThreadCompletedDelegate Prime95CompletedEvent
