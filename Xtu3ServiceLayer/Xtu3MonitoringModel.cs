@@ -377,7 +377,7 @@ namespace Xtu3ServiceLayer
             if (this.availableSystemMemory == 0)
             {
                 var systemInfo = new ComputerInfo();
-                this.availableSystemMemory = (decimal)(systemInfo.TotalPhysicalMemory / 1024 / 1024);
+                this.availableSystemMemory = systemInfo.TotalPhysicalMemory / 1024 / 1024;
             }
 
             memoryMonitor.HighDangerThreshold = this.availableSystemMemory;
@@ -465,8 +465,6 @@ namespace Xtu3ServiceLayer
                 allMonitors.Add(monitor.Id, monitor);
             }
             
-            var random = new Random((int)(DateTime.Now.Ticks));
-
             while (this.threadRunning)
             {
                 Thread.Sleep(1000);

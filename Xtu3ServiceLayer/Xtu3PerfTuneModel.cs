@@ -224,9 +224,9 @@ namespace Xtu3ServiceLayer
                         }
 
                         //Create TuningValue object and format as needed
-                        TuningValue autoDisableValue = CreateTuningValue(curItem.Value, control.Units, control.Enumeration, control.Ratio, control.TrailLength);
-                        control.ProposedValue = autoDisableValue;
-                        newProfile.ProposedValues.Add(new TuningItem(curItem.Id.ToString(), autoDisableValue, curItem.Enabled));
+                        TuningValue tuningValue = CreateTuningValue(curItem.Value, control.Units, control.Enumeration, control.Ratio, control.TrailLength);
+                        control.ProposedValue = tuningValue;
+                        newProfile.ProposedValues.Add(new TuningItem(curItem.Id.ToString(), tuningValue, curItem.Enabled));
                     }
                 }
 
@@ -339,7 +339,7 @@ namespace Xtu3ServiceLayer
             {
                 // if the control has an enumeration, then display the corresponding value
                 string[] enumValues = enumeration.Split('|');
-                if (value >= 0 && value < (decimal)enumValues.Length)
+                if (value >= 0 && value < enumValues.Length)
                 {
                     display = enumValues[(int)value];
                 }
@@ -515,7 +515,7 @@ namespace Xtu3ServiceLayer
                 // Our only "force" action for rebooting, a false "requiresReboot" means we
                 // should show the button to "Force Reboot" for any control that is currently
                 // pending a boot.  This should mean no controls will get "ErrorApply" state
-                if (!control.RequiresReboot && control.Id == 1)
+                if (!control.RequiresReboot && control.Id == ControlId.BclkFreq)
                 {
                     newControl.AllowForceReboot = true;
                 }
@@ -556,12 +556,12 @@ namespace Xtu3ServiceLayer
         /// Determines the number of decimal places in a given decimal value, up to
         /// the number of decimal places specified in the maximum.
         /// 
-        /// dhnt = 36.0    => 0
-        /// dhnt = 36.1    => 1
-        /// dhnt = 36.10   => 1
-        /// dhnt = 36.12   => 2
-        /// dhnt = 36.123  => 3
-        /// dhnt = 36.1234 => 4, 5, 6, 7 or 8
+        /// d = 36.0    => 0
+        /// d = 36.1    => 1
+        /// d = 36.10   => 1
+        /// d = 36.12   => 2
+        /// d = 36.123  => 3
+        /// d = 36.1234 => 4, 5, 6, 7 or 8
         /// </summary>
         /// <param name="d">value</param>
         /// <param name="max">maximum number of decimal places allowed</param>

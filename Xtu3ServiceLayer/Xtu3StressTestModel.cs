@@ -17,9 +17,7 @@ namespace Xtu3ServiceLayer
 
         public bool Initialize()
         {
-            IClientLibrary connection = IoC.Resolve<IClientLibrary>();
-
-            stressTesting = connection.StressTesting;
+            stressTesting = IoC.Resolve<IClientLibrary>().StressTesting;
 
             // There is a type mismatch between Services type and data class type
             foreach (StressTestInfo test in stressTesting.AvailableTests)

@@ -213,9 +213,9 @@ namespace Xtu3ServiceLayer
                         DateTime dateTime = Convert.ToDateTime(hardwareItem.Value, CultureInfo.CurrentCulture);
                         value = dateTime.ToString("d", new CultureInfo("en-US"));
                     }
-                    ClientTuningProfile.HardwareSetting partialResult = new ClientTuningProfile.HardwareSetting(hardwareItem.Name, value, hardwareItem.Category, hardwareItem.Id);
-                    partialResult.ProfileId = convertedProfile.Id;
-                    convertedProfile.HardwareSettings.Add(partialResult);
+                    ClientTuningProfile.HardwareSetting hardwareSetting = new ClientTuningProfile.HardwareSetting(hardwareItem.Name, value, hardwareItem.Category, hardwareItem.Id);
+                    hardwareSetting.ProfileId = convertedProfile.Id;
+                    convertedProfile.HardwareSettings.Add(hardwareSetting);
                 }
             }
 
@@ -225,17 +225,17 @@ namespace Xtu3ServiceLayer
                 ClientTuningControl clientTuningControl = availableControls.SingleOrDefault(p => p.Id.ToString() == control.ControlId);
                 if (clientTuningControl != null)
                 {
-                    ClientTuningProfile.ControlSetting rawProfile = new ClientTuningProfile.ControlSetting();
-                    rawProfile.Id = Convert.ToUInt32(control.ControlId);
-                    rawProfile.Name = clientTuningControl.Name;
-                    rawProfile.Value = control.ProposedValue.Value.ToString();
-                    rawProfile.Units = clientTuningControl.Units;
-                    rawProfile.Min = clientTuningControl.GetMinPossibleValue();
-                    rawProfile.Max = clientTuningControl.GetMaxPossibleValue();
-                    rawProfile.ReadOnly = clientTuningControl.ReadOnly;
-                    rawProfile.ControlType = clientTuningControl.ControlType;
-                    rawProfile.Category = clientTuningControl.Category;
-                    convertedProfile.ControlSettings.Add(rawProfile);
+                    ClientTuningProfile.ControlSetting rawSetting = new ClientTuningProfile.ControlSetting();
+                    rawSetting.Id = Convert.ToUInt32(control.ControlId);
+                    rawSetting.Name = clientTuningControl.Name;
+                    rawSetting.Value = control.ProposedValue.Value.ToString();
+                    rawSetting.Units = clientTuningControl.Units;
+                    rawSetting.Min = clientTuningControl.GetMinPossibleValue();
+                    rawSetting.Max = clientTuningControl.GetMaxPossibleValue();
+                    rawSetting.ReadOnly = clientTuningControl.ReadOnly;
+                    rawSetting.ControlType = clientTuningControl.ControlType;
+                    rawSetting.Category = clientTuningControl.Category;
+                    convertedProfile.ControlSettings.Add(rawSetting);
                 }
                 else
                 {
