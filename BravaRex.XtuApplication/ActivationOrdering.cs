@@ -18,15 +18,15 @@ namespace BravaRex.XtuApplication
         /// <returns>Control list ordered by Tuning service</returns>
         public IEnumerable<ProposableTuningControl> OrderActivation(IEnumerable<ProposableTuningControl> changeList)
         {
-            int greatId46 = changeList
+            int increasingPerformanceControls = changeList
                 .Where(v => ControlIdHelper.IsPerformanceControl(v.ControlId) && v.Proposed > v.Active).Count();
-            int smallId46 = changeList
+            int decreasingPerformanceControls = changeList
                 .Where(v => ControlIdHelper.IsPerformanceControl(v.ControlId) && v.Proposed < v.Active).Count();
 
             IOrderedEnumerable<ProposableTuningControl> sortList = changeList.OrderBy(v => v.ControlId >= 0 ? 0 : 1);
-            sortList = SortId(sortList, 46u, CountIncreasingId(changeList, 46u), 1);
+            sortList = SortId(sortList, ControlId.TURBO_VOLTAGE_OVERRIDE, CountIncreasingId(changeList, ControlId.TURBO_VOLTAGE_OVERRIDE), 1);
 
-            if (greatId46 > smallId46)
+            if (increasingPerformanceControls > decreasingPerformanceControls)
             {
                 sortList = sortList.ThenBy(v =>
                 {
@@ -42,7 +42,7 @@ namespace BravaRex.XtuApplication
                 sortList = sortList.ThenBy(v => ControlIdHelper.IsPerformanceControl(v.ControlId) ? 0 : 1);
             }
 
-            sortList = SortId(sortList, 1u, CountIncreasingId(changeList, 1u), 0);
+            sortList = SortId(sortList, ControlId.BclkFreq, CountIncreasingId(changeList, ControlId.BclkFreq), 0);
 
             return sortList;
         }

@@ -12,9 +12,6 @@ namespace BravaRex.XtuApplication
         static readonly decimal IvyBridgeMaxRatio = 63M;
         static readonly decimal HaswellMaxRatio = 80M;
 
-        const uint CpuAtomTurboRatioControlId = 63;
-        const uint PpmTurboOcSyncControlId = 72;
-
         readonly IPlatformInformation platformInfo;
 
         public ControlFilter(IPlatformInformation platformInformation)
@@ -30,7 +27,7 @@ namespace BravaRex.XtuApplication
             // Filter for XOC supported bins.
             if (this.platformInfo.NumAllowedOCTurboBins > -1)
             {
-                foreach (var ratioControl in controls.Where(v => v.ControlId.IsTurboRatioControl() || v.ControlId == CpuAtomTurboRatioControlId))
+                foreach (var ratioControl in controls.Where(v => v.ControlId.IsTurboRatioControl() || v.ControlId == ControlId.RatioProcessorCoreMax))
                 {
                     // Keep the defaults but limit.
                     var values = ratioControl.SupportedValues.ToList();
@@ -41,7 +38,7 @@ namespace BravaRex.XtuApplication
 
             // Filter max turbo ratio values based on SKU family to sanitize WMI calls.
             var processorFamilyMaxTurbo = GetMaximumTurboRatio(this.platformInfo.ProcessorFamily);
-            foreach (var ratioControl in controls.Where(v => v.ControlId.IsTurboRatioControl() || v.ControlId == CpuAtomTurboRatioControlId))
+            foreach (var ratioControl in controls.Where(v => v.ControlId.IsTurboRatioControl() || v.ControlId == ControlId.RatioProcessorCoreMax))
             {
                 var values = ratioControl.SupportedValues.ToList();
                 values.RemoveAll(v => v > processorFamilyMaxTurbo);
@@ -49,7 +46,7 @@ namespace BravaRex.XtuApplication
             }
 
             // Turbo OC Sync is merged into the surface level Max turbo frequency within the UI and therefore does not need to be accessible at this level.
-            controls.RemoveAll(v => v.ControlId == PpmTurboOcSyncControlId);
+            controls.RemoveAll(v => v.ControlId == ControlId.TURBO_OC_SYNC);
 
             return controls;
         }

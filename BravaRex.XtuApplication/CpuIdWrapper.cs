@@ -71,8 +71,8 @@ namespace BravaRex.XtuApplication
         const byte ProcessorFeatureEcxShiftSsse3 = 0x09;
         const byte ProcessorFeatureEcxShiftTm2 = 0x08;
         const byte ProcessorFeatureEcxShiftEist = 0x07;
-        const byte ProcessorFeatureEcxShiftSme = 0x06;
-        const byte ProcessorFeatureEcxShiftVme = 0x05;
+        const byte ProcessorFeatureEcxShiftSmx = 0x06;
+        const byte ProcessorFeatureEcxShiftVmx = 0x05;
         const byte ProcessorFeatureEcxShiftSse3 = 0x00;
         const byte ProcessorFeatureEdxShiftTm = 0x1d;
         const byte ProcessorFeatureEdxShiftHtt = 0x1c;
@@ -111,43 +111,43 @@ namespace BravaRex.XtuApplication
                 return;
             }
 
-            uint eaxChecks = cpuInfo[2];
-            uint desChecks = cpuInfo[3];
+            uint ecxChecks = cpuInfo[2];
+            uint edxChecks = cpuInfo[3];
 
-            instrFlags = CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftAvx, ProcessorInstructionSets.AVX) |
-                         CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftAes, ProcessorInstructionSets.AESNI) |
-                         CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftNni, ProcessorInstructionSets.SSE4_2) |
-                         CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftSni, ProcessorInstructionSets.SSE4_1) |
-                         CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftSsse3, ProcessorInstructionSets.SSSE3) |
-                         CheckInstruction(eaxChecks, ProcessorFeatureEcxShiftSse3, ProcessorInstructionSets.SSE3) |
-                         CheckInstruction(desChecks, ProcessorFeatureEdxShiftSse2, ProcessorInstructionSets.SSE2) |
-                         CheckInstruction(desChecks, ProcessorFeatureEdxShiftSse, ProcessorInstructionSets.SSE) |
-                         CheckInstruction(desChecks, ProcessorFeatureEdxShiftMmx, ProcessorInstructionSets.MMX) |
-                         CheckInstruction(desChecks, ProcessorFeatureEdxShiftTsc, ProcessorInstructionSets.TSC);
+            instrFlags = CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftAvx, ProcessorInstructionSets.AVX) |
+                         CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftAes, ProcessorInstructionSets.AESNI) |
+                         CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftNni, ProcessorInstructionSets.SSE4_2) |
+                         CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftSni, ProcessorInstructionSets.SSE4_1) |
+                         CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftSsse3, ProcessorInstructionSets.SSSE3) |
+                         CheckInstruction(ecxChecks, ProcessorFeatureEcxShiftSse3, ProcessorInstructionSets.SSE3) |
+                         CheckInstruction(edxChecks, ProcessorFeatureEdxShiftSse2, ProcessorInstructionSets.SSE2) |
+                         CheckInstruction(edxChecks, ProcessorFeatureEdxShiftSse, ProcessorInstructionSets.SSE) |
+                         CheckInstruction(edxChecks, ProcessorFeatureEdxShiftMmx, ProcessorInstructionSets.MMX) |
+                         CheckInstruction(edxChecks, ProcessorFeatureEdxShiftTsc, ProcessorInstructionSets.TSC);
 
 
-            ecxFlags = CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftApic, EcxProcessorFeatureFlags.x2APIC) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftDca, EcxProcessorFeatureFlags.DCA) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftPcid, EcxProcessorFeatureFlags.PCID) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftTm2, EcxProcessorFeatureFlags.TM2) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftEist, EcxProcessorFeatureFlags.EIST) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftSme, EcxProcessorFeatureFlags.SMX) |
-                       CheckECXFeature(eaxChecks, ProcessorFeatureEcxShiftVme, EcxProcessorFeatureFlags.VMX);
+            ecxFlags = CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftApic, EcxProcessorFeatureFlags.x2APIC) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftDca, EcxProcessorFeatureFlags.DCA) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftPcid, EcxProcessorFeatureFlags.PCID) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftTm2, EcxProcessorFeatureFlags.TM2) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftEist, EcxProcessorFeatureFlags.EIST) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftSmx, EcxProcessorFeatureFlags.SMX) |
+                       CheckECXFeature(ecxChecks, ProcessorFeatureEcxShiftVmx, EcxProcessorFeatureFlags.VMX);
 
-            edxFlags = CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftTm, EdxProcessorFeatureFlags.TM) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftHtt, EdxProcessorFeatureFlags.HTT) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftSs, EdxProcessorFeatureFlags.SS) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftAcpi, EdxProcessorFeatureFlags.ACPI) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftPse36, EdxProcessorFeatureFlags.PSE36) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftPat, EdxProcessorFeatureFlags.PAT) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftMtrr, EdxProcessorFeatureFlags.MTRR) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftApic, EdxProcessorFeatureFlags.APIC) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftMce, EdxProcessorFeatureFlags.MCE) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftPae, EdxProcessorFeatureFlags.PAE) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftMsr, EdxProcessorFeatureFlags.MSR) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftPse, EdxProcessorFeatureFlags.PSE) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftVme, EdxProcessorFeatureFlags.VME) |
-                       CheckEDXFeature(desChecks, ProcessorFeatureEdxShiftFpu, EdxProcessorFeatureFlags.FPU);
+            edxFlags = CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftTm, EdxProcessorFeatureFlags.TM) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftHtt, EdxProcessorFeatureFlags.HTT) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftSs, EdxProcessorFeatureFlags.SS) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftAcpi, EdxProcessorFeatureFlags.ACPI) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftPse36, EdxProcessorFeatureFlags.PSE36) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftPat, EdxProcessorFeatureFlags.PAT) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftMtrr, EdxProcessorFeatureFlags.MTRR) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftApic, EdxProcessorFeatureFlags.APIC) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftMce, EdxProcessorFeatureFlags.MCE) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftPae, EdxProcessorFeatureFlags.PAE) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftMsr, EdxProcessorFeatureFlags.MSR) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftPse, EdxProcessorFeatureFlags.PSE) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftVme, EdxProcessorFeatureFlags.VME) |
+                       CheckEDXFeature(edxChecks, ProcessorFeatureEdxShiftFpu, EdxProcessorFeatureFlags.FPU);
 
             logicalProcsPerPackage = (byte)((cpuInfo[1] >> ProcessorFeatureEbxShiftLogProcs) & 0xff);
             Log.LogInformation("Logical Processors Per Package = {0}", logicalProcsPerPackage);

@@ -179,17 +179,17 @@ namespace BravaRex.XtuApplication
 
             try
             {
-                returnValues = msrAccess.ReadCpuInfo(0x80000000);
+                returnValues = msrAccess.ReadCpuInfo((uint)ProcessorInfoType.PROCESSOR_EXTENDED_FUNCTION_COUNT);
 
                 uint parameterToCpuIdInstruction = returnValues[0];
 
-                if (parameterToCpuIdInstruction >= 0x80000004)
+                if (parameterToCpuIdInstruction >= (uint)ProcessorInfoType.PROCESSOR_BRAND_STRING_THREE)
                 {
-                    foreach (var procInpo in procInfoTypes)
+                    foreach (var procInfoType in procInfoTypes)
                     {
-                        returnValues = msrAccess.ReadCpuInfo((uint)procInpo);
+                        returnValues = msrAccess.ReadCpuInfo((uint)procInfoType);
 
-                        Log.LogInformation("CPUID 0x{0:x}:  EAX={1:x8} EBX={2:x8} ECX={3:x8} EDX={4:x8}", procInpo,
+                        Log.LogInformation("CPUID 0x{0:x}:  EAX={1:x8} EBX={2:x8} ECX={3:x8} EDX={4:x8}", procInfoType,
                                                    returnValues[0],
                                                    returnValues[1],
                                                    returnValues[2],

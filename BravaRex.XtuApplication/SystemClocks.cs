@@ -35,11 +35,11 @@ namespace BravaRex.XtuApplication
             {
                 if ((xtuTuning != null) && (xtuTuning.AvailableControls != null))
                 {
-                    var bclkControl = xtuTuning.AvailableControls.FirstOrDefault(c => c.ControlId == (uint)ControlId.BclkFreq);
+                    var bclkControl = xtuTuning.AvailableControls.FirstOrDefault(c => c.ControlId == ControlId.BclkFreq);
                     if (bclkControl != null)
                     {
-                        Log.LogInformation("System Clocks found valid BCLK implementation. Using reference frequency value of " + (decimal)bclkControl.Active);
-                        return (decimal)bclkControl.Active;
+                        Log.LogInformation("System Clocks found valid BCLK implementation. Using reference frequency value of " + bclkControl.Active);
+                        return bclkControl.Active;
                     }
                 }
 

@@ -147,7 +147,7 @@ namespace BravaRex.XtuApplication
         {
             get
             {
-                ProposableTuningControl refClockControl = this.tuning.AvailableControls.SingleOrDefault(v => v.ControlId == 1);
+                ProposableTuningControl refClockControl = this.tuning.AvailableControls.SingleOrDefault(v => v.ControlId == ControlId.BclkFreq);
 
                 if (refClockControl != null)
                 {
@@ -428,9 +428,7 @@ namespace BravaRex.XtuApplication
         /// <returns>The value of the monitor.</returns>
         private decimal GetValue(uint id, IHardwareMonitorAccess curAccess)
         {
-            var value = (decimal)0;
-
-            value = curAccess.GetMonitorCurrentValue(id);
+            var value = curAccess.GetMonitorCurrentValue(id);
 
             if (id == 6 || id == 17)
             {

@@ -17,7 +17,7 @@ namespace BravaRex.XtuApplication
         /// <summary>
         /// Control id of the run-time turbo override control
         /// </summary>
-        private const uint UnlockTurboControlId = 63;
+        private const uint UnlockTurboControlId = ControlId.RatioProcessorCoreMax;
 
         /// <summary>
         /// Local store of each tuning control during runtime

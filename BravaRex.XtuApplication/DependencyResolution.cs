@@ -25,33 +25,33 @@ namespace BravaRex.XtuApplication
 
         private static uint[] turboDependentItems =
         {
-            (uint)ControlId.CORE_FACTOR,
-            (uint)ControlId.CORE_FACTOR2,
-            (uint)ControlId.CORE_FACTOR3,
-            (uint)ControlId.CORE_FACTOR4,
-            (uint)ControlId.CORE_FACTOR5,
-            (uint)ControlId.CORE_FACTOR6,
-            (uint)ControlId.TDC_OVERRIDE,
-            (uint)ControlId.TDP_OVERRIDE,
-            (uint)ControlId.TDC_ENABLE,
-            (uint)ControlId.DRAM_POWER_LIMIT,
-            (uint)ControlId.CORE_IA_TDP_LIMIT,
-            (uint)ControlId.AVX_OVERRIDE,
-            (uint)ControlId.TDC_PL1,
-            (uint)ControlId.TDC_PL2,
-            (uint)ControlId.PKG_TDP_ENABLE,
-            (uint)ControlId.ACCUMULATED_ENERGY_THROTTLING,
-            (uint)ControlId.ERT_USER
+            ControlId.CORE_FACTOR,
+            ControlId.CORE_FACTOR2,
+            ControlId.CORE_FACTOR3,
+            ControlId.CORE_FACTOR4,
+            ControlId.CORE_FACTOR5,
+            ControlId.CORE_FACTOR6,
+            ControlId.TDC_OVERRIDE,
+            ControlId.TDP_OVERRIDE,
+            ControlId.TDC_ENABLE,
+            ControlId.DRAM_POWER_LIMIT,
+            ControlId.CORE_IA_TDP_LIMIT,
+            ControlId.AVX_OVERRIDE,
+            ControlId.TDC_PL1,
+            ControlId.TDC_PL2,
+            ControlId.PKG_TDP_ENABLE,
+            ControlId.ACCUMULATED_ENERGY_THROTTLING,
+            ControlId.ERT_USER
         };
 
         private static uint[] turboCoreRatios =
         {
-            (uint)ControlId.CORE_FACTOR,
-            (uint)ControlId.CORE_FACTOR2,
-            (uint)ControlId.CORE_FACTOR3,
-            (uint)ControlId.CORE_FACTOR4,
-            (uint)ControlId.CORE_FACTOR5,
-            (uint)ControlId.CORE_FACTOR6,
+            ControlId.CORE_FACTOR,
+            ControlId.CORE_FACTOR2,
+            ControlId.CORE_FACTOR3,
+            ControlId.CORE_FACTOR4,
+            ControlId.CORE_FACTOR5,
+            ControlId.CORE_FACTOR6,
         };
 
         private List<Action
@@ -250,23 +250,23 @@ namespace BravaRex.XtuApplication
 
         internal static void HaswellSvidControlDisable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl graphicsRatioLogControl = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.GRAPHICS_RATIO_LOG);
+            ProposableTuningControl graphicsRatioLogControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.GRAPHICS_RATIO_LOG);
             if (graphicsRatioLogControl != null && graphicsRatioLogControl.Proposed == DisabledValue)
             {
-                ProposableTuningControl graphicsVoltageOffsetControl = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.GRAPHICS_VOLTAGE_OFFSET);
+                ProposableTuningControl graphicsVoltageOffsetControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.GRAPHICS_VOLTAGE_OFFSET);
                 if (graphicsVoltageOffsetControl != null)
                 {
-                    SetDisabled(tuningState, (uint)ControlId.GRAPHICS_VOLTAGE_OFFSET, graphicsVoltageOffsetControl.Active);
+                    SetDisabled(tuningState, ControlId.GRAPHICS_VOLTAGE_OFFSET, graphicsVoltageOffsetControl.Active);
                 }
             }
         }
         
         internal static void HaswellSvidControlEnable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl graphicsRatioLogControl = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.GRAPHICS_RATIO_LOG);
+            ProposableTuningControl graphicsRatioLogControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.GRAPHICS_RATIO_LOG);
             if (graphicsRatioLogControl != null && graphicsRatioLogControl.Proposed == EnabledValue)
             {
-                ProposableTuningControl graphicsVoltageOffsetControl = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.GRAPHICS_VOLTAGE_OFFSET);
+                ProposableTuningControl graphicsVoltageOffsetControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.GRAPHICS_VOLTAGE_OFFSET);
                 if (graphicsVoltageOffsetControl != null)
                 {
                     graphicsVoltageOffsetControl.Enabled = true;
@@ -278,9 +278,9 @@ namespace BravaRex.XtuApplication
         {
             var voltageControlIds = new Dictionary<uint, uint>
             {
-                { (uint)ControlId.IACORE_VOLTAGE_MODE, (uint)ControlId.IACORE_VOLTAGE_OFFSET },
-                { (uint)ControlId.RING_VOLTAGE_MODE, (uint)ControlId.RING_VOLTAGE_OFFSET },
-                { (uint)ControlId.GRAPHICS_VOLTAGE_MODE, (uint)ControlId.GRAPHICS_VOLTAGE_OVERRIDE }
+                { ControlId.IACORE_VOLTAGE_MODE, ControlId.IACORE_VOLTAGE_OFFSET },
+                { ControlId.RING_VOLTAGE_MODE, ControlId.RING_VOLTAGE_OFFSET },
+                { ControlId.GRAPHICS_VOLTAGE_MODE, ControlId.GRAPHICS_VOLTAGE_OVERRIDE }
             };
 
             foreach (var pair in voltageControlIds)
@@ -302,9 +302,9 @@ namespace BravaRex.XtuApplication
         {
             var voltageControlIds = new Dictionary<uint, uint>
             {
-                { (uint)ControlId.IACORE_VOLTAGE_MODE, (uint)ControlId.IACORE_VOLTAGE_OFFSET },
-                { (uint)ControlId.RING_VOLTAGE_MODE, (uint)ControlId.RING_VOLTAGE_OFFSET },
-                { (uint)ControlId.GRAPHICS_VOLTAGE_MODE, (uint)ControlId.GRAPHICS_VOLTAGE_OVERRIDE }
+                { ControlId.IACORE_VOLTAGE_MODE, ControlId.IACORE_VOLTAGE_OFFSET },
+                { ControlId.RING_VOLTAGE_MODE, ControlId.RING_VOLTAGE_OFFSET },
+                { ControlId.GRAPHICS_VOLTAGE_MODE, ControlId.GRAPHICS_VOLTAGE_OVERRIDE }
             };
 
             foreach (var pair in voltageControlIds)
@@ -323,43 +323,43 @@ namespace BravaRex.XtuApplication
         
         internal static void ConfigurableTdpEnable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl configurableTdpBoostProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.CONFIGURABLE_TDP_BOOST);
+            ProposableTuningControl configurableTdpBoostProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.CONFIGURABLE_TDP_BOOST);
             if (configurableTdpBoostProposal != null && configurableTdpBoostProposal.Proposed == EnabledValue)
             {
-                SetDisabledDefault(tuningState, (uint)ControlId.CORE_IA_TDP_LIMIT);
-                SetDisabledDefault(tuningState, (uint)ControlId.DRAM_POWER_LIMIT);
+                SetDisabledDefault(tuningState, ControlId.CORE_IA_TDP_LIMIT);
+                SetDisabledDefault(tuningState, ControlId.DRAM_POWER_LIMIT);
             }
         }
 
         internal static void TurboVoltageOverride(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl turboVoltageOverride = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.TURBO_VOLTAGE_OVERRIDE);
+            ProposableTuningControl turboVoltageOverride = tuningState.FirstOrDefault(v => v.ControlId == ControlId.TURBO_VOLTAGE_OVERRIDE);
             if (turboVoltageOverride != null && turboVoltageOverride.Proposed != turboVoltageOverride.Default)
             {
-                    SetDisabledDefault(tuningState, (uint)ControlId.AVX_OVERRIDE);
+                    SetDisabledDefault(tuningState, ControlId.AVX_OVERRIDE);
             }
         }
 
         internal static void RefClockRatioEnable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            uint[] memoryFactorControlIds =
+            uint[] heldControlIds =
             {
-                (uint)ControlId.AVX_OVERRIDE,
-                (uint)ControlId.IACORE_VOLTAGE_OFFSET,
+                ControlId.AVX_OVERRIDE,
+                ControlId.IACORE_VOLTAGE_OFFSET,
             };
 
-            ProposableTuningControl ratioDefEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.RATIO_DEF_ENABLE);
+            ProposableTuningControl ratioDefEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.RATIO_DEF_ENABLE);
             if (ratioDefEnableProposal != null && ratioDefEnableProposal.Proposed != ratioDefEnableProposal.Default)
             {
-                SetDisabledDefault(tuningState, memoryFactorControlIds);
-                ProposableTuningControl memoryClockRatioProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.MEMORY_CLOCK_RATIO);
+                SetDisabledDefault(tuningState, heldControlIds);
+                ProposableTuningControl memoryClockRatioProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.MEMORY_CLOCK_RATIO);
                 if (memoryClockRatioProposal != null && memoryClockRatioProposal.Proposed < 1.0M
                     && memoryClockRatioProposal.SupportedValues != null)
                 {
                     memoryClockRatioProposal.Enabled = true;
                     memoryClockRatioProposal.Proposed = memoryClockRatioProposal.SupportedValues.FirstOrDefault(v => v >= 1.0M);
                 }
-                ProposableTuningControl turboVoltageOverride = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.TURBO_VOLTAGE_OVERRIDE);
+                ProposableTuningControl turboVoltageOverride = tuningState.FirstOrDefault(v => v.ControlId == ControlId.TURBO_VOLTAGE_OVERRIDE);
                 if (turboVoltageOverride != null)
                 {
                     turboVoltageOverride.Enabled = true;
@@ -369,23 +369,23 @@ namespace BravaRex.XtuApplication
 
         internal static void RefClockRatioDisable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            uint[] memoryFactorControlIds =
+            uint[] heldControlIds =
             {
-                (uint)ControlId.AVX_OVERRIDE,
-                (uint)ControlId.IACORE_VOLTAGE_OFFSET,
+                ControlId.AVX_OVERRIDE,
+                ControlId.IACORE_VOLTAGE_OFFSET,
             };
 
-            ProposableTuningControl ratioDefEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.RATIO_DEF_ENABLE);
+            ProposableTuningControl ratioDefEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.RATIO_DEF_ENABLE);
             if (ratioDefEnableProposal != null && ratioDefEnableProposal.Proposed == ratioDefEnableProposal.Default)
             {
-                SetDisabledDefault(tuningState, (uint)ControlId.MEMORY_CLOCK_RATIO);
+                SetDisabledDefault(tuningState, ControlId.MEMORY_CLOCK_RATIO);
 
-                foreach (uint control in memoryFactorControlIds)
+                foreach (uint control in heldControlIds)
                 {
-                    ProposableTuningControl memoryFactorControl = tuningState.FirstOrDefault(v => v.ControlId == control);
-                    if (memoryFactorControl != null)
+                    ProposableTuningControl heldControl = tuningState.FirstOrDefault(v => v.ControlId == control);
+                    if (heldControl != null)
                     {
-                        memoryFactorControl.Enabled = true;
+                        heldControl.Enabled = true;
                     }
                 }
             }
@@ -445,18 +445,18 @@ namespace BravaRex.XtuApplication
 
         internal static void MemoryMultiplierLimits(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl memoryMultiplierControl = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.MEM_FACTOR);
-            ProposableTuningControl memoryClockRatioControl = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.MEMORY_REFERENCE_CLOCK);
+            ProposableTuningControl memoryMultiplierControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.MEM_FACTOR);
+            ProposableTuningControl memoryClockRatioControl = tuningState.FirstOrDefault(v => v.ControlId == ControlId.MEMORY_REFERENCE_CLOCK);
             if (memoryClockRatioControl == null || memoryMultiplierControl == null)
                 return;
             if (!memoryMultiplierControl.Settable || !memoryClockRatioControl.Settable)
                 return;
 
-            if(tuningProposal.Any(v => v.ControlId == (uint)ControlId.MEMORY_REFERENCE_CLOCK))
+            if(tuningProposal.Any(v => v.ControlId == ControlId.MEMORY_REFERENCE_CLOCK))
             {
                 ProposeValidMemoryMultiplier(memoryClockRatioControl, memoryMultiplierControl);
             }
-            if(tuningProposal.Any(v => v.ControlId == (uint)ControlId.MEM_FACTOR))
+            if(tuningProposal.Any(v => v.ControlId == ControlId.MEM_FACTOR))
             {
                 ProposeValidMemoryClockRatio(memoryClockRatioControl, memoryMultiplierControl);
             }
@@ -466,7 +466,7 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.TDP_OVERRIDE, 
+                ControlId.TDP_OVERRIDE, 
             };
             if (nhmTdpEnable == 0)
             {
@@ -478,9 +478,9 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.TDC_OVERRIDE, 
+                ControlId.TDC_OVERRIDE, 
             };
-            ProposableTuningControl tdcEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.TDC_ENABLE);
+            ProposableTuningControl tdcEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.TDC_ENABLE);
             bool tdcIsDisabled = false;
             if(tdcEnableProposal != null)
             {
@@ -502,10 +502,10 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.CORE_GT_TDP_ENABLE, 
-                (uint)ControlId.GRAPHICS_RATIO
+                ControlId.CORE_GT_TDP_ENABLE, 
+                ControlId.GRAPHICS_RATIO
             };
-            ProposableTuningControl gfxCoreTdpLockStatus = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.CORE_GFX_TDP_LOCK);
+            ProposableTuningControl gfxCoreTdpLockStatus = tuningState.FirstOrDefault(v => v.ControlId == ControlId.CORE_GFX_TDP_LOCK);
             bool isGfxTdpLocked = false;
             if (gfxCoreTdpLockStatus != null)
             {
@@ -543,9 +543,9 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.GRAPHICS_RATIO, 
+                ControlId.GRAPHICS_RATIO, 
             };
-            ProposableTuningControl tdpEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.CORE_GT_TDP_ENABLE);
+            ProposableTuningControl tdpEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.CORE_GT_TDP_ENABLE);
             if (tdpEnableProposal != null && tdpEnableProposal.Proposed == DisabledValue)
             {
                 SetDisabledDefault(tuningState, dependentControlIds);
@@ -557,10 +557,10 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.CORE_TDP_ENABLE, 
-                (uint)ControlId.FACTOR_OVERRIDE,
+                ControlId.CORE_TDP_ENABLE, 
+                ControlId.FACTOR_OVERRIDE,
             };
-            ProposableTuningControl tdpCoreIaTdpLockStatus = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.CORE_IA_TDP_LOCK);
+            ProposableTuningControl tdpCoreIaTdpLockStatus = tuningState.FirstOrDefault(v => v.ControlId == ControlId.CORE_IA_TDP_LOCK);
             bool isTdpLocked = false;
             if (tdpCoreIaTdpLockStatus != null)
             {
@@ -598,9 +598,9 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.FACTOR_OVERRIDE, 
+                ControlId.FACTOR_OVERRIDE, 
             };
-            ProposableTuningControl tdpEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.CORE_TDP_ENABLE);
+            ProposableTuningControl tdpEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.CORE_TDP_ENABLE);
             if (tdpEnableProposal != null && tdpEnableProposal.Proposed == DisabledValue)
             {
                 SetDisabledDefault(tuningState, dependentControlIds);
@@ -612,10 +612,10 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.CORE_IA_TDP_LIMIT, 
-                (uint)ControlId.TDC_PL1
+                ControlId.CORE_IA_TDP_LIMIT, 
+                ControlId.TDC_PL1
             };
-            ProposableTuningControl tdpPackageEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.PKG_TDP_ENABLE);
+            ProposableTuningControl tdpPackageEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.PKG_TDP_ENABLE);
             if (tdpPackageEnableProposal != null && tdpPackageEnableProposal.Proposed == DisabledValue)
             {
                 SetDisabledDefault(tuningState, dependentControlIds);
@@ -627,13 +627,13 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.PKG_TDP_ENABLE, 
-                (uint)ControlId.CORE_IA_TDP_LIMIT,
-                (uint)ControlId.TDC_PL1,
-                (uint)ControlId.DRAM_POWER_LIMIT,
-                (uint)ControlId.TDC_PL2
+                ControlId.PKG_TDP_ENABLE, 
+                ControlId.CORE_IA_TDP_LIMIT,
+                ControlId.TDC_PL1,
+                ControlId.DRAM_POWER_LIMIT,
+                ControlId.TDC_PL2
             };
-            ProposableTuningControl tdpPackageLockProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.PKG_TDP_LOCK);
+            ProposableTuningControl tdpPackageLockProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.PKG_TDP_LOCK);
             bool isPackageLocked = false;
 
             if (tdpPackageLockProposal != null)
@@ -660,9 +660,9 @@ namespace BravaRex.XtuApplication
         {
             uint[] dependentControlIds =
             {
-                (uint)ControlId.ERT_USER, 
+                ControlId.ERT_USER, 
             };
-            ProposableTuningControl tdpRuntimeTurboProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.ACCUMULATED_ENERGY_THROTTLING);
+            ProposableTuningControl tdpRuntimeTurboProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.ACCUMULATED_ENERGY_THROTTLING);
             if (tdpRuntimeTurboProposal != null && tdpRuntimeTurboProposal.Proposed == DisabledValue)
             {
                 SetDisabledDefault(tuningState, dependentControlIds);
@@ -726,14 +726,14 @@ namespace BravaRex.XtuApplication
 
         internal static void UncoreToMemoryMultiplier(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl uncoreMultiplier = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.UNCORE_PERFORMANCE_RATIO);
-            ProposableTuningControl memoryMultiplier = tuningState.FirstOrDefault(v => v.ControlId == (uint)ControlId.MEM_FACTOR);
+            ProposableTuningControl uncoreMultiplier = tuningState.FirstOrDefault(v => v.ControlId == ControlId.UNCORE_PERFORMANCE_RATIO);
+            ProposableTuningControl memoryMultiplier = tuningState.FirstOrDefault(v => v.ControlId == ControlId.MEM_FACTOR);
 
             if (uncoreMultiplier != null && memoryMultiplier != null)
             {
-                uint tunedIndex = tuningProposal.LastOrDefault(v => v.ControlId == (uint)ControlId.UNCORE_PERFORMANCE_RATIO || v.ControlId == (uint)ControlId.MEM_FACTOR).ControlId;
+                uint tunedIndex = tuningProposal.LastOrDefault(v => v.ControlId == ControlId.UNCORE_PERFORMANCE_RATIO || v.ControlId == ControlId.MEM_FACTOR).ControlId;
 
-                if (tunedIndex == (uint)ControlId.UNCORE_PERFORMANCE_RATIO)
+                if (tunedIndex == ControlId.UNCORE_PERFORMANCE_RATIO)
                 {
                     EnforceUncoreToMemoryMultiplierRatio(uncoreMultiplier, memoryMultiplier, false, platformInformation.ProcessorModel);
                 }
@@ -746,8 +746,8 @@ namespace BravaRex.XtuApplication
 
         internal static void TurboEnable(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation)
         {
-            ProposableTuningControl turboEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.TURBO_ENABLE);
-            ProposableTuningControl eistEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == (uint) ControlId.EIST_ENABLE);
+            ProposableTuningControl turboEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.TURBO_ENABLE);
+            ProposableTuningControl eistEnableProposal = tuningState.FirstOrDefault(v => v.ControlId == ControlId.EIST_ENABLE);
 
             bool turboIsEnabled = platformInformation.TurboIsEnabled;
             bool eistIsEnabled = platformInformation.EistIsEnabled;
@@ -764,7 +764,7 @@ namespace BravaRex.XtuApplication
 
             if (!eistIsEnabled)
             {
-                SetDisabled(tuningState, (uint)ControlId.TURBO_ENABLE, DisabledValue);
+                SetDisabled(tuningState, ControlId.TURBO_ENABLE, DisabledValue);
                 turboIsEnabled = false;
             }
 
