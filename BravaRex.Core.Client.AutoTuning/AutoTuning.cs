@@ -114,7 +114,7 @@ namespace BravaRex.Core.Client.AutoTuning
 
             case "ReferenceClock":
                 // PReference clock
-                controlId = 1;
+                controlId = ControlId.BclkFreq;
                 break;
             }
 
@@ -145,7 +145,7 @@ namespace BravaRex.Core.Client.AutoTuning
 
             SupportedTargets = new List<AutoTuneTarget>();
             // Start with Turbo
-            var ratio1 = ( from p in tuning.GetAvailableControls() where p.Id == 29 select p ).FirstOrDefault();
+            var ratio1 = ( from p in tuning.GetAvailableControls() where p.Id == ControlId.CORE_FACTOR select p ).FirstOrDefault();
             if( ratio1 != null && !ratio1.ReadOnly && ratio1.Enabled && !ratio1.RequiresReboot &&
                 ratio1.SupportedValues != null && ( from p in ratio1.SupportedValues where p > ratio1.DefaultValue select p ).Count() > 0 )
             {
@@ -155,7 +155,7 @@ namespace BravaRex.Core.Client.AutoTuning
             else
             {
                 // Determine if turbo ratio override is present and available for tuning
-                var turboOverride = ( from p in tuning.GetAvailableControls() where p.Id == 63 select p ).FirstOrDefault();
+                var turboOverride = ( from p in tuning.GetAvailableControls() where p.Id == ControlId.RatioProcessorCoreMax select p ).FirstOrDefault();
 
                 if( turboOverride != null && !turboOverride.ReadOnly && turboOverride.Enabled && !turboOverride.RequiresReboot &&
                     turboOverride.SupportedValues != null && ( from p in turboOverride.SupportedValues where p > turboOverride.DefaultValue select p ).Count() > 0 )
@@ -166,7 +166,7 @@ namespace BravaRex.Core.Client.AutoTuning
             }
 
             // Get BCLK values
-            var bclk = ( from p in tuning.GetAvailableControls() where p.Id == 1 select p ).FirstOrDefault();
+            var bclk = ( from p in tuning.GetAvailableControls() where p.Id == ControlId.BclkFreq select p ).FirstOrDefault();
 
             if( bclk != null && !bclk.ReadOnly && bclk.Enabled && !bclk.RequiresReboot &&
                 bclk.SupportedValues != null && ( from p in bclk.SupportedValues where p > bclk.DefaultValue select p ).Count() > 0 )
@@ -417,11 +417,11 @@ namespace BravaRex.Core.Client.AutoTuning
                 CurrentProgressList.Clear();
                 progress.OrderBy( p => p.EventTime ).ToList().ForEach( p => CurrentProgressList.Add( p ) );
 
-                var controlsLessProgress = from p in progress where p.ControlId != 0 select p;
+                var controlProgress = from p in progress where p.ControlId != 0 select p;
 
                 var availableControls = tuning.GetAvailableControls();
 
-                var finalApply = from p in controlsLessProgress
+                var finalApply = from p in controlProgress
                                 from a in availableControls
                                 select new { p, a } into z
                                 where z.p.ControlId == z.a.Id && ( z.p.TuningValue != z.a.ActiveValue )
@@ -591,7 +591,7 @@ namespace BravaRex.Core.Client.AutoTuning
             try
             {
                 var availableControls = conn.GetAvailableControls();
-                var turboOverride = ( from p in availableControls where p.Id == 63 select p ).FirstOrDefault();
+                var turboOverride = ( from p in availableControls where p.Id == ControlId.RatioProcessorCoreMax select p ).FirstOrDefault();
 
                 if( turboOverride != null )
                 {
@@ -601,8 +601,8 @@ namespace BravaRex.Core.Client.AutoTuning
 
                 // Pick max turbo.
                 var maxTurbo = ( from p in availableControls
-                                    where ( p.Id >= 29 && p.Id <= 32 ) ||
-                                            p.Id == 42 || p.Id == 43
+                                    where ( p.Id >= ControlId.CORE_FACTOR && p.Id <= ControlId.CORE_FACTOR4 ) ||
+                                            p.Id == ControlId.CORE_FACTOR5 || p.Id == ControlId.CORE_FACTOR6
                                     orderby p.Id
                                     select p ).LastOrDefault();
 
@@ -1038,7 +1038,7 @@ namespace BravaRex.Core.Client.AutoTuning
             Log.LogInformation( "Starting Tuning BCLK, stress duration: " + stressDuration ); 
 
             // Just do everything sequentially in this thread
-            var bclkControl = ( from p in tuning.GetAvailableControls() where p.Id == 1 select p ).FirstOrDefault();
+            var bclkControl = ( from p in tuning.GetAvailableControls() where p.Id == ControlId.BclkFreq select p ).FirstOrDefault();
             var maxCoreTurbo = GetMaxTurboCore( tuning );
 
             TuneGeneric( stressDuration, bclkControl, maxCoreTurbo == null ? 0 : maxCoreTurbo.DefaultValue );
@@ -1053,7 +1053,7 @@ namespace BravaRex.Core.Client.AutoTuning
 
             decimal multiplier = 100M;
 
-            var bclkControl = ( from p in tuning.GetAvailableControls() where p.Id == 1 select p ).FirstOrDefault();
+            var bclkControl = ( from p in tuning.GetAvailableControls() where p.Id == ControlId.BclkFreq select p ).FirstOrDefault();
 
             if( bclkControl != null )
             {

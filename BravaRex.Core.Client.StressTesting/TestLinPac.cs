@@ -6,6 +6,7 @@ namespace BravaRex.Core.Client.StressTesting
     using System.Globalization;
     using System.IO;
     using BravaRex.Common;
+    using BravaRex.Core.Client.Utilities;
     using Microsoft.VisualBasic.Devices;
 
     /// <summary>
@@ -85,7 +86,7 @@ namespace BravaRex.Core.Client.StressTesting
             this.TestExecutablePath = Path.Combine(PathToExecutingAssembly, this.cpuTestExecName);
             Log.LogInformation("Cpu stress test path set to: {0}", this.TestExecutablePath);
 
-            this.ProcessPrivelegeLevel = "S-1-16-8192";
+            this.ProcessPrivelegeLevel = Sid.Medium;
             Log.LogInformation("Cpu stress test privlege level set to: {0}", this.ProcessPrivelegeLevel);
 
             try
@@ -125,9 +126,7 @@ namespace BravaRex.Core.Client.StressTesting
         [SuppressMessage("Microsoft.Usage", "CA2202:Do not dispose objects multiple times", Justification = "Item not disposed multiple times")]
         protected override List<string> GetProcessArgs()
         {
-            string linpackInputDataFile = Path.Combine(FileSystemCommon.XtuTempDirectory, "linpack_input_data");
-
-            string path = linpackInputDataFile;
+            string path = Path.Combine(FileSystemCommon.XtuTempDirectory, "linpack_input_data");
             ulong availableMemory = 0;
 
             try
@@ -148,7 +147,7 @@ namespace BravaRex.Core.Client.StressTesting
                 Log.LogError(e, "Exception occurred trying to obtain available memory");
             }
 
-            ulong importantN = 1;
+            ulong problemCount = 1;
             ulong numOfTest = Convert.ToUInt64(Math.Sqrt(availableMemory / 8));
 
             if (numOfTest > 14000)
@@ -172,8 +171,7 @@ namespace BravaRex.Core.Client.StressTesting
             // (0.85x is b/c the available memory could still go away when running the test)
             // Lastly, the buffer space is 8*(mo^2)bytes.
             // If (8*(mo^2)) > availableMemory, the results may not be accurate.
-            uint numLogicalCores = this.numLogicalCores;
-            string numCores = Convert.ToString(numLogicalCores, CultureInfo.InvariantCulture);
+            string numCores = Convert.ToString(this.numLogicalCores, CultureInfo.InvariantCulture);
             Environment.SetEnvironmentVariable("MKL_DYNAMIC", "FALSE");
             Environment.SetEnvironmentVariable("OMP_NUM_THREADS", numCores);
 
@@ -201,29 +199,29 @@ namespace BravaRex.Core.Client.StressTesting
                         {
                             // Header is first three lines of the file
                             string linpackInputFile = "Intel(R) LINPACK data file\r\nIntel(R) LINPACK data\r\n" +
-                                                      string.Format(CultureInfo.InvariantCulture, "{0}\r\n", importantN);
-                            for (ulong loop = 0; loop < importantN; loop++)
+                                                      string.Format(CultureInfo.InvariantCulture, "{0}\r\n", problemCount);
+                            for (ulong loop = 0; loop < problemCount; loop++)
                             {
                                 linpackInputFile += string.Format(CultureInfo.InvariantCulture, "{0} ", numOfTest);
                             }
 
                             linpackInputFile += "\r\n";
 
-                            for (ulong loop = 0; loop < importantN; loop++)
+                            for (ulong loop = 0; loop < problemCount; loop++)
                             {
                                 linpackInputFile += string.Format(CultureInfo.InvariantCulture, "{0} ", numOfTest);
                             }
 
                             linpackInputFile += "\r\n";
 
-                            for (ulong loop = 0; loop < importantN; loop++)
+                            for (ulong loop = 0; loop < problemCount; loop++)
                             {
                                 linpackInputFile += string.Format(CultureInfo.InvariantCulture, "{0} ", ld);
                             }
 
                             linpackInputFile += "\r\n";
 
-                            for (ulong loop = 0; loop < importantN; loop++)
+                            for (ulong loop = 0; loop < problemCount; loop++)
                             {
                                 linpackInputFile += string.Format(CultureInfo.InvariantCulture, "{0} ", iobuf);
                             }

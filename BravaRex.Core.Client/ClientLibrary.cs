@@ -40,8 +40,7 @@ namespace BravaRex.Core.Client
                 {
                     if (this.autoTuner == null)
                     {
-                        AutoTuneDb db = new AutoTuneDb();
-                        this.autoTuner = new BravaRex.Core.Client.AutoTuning.AutoTuning(this.Tuning, this.StressTesting, this.Profiles, db);
+                        this.autoTuner = new BravaRex.Core.Client.AutoTuning.AutoTuning(this.Tuning, this.StressTesting, this.Profiles, new AutoTuneDb());
                         this.autoTuner.Initialize();
                     }
 
@@ -189,8 +188,7 @@ namespace BravaRex.Core.Client
         public List<HardwareItem> GetHardware()
         {
             List<HardwareItem> xtuHardware = new List<HardwareItem>();
-            List<ClientSystemInfoItem> ClientItems = GetAvailableSystemInfo();
-            foreach (ClientSystemInfoItem item in ClientItems)
+            foreach (ClientSystemInfoItem item in GetAvailableSystemInfo())
             {
                 if (item.Name != "XTU Session Id")
                 {

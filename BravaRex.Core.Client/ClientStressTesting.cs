@@ -118,8 +118,7 @@ namespace BravaRex.Core.Client
                 {
                     this.turboFreqReadMethod = () =>
                     {
-                        decimal? gigahertz = monConn.GetValue(5u).Value / 1000000.0M;
-                        return gigahertz;
+                        return monConn.GetValue(5u).Value / 1000000.0M;
                     };
                 }
 

@@ -84,8 +84,7 @@ namespace BravaRex.Core.Client
                 return false;
             }
 
-            string s = this.systemInfoConnection.LookupItem(itemId);
-            return int.TryParse(s, out value);
+            return int.TryParse(this.systemInfoConnection.LookupItem(itemId), out value);
         }
 
         /// <summary>
@@ -136,8 +135,7 @@ namespace BravaRex.Core.Client
             {
                 if (this.systemInfoChannelFactory == null)
                 {
-                    NetNamedPipeBinding xtuServiceBindingInsecure = new NetNamedPipeBinding();
-                    this.systemInfoChannelFactory = new ChannelFactory<IXtuServiceInfo>(xtuServiceBindingInsecure, "net.pipe://localhost/ExtremeTuningUtility/ServiceInfo");
+                    this.systemInfoChannelFactory = new ChannelFactory<IXtuServiceInfo>(new NetNamedPipeBinding(), "net.pipe://localhost/ExtremeTuningUtility/ServiceInfo");
                 }
 
                 theService = this.systemInfoChannelFactory.CreateChannel();

@@ -105,9 +105,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 using (var db = new SqlCompactAdapter(databasePath, false))
                 {
                     List<AutoTuneSession> sessions = db.Retrieve<AutoTuneSession>(SessionTable);
-                    AutoTuneSession session = sessions.FirstOrDefault(p => p.SessionId == sessionId);
-
-                    return session;
+                    return sessions.FirstOrDefault(p => p.SessionId == sessionId);
                 }
             }
             catch (Exception ex)
