@@ -344,7 +344,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
 
             result += "Return(Package(0x1)" + newlineTab;
             result += "{" + newlineTab;
-            result += 1u + " // Error code for continuous settings";
+            result += AcpiHwConstants.DiscreteNotSupportedError + " // Error code for continuous settings";
             result += newlineTab + "})" + newline + "}\r\n" + newline;
 
             return result;
@@ -387,7 +387,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
 
                 result += "Return(Package(0x1)" + newlineTab;
                 result += "{" + newlineTab;
-                result += 1u + " // Invalid profile type";
+                result += AcpiHwConstants.InvalidProfileTypeError + " // Invalid profile type";
                 result += newlineTab + "})" + newline + "}\r\n" + newline;
             }
             else
@@ -395,7 +395,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
                 // Not supported
                 result += "Return(Package(0x1)" + newlineTab;
                 result += "{" + newlineTab;
-                result += 2u + " // XMP not supported";
+                result += AcpiHwConstants.XmpNotSupportedError + " // XMP not supported";
                 result += newlineTab + "})" + newline + "}\r\n" + newline;
             }
 

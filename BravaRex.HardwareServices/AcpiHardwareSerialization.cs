@@ -92,17 +92,17 @@ namespace BravaRex.HardwareServices
         {
             Contract.Assert(data != null, "Provided data array must not be null");
 
-            int altoCapacity = Marshal.SizeOf(typeof(XmpDisplayValue));
+            int oneValueSize = Marshal.SizeOf(typeof(XmpDisplayValue));
 
             List<XmpDisplayValue> fetchedValues = new List<XmpDisplayValue>();
             int availableBufferSize = data.Length;
-            int valueCount = (availableBufferSize - 4) / altoCapacity;
+            int valueCount = (availableBufferSize - 4) / oneValueSize;
             for (int i = 0; i < valueCount; i++)
             {
-                int offSetForBit = i * altoCapacity + 4;
-                Contract.Assert(offSetForBit < availableBufferSize, "Current offset must be within the data's boundaries");
-                XmpDisplayValue deviceInformation = StructSerializer.RawDeserialize<XmpDisplayValue>(data, offSetForBit);
-                fetchedValues.Add(deviceInformation);
+                int currentOffsetBytes = i * oneValueSize + 4;
+                Contract.Assert(currentOffsetBytes < availableBufferSize, "Current offset must be within the data's boundaries");
+                XmpDisplayValue serializedInfo = StructSerializer.RawDeserialize<XmpDisplayValue>(data, currentOffsetBytes);
+                fetchedValues.Add(serializedInfo);
             }
 
             return fetchedValues;
@@ -137,9 +137,7 @@ namespace BravaRex.HardwareServices
             int dataSize = Marshal.SizeOf(typeof(AcpiBiosRead));
 
             Contract.Assert(dataSize == dataLength, "Size of buffer should equal size of acpi read setting structure");
-            AcpiBiosRead deviceData = StructSerializer.RawDeserialize<AcpiBiosRead>(data, 0);
-
-            return deviceData;
+            return StructSerializer.RawDeserialize<AcpiBiosRead>(data, 0);
         }
 
         public static byte[] ToReadBiosSetting(AcpiBiosRead setting)

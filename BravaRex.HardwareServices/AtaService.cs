@@ -81,10 +81,10 @@ namespace BravaRex.HardwareServices
         /// <summary>
         /// Constructor, requires an established INativeMethodsWrapper
         /// </summary>
-        /// <param name="w">An INativeMethodsWrapper instance</param>
-        public AtaService(BravaRex.Common.INativeMethodsWrapper w)
+        /// <param name="wrapper">An INativeMethodsWrapper instance</param>
+        public AtaService(BravaRex.Common.INativeMethodsWrapper wrapper)
         {
-            this.wrapper = w;
+            this.wrapper = wrapper;
         }
 
         private Dictionary<string, SafeFileHandle> DriveHandles
@@ -150,22 +150,22 @@ namespace BravaRex.HardwareServices
 
                         string drvMod = WordsToString(output, driveModel.Offset, driveModel.Length / 2);
                         
-                        string mfr = WordsToString(output, serialNum.Offset, serialNum.Length / 2);
+                        string serialNumber = WordsToString(output, serialNum.Offset, serialNum.Length / 2);
                         
                         string fw = WordsToString(output, firmware.Offset, firmware.Length / 2);
 
                         Log.LogInformation("Found Ata drive {0}: {1}", driveIndex, drvMod);
 
-                        AtaDrive drive = new AtaDrive(drvMod, mfr, x48Support, fw, new List<uint>(), (uint)driveIndex);
+                        AtaDrive drive = new AtaDrive(drvMod, serialNumber, x48Support, fw, new List<uint>(), (uint)driveIndex);
 
-                        if (!this.DriveHandles.ContainsKey(mfr))
+                        if (!this.DriveHandles.ContainsKey(serialNumber))
                         {
-                            this.DriveHandles.Add(mfr, fileHandle);
+                            this.DriveHandles.Add(serialNumber, fileHandle);
                             list.Add(drive);
                         }
                         else
                         {
-                            Log.LogError("A drive with serial number {0} has already been added.", mfr);
+                            Log.LogError("A drive with serial number {0} has already been added.", serialNumber);
                             fileHandle.Close();
                         }
                     }
@@ -345,7 +345,7 @@ namespace BravaRex.HardwareServices
             }
            else
            {
-              pass_Through.AtaFlags = readFlag ? (ushort)DATAIN : (ushort)DATAOUT;
+              pass_Through.AtaFlags = readFlag ? DATAIN : DATAOUT;
            }
 
             pass_Through.DataTransferLength = numSectors * 512u;
@@ -354,11 +354,11 @@ namespace BravaRex.HardwareServices
             pass_Through.TimeOutValue = 10;
             pass_Through.DataBufferOffset = pass_Through.Length;
 
-            byte countByteHigh = (byte)(numSectors & 0xFF);
-            byte countByteLow = (byte)(numSectors >> 8 & 0xFF);
+            byte sectorCountLow = (byte)(numSectors & 0xFF);
+            byte sectorCountHigh = (byte)(numSectors >> 8 & 0xFF);
 
-            pass_Through.CurrentTaskFile.SectorCountReg = countByteHigh;
-            pass_Through.PreviousTaskFile.SectorCountReg = countByteLow;
+            pass_Through.CurrentTaskFile.SectorCountReg = sectorCountLow;
+            pass_Through.PreviousTaskFile.SectorCountReg = sectorCountHigh;
 
             // Put the sector address in the task file registers in little-endian order
 
@@ -385,7 +385,7 @@ namespace BravaRex.HardwareServices
             byte[] buffer = new byte[pass_Through.Length + pass_Through.DataTransferLength];
 
             Buffer.BlockCopy(aptBuffer, 0, buffer, 0, aptBuffer.Length);
-            Buffer.BlockCopy(input, 0, buffer, (int)pass_Through.Length, input.Length); 
+            Buffer.BlockCopy(input, 0, buffer, pass_Through.Length, input.Length); 
 
             uint length = (uint)buffer.Length;
 
@@ -399,7 +399,7 @@ namespace BravaRex.HardwareServices
                                              ref Overlapped);                                       
 
             output = new byte[pass_Through.DataTransferLength];
-            Buffer.BlockCopy(buffer, (int)pass_Through.Length, output, 0, output.Length);
+            Buffer.BlockCopy(buffer, pass_Through.Length, output, 0, output.Length);
             
             if (ioctlResult != 0)
             {

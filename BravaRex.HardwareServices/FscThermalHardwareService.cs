@@ -101,15 +101,15 @@ namespace BravaRex.HardwareServices
                 if (!status)
                 {
                     Log.LogError("Could not write duty information to fan controller");
-                    nativeMethods.EndConfiguration(0);
+                    nativeMethods.EndConfiguration(FscConstants.DiscardConfigMode);
                     return false;
                 }
 
-                status = nativeMethods.EndConfiguration(1);
+                status = nativeMethods.EndConfiguration(FscConstants.ApplyConfigMode);
                 if (!status)
                 {
                     Log.LogError("Could not apply configuration changes.");
-                    nativeMethods.EndConfiguration(0);
+                    nativeMethods.EndConfiguration(FscConstants.DiscardConfigMode);
                     return false;
                 }
 
@@ -120,7 +120,7 @@ namespace BravaRex.HardwareServices
                 Log.LogError(e, "FSC thermal hardware service failed to perform fan controller configuration.");
                 try
                 {
-                    nativeMethods.EndConfiguration(0);
+                    nativeMethods.EndConfiguration(FscConstants.DiscardConfigMode);
                 }
                 catch
                 { }
@@ -248,7 +248,7 @@ namespace BravaRex.HardwareServices
                 uint shiftedAttributes = (uint)(controllerAttributes << 8);
                 var controller = new ControllerHardwareData()
                 {
-                    ControllerIndex = (byte)n,
+                    ControllerIndex = n,
                     FanControllerId = 0xC0000000u + shiftedAttributes + n,
                     Automatic = automatic,
                     ManualDutyCycle = duty,
@@ -276,7 +276,7 @@ namespace BravaRex.HardwareServices
 
                 uint monitorId = 0;
 
-                var status = nativeMethods.GetSensorCount((int)type, out sensorCount);
+                var status = nativeMethods.GetSensorCount(type, out sensorCount);
                 if (!status)
                 {
                     Log.LogWarning("- Failed to retrieve sensor count for type {0}", type);
@@ -285,21 +285,21 @@ namespace BravaRex.HardwareServices
 
                 for (byte index = 0; index < sensorCount; index++)
                 {
-                    status = nativeMethods.GetSensorAttributes((int)type, index, out sensorAttributes, out isController);
+                    status = nativeMethods.GetSensorAttributes(type, index, out sensorAttributes, out isController);
                     if (!status)
                     {
                         Log.LogWarning("- Failed to retreive sensor attributes for type {0}, index {1}.", type, index);
                         continue;
                     }
 
-                    status = nativeMethods.GetSensorThresholds((int)type, index, out minimum, out maximum);
+                    status = nativeMethods.GetSensorThresholds(type, index, out minimum, out maximum);
                     if (!status)
                     {
                         Log.LogWarning("- Failed to retrieve sensor thresholds for type {0}, index {1}.", type, index);
                         continue;
                     }
 
-                    status = FscConstants.TryMapMonitorId((int)type, sensorAttributes, out monitorId);
+                    status = FscConstants.TryMapMonitorId(type, sensorAttributes, out monitorId);
                     if (!status)
                     {
                         Log.LogWarning("- Failed to map the sensor type {0}, index {1} to a monitor id", type, index);

@@ -34,12 +34,12 @@ namespace BravaRex.HardwareServices
             }
             else if (status == IccLibStatus.SUCCESS)
             {
-                BitArray newclockId = new BitArray(BitConverter.GetBytes(clockId));
+                BitArray clockIdBits = new BitArray(BitConverter.GetBytes(clockId));
                 List<uint> clocks = new List<uint>();
 
-                for (uint i = 0; i < newclockId.Length; i++)
+                for (uint i = 0; i < clockIdBits.Length; i++)
                 {
-                    if (newclockId[(int)i])
+                    if (clockIdBits[(int)i])
                     {
                         clocks.Add(i);
                     }

@@ -39,7 +39,6 @@ namespace BravaRex.HardwareServices
                     byte[] inBuf = Common.StructSerializer.RawSerialize(inputOffset);
 
                     uint bytesReturned = 0;
-                    UInt32 outputUInt32 = 0;
                     byte[] outputByte = new byte[inputOffset.ReadLength];
 
                     long result = biosDriver.DeviceIoControl(code,
@@ -56,9 +55,7 @@ namespace BravaRex.HardwareServices
                         throw new Common.DriverAccessException("MCHBAR offset read query failed.");
                     }
 
-                    outputUInt32 = Common.StructSerializer.RawDeserialize<UInt32>(outputByte, 0);
-
-                    return outputUInt32;
+                    return Common.StructSerializer.RawDeserialize<UInt32>(outputByte, 0);
                 }
             }
             catch (Exception ex)

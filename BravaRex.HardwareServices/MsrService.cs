@@ -135,9 +135,7 @@ namespace BravaRex.HardwareServices
                             throw new Common.DriverAccessException("Per Core CPU Id Query Failed");
                         }
 
-                        CpuPerCoreIdResults output = ConvertPerCoreCpuInfoOutput(outBuf);
-
-                        return output;
+                        return ConvertPerCoreCpuInfoOutput(outBuf);
                     }
                 }
             }
@@ -291,9 +289,7 @@ namespace BravaRex.HardwareServices
                             throw new Common.DriverAccessException("Multi Core MSR Query Failed");
                         }
 
-                        MsrMultiCoreReadOutput intOutput = ConvertMultiCoreOutput(output);
-
-                        return intOutput;
+                        return ConvertMultiCoreOutput(output);
                     }
                     else
                     {

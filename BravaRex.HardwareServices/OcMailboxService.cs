@@ -17,7 +17,7 @@ namespace BravaRex.HardwareServices
         private IDriverWrapper biosDriver;
         private IMsrService msrService;
 
-        private ReadBusyBit readyBusyBit;
+        private ReadyBusyBit readyBusyBit;
 
         private Thread readyBusyBitPollThread;
 
@@ -154,7 +154,7 @@ namespace BravaRex.HardwareServices
             {
                 if (readyBusyBitPollThread == null)
                 {
-                    readyBusyBit = ReadBusyBit.Busy;
+                    readyBusyBit = ReadyBusyBit.Busy;
 
                     readyBusyBitPollThread = new Thread(PollReadyBusyBit) { IsBackground = true };
                     Init();
@@ -163,7 +163,7 @@ namespace BravaRex.HardwareServices
                 Monitor.Pulse(this);
                 Monitor.Wait(this, ReadyBusyBitWaitTimeout);
 
-                if (readyBusyBit == ReadBusyBit.Busy)
+                if (readyBusyBit == ReadyBusyBit.Busy)
                 {
                     try
                     {
@@ -180,7 +180,7 @@ namespace BravaRex.HardwareServices
                         throw new DriverAccessException("ThreadInterruptedException in OcMailboxService waiting for ReadyBusy bit to be set to 0.");
                     }
 
-                    if (readyBusyBit == ReadBusyBit.Busy)
+                    if (readyBusyBit == ReadyBusyBit.Busy)
                     {
                         throw new DriverAccessException("Timed out in OcMailboxService waiting for ReadyBusy bit to be set to 0.");
                     }
@@ -210,14 +210,14 @@ namespace BravaRex.HardwareServices
 
                         var defaultOcMailBoxReturn = new MailboxReturn();
                         var ocMailBoxReturnBytes = StructSerializer.RawSerialize(defaultOcMailBoxReturn);
-                        var ocMailBoxReturnReturned = (uint) ocMailBoxReturnBytes.Length;
+                        var ocMailBoxReturnLength = (uint) ocMailBoxReturnBytes.Length;
                         
                         long ocMsrCallStatus;
                         uint ioctlReturned = 0;
 
                         ocMsrCallStatus = biosDriver.DeviceIoControl(
                             rawOcMailBoxCommand, ocMailBoxCommandBytes, ocMailBoxCommandLength,
-                            ref ocMailBoxReturnBytes, ocMailBoxReturnReturned, ref ioctlReturned, IntPtr.Zero);
+                            ref ocMailBoxReturnBytes, ocMailBoxReturnLength, ref ioctlReturned, IntPtr.Zero);
 
                         if (ocMsrCallStatus != 0)
                         {
@@ -274,8 +274,8 @@ namespace BravaRex.HardwareServices
                         rawReadMbx = (rawReadMbx >> 63) & 0x1;
                         lock (this)
                         {
-                            readyBusyBit = (rawReadMbx == 1) ? ReadBusyBit.Busy : ReadBusyBit.Ready;
-                            if (readyBusyBit == ReadBusyBit.Ready)
+                            readyBusyBit = (rawReadMbx == 1) ? ReadyBusyBit.Busy : ReadyBusyBit.Ready;
+                            if (readyBusyBit == ReadyBusyBit.Ready)
                             {
                                 Monitor.Pulse(this);
                                 Monitor.Wait(this);
@@ -293,13 +293,13 @@ namespace BravaRex.HardwareServices
                 // Polling has ended: the mailbox counts as busy until the next wait starts polling again.
                 lock (this)
                 {
-                    readyBusyBit = ReadBusyBit.Busy;
+                    readyBusyBit = ReadyBusyBit.Busy;
                     readyBusyBitPollThread = null;
                 }
             }
         }
 
-        private enum ReadBusyBit
+        private enum ReadyBusyBit
         {
             Ready = 0,
             Busy = 1

@@ -46,8 +46,6 @@ namespace BravaRex.HardwareServices
 
                     byte[] addressBytes = BitConverter.GetBytes((uint)address);
                     uint returned = 0;
-                    
-                    ulong pciData = 0;
                     byte[] pciDataBytes = new byte[8];
 
                     long response = biosDriver.DeviceIoControl(
@@ -60,9 +58,7 @@ namespace BravaRex.HardwareServices
                         throw new DriverAccessException("PCI read query failed.");
                     }
 
-                    pciData = StructSerializer.RawDeserialize<ulong>(pciDataBytes, 0);
-
-                    return pciData;
+                    return StructSerializer.RawDeserialize<ulong>(pciDataBytes, 0);
                 }
             }
             catch (Exception e)

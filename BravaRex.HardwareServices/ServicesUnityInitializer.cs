@@ -186,17 +186,17 @@ namespace BravaRex.HardwareServices
 
             IoC.RegisterInstance<ISmiHardwareService>(smiService);
 
-            IAcpiMonitoringService acpiMonitoining = new XmlAcpiStub();
+            IAcpiMonitoringService acpiMonitoringService = new XmlAcpiStub();
             if (simAcpiMonitor)
             {
-                acpiMonitoining = simulator;
+                acpiMonitoringService = simulator;
             }
             else if (driver != null)
             {
-                acpiMonitoining = new AcpiMonitoringService(driver);
+                acpiMonitoringService = new AcpiMonitoringService(driver);
             }
 
-            IoC.RegisterInstance<IAcpiMonitoringService>(acpiMonitoining);
+            IoC.RegisterInstance<IAcpiMonitoringService>(acpiMonitoringService);
 
             IAcpiHardwareService acpiService = new XmlAcpiStub(null);
             if (simAcpi)
